@@ -1,0 +1,10 @@
+namespace Garbedor.ServiceGuard.ConsoleCommands
+{
+	public class UserUnknownConsoleException : ConsoleException
+	{
+		public UserUnknownConsoleException(string message)
+			: base(message)
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using System.Security.Cryptography;
+
+namespace Garbedor.Infra.Agent.Lib.Security.Encrypt;
+
+public interface IProtector
+{
+    byte[] Protect(byte[] userData, byte[] optionalEntropy, DataProtectionScope scope);
+    byte[] Unprotect(byte[] encryptedData, byte[] optionalEntropy, DataProtectionScope scope);
+}

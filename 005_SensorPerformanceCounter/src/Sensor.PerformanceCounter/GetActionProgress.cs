@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace Garbedor.Infra.Sensor.PerformanceCounter
+{
+   [DataContract]
+   public class GetActionProgress
+   {
+   }
+}

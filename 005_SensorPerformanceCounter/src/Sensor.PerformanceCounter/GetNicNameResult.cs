@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace Garbedor.Infra.Sensor.PerformanceCounter
+{
+   [DataContract]
+   public class GetNicNameResult
+   {
+      [DataMember]
+      public string NicName { get; set; }
+   }
+}

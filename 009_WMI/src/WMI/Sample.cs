@@ -1,0 +1,12 @@
+using System.Runtime.Serialization;
+using Garbedor.Infra.SensorHelper;
+
+namespace Garbedor.Infra.Sensor.WMI
+{
+    [DataContract]
+    public class Sample : SampleBase
+    {
+        [DataMember]
+        public string Value { get; set; }
+    }
+}

@@ -1,0 +1,22 @@
+using System.Runtime.Serialization;
+using Garbedor.Infra.SensorHelper;
+using Garbedor.Infra.Shared;
+
+namespace Garbedor.Infra.Sensor.WMI
+{
+    [DataContract]
+    public class SensorResult : SensorResultBase<string>
+    {
+        [DataMember(Name = "N")]
+        public string Min { get; set; }
+        [DataMember(Name = "X")]
+        public string Max { get; set; }
+        [DataMember(Name = "A")]
+        public string Avg { get; set; }
+        [DataMember(Name = "V")]
+        public string LastValue { get; set; }
+        [DataMember(Name = "L")]
+        public string _LastTime { get { return this.LastTime.ToString(); } set { this.LastTime = NullableDateTime.Parse(value); } }
+        public NullableDateTime LastTime { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using Garbedor.Shared.Messaging;
+
+namespace Garbedor.Infra.Agent.Collector
+{
+    internal interface IMessagePartListener
+    {
+        void HandleMessagePart(IMessagePart part);
+    }
+}

@@ -1,0 +1,56 @@
+#region Using
+
+using System.IO;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Newtonsoft.Json;
+using Garbedor.Infra.Agent.Lib;
+using Garbedor.ServiceGuard.Lib;
+using Garbedor.ServiceGuard.Lib.Update;
+
+#endregion
+
+namespace Garbedor.Infra.Agent.DataStorage;
+
+public class AgentMemoryStorageEngine
+{
+    public static void StoreStateInFile(AgentMemoryData data)
+    {
+        var myCurrentState = GetMemoryFilePath();
+        using StreamWriter myStreamWriter = File.CreateText(myCurrentState);
+        new JsonSerializer().Serialize(myStreamWriter, data);
+    }
+
+    public static AgentMemoryData RestoreStateFromFile(ILogger logger)
+    {
+        var memoryFileName = GetMemoryFilePath();
+        if (File.Exists(memoryFileName))
+        {
+            var myMemory = JsonConvert.DeserializeObject<AgentMemoryData>(File.ReadAllText(memoryFileName));
+            if (myMemory.IsValid())
+            {
+                logger.LogInformation("Valid memory data file read.");
+                return myMemory;
+            }
+
+            logger.LogWarning("Invalid data memory file read. Returning empty memory");
+            return new AgentMemoryData();
+        }
+
+        logger.LogWarning("Tried to restore agent memory data, but file dit not exists");
+        return new AgentMemoryData();
+    }
+
+    private static string GetMemoryFilePath()
+    {
+        var storage = new Storage(new OptionsWrapper<StorageSettings>(new StorageSettings()));
+        var appDataFolder = storage.GetLocalAppDataFolder();
+        return Path.Combine(appDataFolder, GetAgentName() + ".garbedor");
+    }
+
+    public static string GetAgentName()
+    {
+        string mySettingsName = SettingsEngine.GetSettingsFileName();
+        return SettingsEngine.GetStringValue(mySettingsName, SettingsEngine.key.AgentName, SettingsEngine.Mode.user);
+    }
+}

@@ -1,0 +1,10 @@
+#region Using
+
+
+#endregion
+
+namespace Garbedor.Infra.Agent.Logging;
+
+public class CollectorLoggerConfiguration
+{
+}

@@ -1,0 +1,11 @@
+namespace Garbedor.Infra.Agent
+{
+    enum WorkerCommand
+    {
+        start,
+        stop,
+        pause,
+        quit,
+        no_command
+    }
+}

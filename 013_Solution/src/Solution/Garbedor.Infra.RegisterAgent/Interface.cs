@@ -1,0 +1,4 @@
+namespace Garbedor.Infra.RegisterAgent
+{
+    internal delegate void ClickDelegate();
+}

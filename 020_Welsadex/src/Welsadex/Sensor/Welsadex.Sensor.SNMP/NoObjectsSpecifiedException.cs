@@ -1,0 +1,10 @@
+using System;
+
+namespace Garbedor.Infra.Sensor.SNMP
+{
+  public class NoObjectsSpecifiedException : ApplicationException
+  {
+    public NoObjectsSpecifiedException()
+    { }
+  }
+}

@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Garbedor.Infra.SensorHelper
+{
+    [DataContract]
+    public abstract class SensorResultBase<TStoragePeriodResult>
+    {
+        [DataMember(Name = "R")]
+        public short ResultCode { get; set; }
+
+        [DataMember(Name = "E")]
+        public int ErrorCode { get; set; }
+
+        [DataMember(Name = "EM")]
+        public string ErrorMessage { get; set; }
+
+        [DataMember(Name = "SPR")]
+        public Dictionary<int, TStoragePeriodResult> StoragePeriodResults { get; set; }
+    }
+}

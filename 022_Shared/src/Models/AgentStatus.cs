@@ -1,0 +1,9 @@
+namespace Garbedor.Infra.Shared.Messaging
+{
+    public enum AgentStatus
+    {
+        paused,
+        stopped,
+    }
+
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Runtime.Serialization;
+using Garbedor.Shared.Messaging;
+
+namespace Garbedor.Infra.Shared.Messaging
+{
+	[DataContract]
+	public class AgentUpdateMessage : Garbedor.Shared.Messaging.IMessagePart
+	{
+		[DataMember(Name = "T")]
+		public String _TimestampUtc
+		{
+			get
+			{
+				return TimestampUtc.ToString();
+			}
+			set
+			{
+				TimestampUtc = MessagingDateTime.Parse(value);
+			}
+		}
+
+		public MessagingDateTime TimestampUtc { get; set; }
+
+		[DataMember(Name = "R")]
+		public String Result { get; set; }
+
+		[DataMember(Name = "ET")]
+		public String ExceptionText { get; set; }
+
+		public MessagePartType MessagePartType => new MessagePartType(MessagePartType.NameValue.AgentUpdateMessage, 1);
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Garbedor.Infra.Shared
+{
+    public class HiddenFieldAttribute : Attribute
+    {
+        public HiddenFieldAttribute()
+        {
+        }
+    }
+}

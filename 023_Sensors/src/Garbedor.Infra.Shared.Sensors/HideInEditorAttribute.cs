@@ -1,0 +1,11 @@
+using System;
+
+namespace Garbedor.Infra.Shared
+{
+    public class HideInEditorAttribute : Attribute
+    {
+        public HideInEditorAttribute()
+        {
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Globalization;
+
+namespace Garbedor.Infra.Shared
+{
+    public class SensorValueByte : SensorValue<byte>
+    {
+        internal SensorValueByte(byte value)
+        {
+            _value = value;
+        }
+
+        public override string ToString()
+        {
+            return _value.ToString(CultureInfo.InvariantCulture);
+        }
+
+        public override DataFeedDefType Type
+        {
+            get { return DataFeedDefType.Byte; }
+        }
+
+        public override bool IsSingular
+        {
+            get { return _value == 1; }
+        }
+
+        public override bool IsCountable
+        {
+            get { return true; }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Garbedor.Infra.Shared
+{
+    public class AgentSensorTypeAttribute : SensorTypeAttribute
+    {
+        public AgentSensorTypeAttribute(string name, string sensorTypeGuid, short measureLocation)
+            : base(name, sensorTypeGuid, isHeartbeatType: false, measureLocation: measureLocation)
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Garbedor.ServiceGuard.Lib.PipeMessage
+{
+    public class PipeMessageDataRestarting
+    {
+    }
+}

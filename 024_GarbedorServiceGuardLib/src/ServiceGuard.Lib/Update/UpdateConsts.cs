@@ -1,0 +1,9 @@
+namespace Garbedor.ServiceGuard.Lib.Update
+{
+    public enum UpdateType
+    {
+        Service,
+        ServiceGuard,
+        Custom
+    }
+}
