@@ -7,7 +7,7 @@ namespace Garbedor.Infra.Shared
     /// </summary>
     public class DataTypeUrlAttribute : DataTypeAttribute
     {
-        public DataTypeUrlAttribute() : base(DataType.Url)
+        public DataTypeUrlAttribute() : base(System.ComponentModel.DataAnnotations.DataType.Url)
         {
         }
 

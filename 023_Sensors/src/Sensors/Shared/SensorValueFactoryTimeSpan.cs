@@ -9,7 +9,7 @@ namespace Garbedor.Infra.Shared
     {
         protected override SensorValue ParseSpecific(string value)
         {
-            return FromValue(TimeSpan.FromSeconds(long.Parse(value, CultureInfo.InvariantCulture)));
+            return FromValue(System.TimeSpan.FromSeconds(long.Parse(value, CultureInfo.InvariantCulture)));
         }
 
         public override SensorValue FromValue(TimeSpan value)
@@ -27,7 +27,7 @@ namespace Garbedor.Infra.Shared
             }
 
             double avg = values.Cast<SensorValueTimeSpan>().Select(sv => sv.Value.TotalSeconds).Average();
-            return FromValue(TimeSpan.FromSeconds(avg));
+            return FromValue(System.TimeSpan.FromSeconds(avg));
         }
 
         public override SensorValue CalculateDerivedValue(SensorValue value1, SensorValue value2, int totalSeconds)

@@ -1,5 +1,4 @@
 using System;
-using Garbedor.Infra.Shared.Messaging.MessageProtocol;
 using System.Net;
 using System.Runtime.Serialization;
 using System.ComponentModel.DataAnnotations;

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using Garbedor.Infra.Shared.Resources;
 
 namespace Garbedor.Infra.Shared
 {

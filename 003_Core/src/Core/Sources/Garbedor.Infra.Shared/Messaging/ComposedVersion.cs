@@ -1,6 +1,6 @@
 using System;
 
-namespace Garbedor.Infra.Shared.Messaging
+namespace Garbedor.Shared.Messaging
 {
   public struct ComposedVersion
   {

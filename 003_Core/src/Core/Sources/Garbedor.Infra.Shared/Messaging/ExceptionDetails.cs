@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-namespace Garbedor.Infra.Shared.Messaging
+namespace Garbedor.Shared.Messaging
 {
   [DataContract]
   public class ExceptionDetails

@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
-namespace Garbedor.Infra.Shared.Messaging
+namespace Garbedor.Shared.Messaging
 {
   public class JsonEngine
   {

@@ -1,0 +1,7 @@
+namespace Garbedor.Shared.Messaging
+{
+  public interface IMessagePart
+  {
+    MessagePartType MessagePartType { get; }
+  }
+}
