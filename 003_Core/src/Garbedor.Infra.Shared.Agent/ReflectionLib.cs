@@ -15,7 +15,7 @@ namespace Garbedor.Infra.Shared
         /// <param name="methodName"></param>
         /// <param name="parameters"></param>
         /// <returns></returns>
-        public static object InvokeMethod(object obj, string methodName, object[] parameters)
+        public static object InvokeMethod(object obj, string methodName, object[] parameters = null)
         {
             return GetMethodInfo(obj.GetType(), methodName).Invoke(obj, parameters);
         }

@@ -6,7 +6,7 @@ namespace Garbedor.Infra.Agent.Lib
     /// <summary> 
     /// Provide the current server UTC Time with synchronizing offset with the SyncService. 
     /// </summary> 
-    public class AgentServiceTime
+    public class AgentServiceTime : ISensorServiceTime
     {
         private DateTime _lastServerTime;
         private Stopwatch _stopwatch;

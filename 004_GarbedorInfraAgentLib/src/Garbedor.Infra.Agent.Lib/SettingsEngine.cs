@@ -17,7 +17,9 @@ namespace Garbedor.Infra.Agent.Lib
         public enum Mode
         {
             PlainText,
-            Encrypted
+            Encrypted,
+            EnvironmentFirst,
+            SettingsFirst
         }
 
         public enum key
@@ -28,11 +30,22 @@ namespace Garbedor.Infra.Agent.Lib
             UserName,
             UserPassword,
             Instance,
-            Salt
+            Salt,
+            Username,
+            Password,
+            AccountName
         }
 
         public static string GetStringValue(string fileName, key key, Mode mode)
         {
+            if (mode == Mode.EnvironmentFirst || mode == Mode.SettingsFirst)
+            {
+                var fromEnvironment = Environment.GetEnvironmentVariable(key.ToString()) ?? string.Empty;
+                var fromSettings = GetStringValue(fileName, key, Mode.PlainText);
+                var first = mode == Mode.EnvironmentFirst ? fromEnvironment : fromSettings;
+                return first != string.Empty ? first : (mode == Mode.EnvironmentFirst ? fromSettings : fromEnvironment);
+            }
+
             byte[] salt = GetSalt(mode, fileName);
             var settings = GetAllSettings(fileName);
             if (!settings.ContainsKey(key.ToString()))

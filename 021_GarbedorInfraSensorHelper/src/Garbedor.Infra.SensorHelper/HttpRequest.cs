@@ -10,6 +10,7 @@ using System.Security.Authentication;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Garbedor.ServiceGuard.Lib;
 
 namespace Garbedor.Infra.SensorHelper
 {

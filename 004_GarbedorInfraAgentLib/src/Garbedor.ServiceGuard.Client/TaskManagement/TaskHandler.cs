@@ -46,6 +46,10 @@ public interface ITaskHandler
     /// Returns a TaskHandler settings object, usually to get the interval timings
     /// </summary>
     TaskSettings GetSettings();
+
+    void SetMinimumThreads(int requestedWorkers);
+
+    int GetAvailableThreads();
 }
 
 public class TaskHandler : ITaskHandler

@@ -360,7 +360,7 @@ namespace Garbedor.Infra.Agent.Sensor
                                     {
                                         _queue!.AppendRequestDef(new RequestDef
                                         {
-                                            Type = RequestDef.RequestDefPartType.CredentialInfo,
+                                            Type = RequestDef.RequestDefPartType.Credentials,
                                             Name = neededCredentialKey
                                         });
                                         isReady = false;

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Extensions.Logging;
+using Garbedor.Infra.Agent.Lib;
 using Garbedor.Infra.Agent.Lib.Security.Credential;
 using Garbedor.Infra.Agent.Sensor;
 using Garbedor.Infra.Shared.Messaging;

@@ -34,11 +34,11 @@ public class AgentMemoryStorageEngine
             }
 
             logger.LogWarning("Invalid data memory file read. Returning empty memory");
-            return new AgentMemoryData();
+            return null;
         }
 
         logger.LogWarning("Tried to restore agent memory data, but file dit not exists");
-        return new AgentMemoryData();
+        return null;
     }
 
     private static string GetMemoryFilePath()
@@ -51,6 +51,6 @@ public class AgentMemoryStorageEngine
     public static string GetAgentName()
     {
         string mySettingsName = SettingsEngine.GetSettingsFileName();
-        return SettingsEngine.GetStringValue(mySettingsName, SettingsEngine.key.AgentName, SettingsEngine.Mode.user);
+        return SettingsEngine.GetStringValue(mySettingsName, SettingsEngine.key.AgentName, SettingsEngine.Mode.PlainText);
     }
 }

@@ -5,6 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using Microsoft.Extensions.Logging;
 using Garbedor.Infra.Agent.Queue;
 using Garbedor.ServiceGuard.Lib.PipeCommunication;
+using Garbedor.Shared.Messaging;
 
 #endregion
 

@@ -88,10 +88,10 @@ namespace Garbedor.Infra.Agent.Queue {
 
             switch (status) {
                 case CollectorHandler.StatusToCommunicate.Stop:
-                    _priorityMessageParts.Add(new SerializedMessagePart(new AgentStatusChange { Status = AgentStatus.Stopped }));
+                    _priorityMessageParts.Add(new SerializedMessagePart(new AgentStatusChange { Status = AgentStatus.stopped }));
                     break;
                 case CollectorHandler.StatusToCommunicate.Pause:
-                    _priorityMessageParts.Add(new SerializedMessagePart(new AgentStatusChange { Status = AgentStatus.Paused }));
+                    _priorityMessageParts.Add(new SerializedMessagePart(new AgentStatusChange { Status = AgentStatus.paused }));
                     break;
                 case CollectorHandler.StatusToCommunicate.Normal:
                     break;

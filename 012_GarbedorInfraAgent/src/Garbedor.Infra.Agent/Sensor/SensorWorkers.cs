@@ -6,6 +6,7 @@ using Garbedor.Infra.Agent.Queue;
 using Garbedor.Infra.Shared.Messaging;
 using Garbedor.ServiceGuard.Lib;
 using Garbedor.Infra.Agent.DataStorage;
+using Garbedor.Infra.Shared;
 
 namespace Garbedor.Infra.Agent.Sensor
 {

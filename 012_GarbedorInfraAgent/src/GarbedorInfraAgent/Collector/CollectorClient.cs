@@ -75,11 +75,11 @@ public class CollectorClient
                     task.Wait();
                     string messageAsString = task.Result;
                     var exceptionInfo = GetExceptionInfoFromContent(messageAsString);
-                    if (exceptionInfo.Code == ExceptionInfo.ExceptionCode.NonexistentAccount)
+                    if (exceptionInfo.Code == ExceptionInfo.ExceptionCode.user_unknown)
                     {
                         throw new UserUnknownConsoleException("The specified account is invalid or unauthorized.");
                     }
-                    else if (exceptionInfo.Code == ExceptionInfo.ExceptionCode.InvalidAgentVersion)
+                    else if (exceptionInfo.Code == ExceptionInfo.ExceptionCode.invalid_agent_version)
                     {
                         throw new InvalidAgentVersionConsoleException("This agent's version is invalid.");
                     }
@@ -103,7 +103,7 @@ public class CollectorClient
         }
         catch (Exception)
         {
-            return new ExceptionInfo { Code = ExceptionInfo.ExceptionCode.Other, ExceptionId = Guid.NewGuid(), Message = "Received HttpException with content:\r\n" + content };
+            return new ExceptionInfo { Code = ExceptionInfo.ExceptionCode.general, ExceptionId = Guid.NewGuid(), Message = "Received HttpException with content:\r\n" + content };
         }
     }
 }

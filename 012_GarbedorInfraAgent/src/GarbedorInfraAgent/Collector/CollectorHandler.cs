@@ -7,6 +7,7 @@ using Garbedor.Infra.Agent.Queue;
 using Garbedor.Infra.Agent.Sensor;
 using Garbedor.Infra.Shared.Messaging;
 using Garbedor.Infra.SensorHelper;
+using Garbedor.ServiceGuard.Lib;
 using Garbedor.ServiceGuard.ConsoleCommands;
 using Garbedor.Shared.Messaging;
 using Garbedor.ServiceGuard.Lib.PipeCommunication;
@@ -194,6 +195,7 @@ public class CollectorHandler : ICollectorHandler
                 }
 
                 _numberOfConsecutiveErrors = 0;
+                _pipe.SendMessage(new PipeMessageHandler().CreateCollectorComMessageString());
 
                 lock (this)
                 {
@@ -418,7 +420,7 @@ public class CollectorHandler : ICollectorHandler
                                             ExceptionText = updateResultMessage.ErrorMessage
                                         });
         }
-        else if (message.Type == PipeMessage.MessageType.LogEntry)
+        else if (message.Type == PipeMessage.MessageType.ServiceGuardLogMessage)
         {
             var logEntry = JsonConvert.DeserializeObject<LogEntry>(message.Data);
             _messagePartQueue.AppendLogMessage(logEntry);

@@ -88,7 +88,7 @@ namespace Garbedor.ServiceGuard.Lib.PipeCommunication
 
 		public override bool SendMessage(string message)
 		{
-			if (_pipeClient.IsConnected && _pipeClient.CanWrite)
+			if (IsConnected && _pipeClient.CanWrite)
 			{
 				var encodedMessage = EncodeMessage(message);
 
@@ -99,7 +99,7 @@ namespace Garbedor.ServiceGuard.Lib.PipeCommunication
 			return false;
 		}
 
-		public override bool IsConnected => _pipeClient.IsConnected;
+		public override bool IsConnected => _pipeClient?.IsConnected == true;
         #region Listening
 
         private void BeginRead(PipeMessageInfo info)

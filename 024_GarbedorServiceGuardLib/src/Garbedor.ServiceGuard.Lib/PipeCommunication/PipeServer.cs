@@ -76,7 +76,7 @@ namespace Garbedor.ServiceGuard.Lib.PipeCommunication
 		{
 			if (_pipeServer != null)
             {
-				if(_pipeServer.IsConnected && _pipeServer.CanWrite)
+				if(IsConnected && _pipeServer.CanWrite)
                 {
 					var encodedMessage = EncodeMessage(message);
 
@@ -88,7 +88,7 @@ namespace Garbedor.ServiceGuard.Lib.PipeCommunication
 			return false;
 		}
 		
-		public override bool IsConnected => _pipeServer.IsConnected;
+		public override bool IsConnected => _pipeServer?.IsConnected == true;
 
 		#region Listening
 

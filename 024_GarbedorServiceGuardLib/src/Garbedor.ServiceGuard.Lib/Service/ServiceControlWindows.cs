@@ -83,7 +83,7 @@ namespace Garbedor.ServiceGuard.Lib.Service
 
                     return true;
                 }
-                catch (System.ServiceProcess.TimeoutException ex)
+                catch (global::System.ServiceProcess.TimeoutException ex)
                 {
                     _logger.LogError(ex, "Enable to start service " + GetName() + ".");
                     return false;
@@ -114,7 +114,7 @@ namespace Garbedor.ServiceGuard.Lib.Service
                     _logger.LogInformation("Stopped service " + GetName());
                     return true;
                 }
-                catch (System.ServiceProcess.TimeoutException ex)
+                catch (global::System.ServiceProcess.TimeoutException ex)
                 {
                     _logger.LogError(ex, "Enable to stop service " + GetName() + ".");
                     return false;

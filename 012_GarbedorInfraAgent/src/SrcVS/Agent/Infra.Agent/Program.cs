@@ -13,7 +13,7 @@ public class Program
     public static void Main(string[] args)
     {
         string root = Assembly.GetEntryAssembly().Location;
-        root = root[..(root.LastIndexOf("\\") + 1)];
+        root = root[..(root.LastIndexOf(Path.DirectorySeparatorChar) + 1)];
 
         CreateHostBuilder(args, root)
           .Build()

@@ -5,7 +5,7 @@ using Garbedor.Infra.Agent.Queue;
 using Garbedor.Infra.Shared.Messaging;
 using Garbedor.ServiceGuard.Lib;
 using Microsoft.Extensions.Logging;
-using Garbedor.Infra.Shared.Agent;
+using Garbedor.Infra.Shared;
 using Garbedor.Shared.Messaging;
 
 namespace Garbedor.Infra.Agent.Sensor;
@@ -131,7 +131,7 @@ public class AdhocActionWorker : ItemWorker
                                 if (!_credentials.CredentialInfoIsPresent(credentialKey))
                                 {
                                     _queue.AppendRequestDef(new RequestDef
-                                    { Type = RequestDef.RequestDefPartType.Credential, Name = credentialKey });
+                                    { Type = RequestDef.RequestDefPartType.Credentials, Name = credentialKey });
                                     requirementsCompleted = false;
                                     requireImmediateCommunicationToService = true;
                                 }

@@ -1,4 +1,4 @@
-namespace Garbedor.Infra.SensorHelper
+namespace Garbedor.ServiceGuard.Lib
 {
   public class Lock<T>
   {
