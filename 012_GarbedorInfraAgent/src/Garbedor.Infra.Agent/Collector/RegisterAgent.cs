@@ -36,11 +36,11 @@ namespace Garbedor.Infra.Agent.Collector
             };
 
             var registerTask = client.Call<RegistrationResponse>(CollectorClient.Location.Register, userName, userPassword, registration);
-            registerTask.Wait(TimeSpan.FromSeconds(settings.Timeout + 10));
+            Task.WhenAny(registerTask, Task.Delay(TimeSpan.FromSeconds(settings.Timeout + 10))).Wait();
 
             if (registerTask.IsFaulted)
             {
-                throw registerTask.Exception ?? new Exception("Unknown http exception");
+                throw registerTask.Exception?.InnerException ?? new Exception("Unknown http exception");
             }
 
             var registration_result = registerTask.Result;
