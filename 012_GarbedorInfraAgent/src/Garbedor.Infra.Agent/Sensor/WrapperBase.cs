@@ -49,7 +49,7 @@ namespace Garbedor.Infra.Agent.Sensor {
             } catch (Exception e) {
                 this._assemblyLoaded = false;
                 logger.LogError(e, "Unable to load sensor file " + assemblyName);
-                exceptionText = string.Empty;
+                exceptionText = GetExceptionText(e);
             }
         }
 

@@ -13,7 +13,7 @@ public class AssemblyContextWrapper : AssemblyLoadContext
 
     protected override Assembly Load(AssemblyName assemblyName)
     {
-        string assemblyPath = Path.Combine(Assembly.GetEntryAssembly().Location, assemblyName.Name);
+        string assemblyPath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), assemblyName.Name);
         if (File.Exists(assemblyPath + ".dll"))
         {
             return Assembly.LoadFile(assemblyPath + ".dll");
