@@ -12,6 +12,14 @@
 //   --defs      JSON file holding one Defs object in the wire form (short DataMember names, see example-defs.json);
 //               required. It is read again whenever its last-write time changes.
 //   --interval  seconds between the agent's calls, set through Response.NextRequest (default 5)
+//   --sensors   folder of the plug-in DLLs (default 012_GarbedorInfraAgent/bin/Debug/net10.0 under the current
+//               directory, else the stand-in's own folder)
+//
+// Render a sensor result without an agent (e.g. a server-only sensor), print as below and exit:
+//   dotnet run --project stubs/Collector -- --render result.json --binary Garbedor.Infra.Sensor.External.Http
+//       [--definition def.json] [--address 127.0.0.1] [--class <agent class>] [--sensors <folder>]
+//   result.json holds one serialized sensor result (a value of DeviceResultPart.Results), def.json the sensor's
+//   definition (default {}); the period end is now.
 //
 // Answers (all PUT, JSON, request body plain or gzip, HTTP Basic authentication):
 //   /Register  Basic portal user:password. Right: a RegistrationResponse with a new agent name and password, also
@@ -20,10 +28,14 @@
 //   /Message   Basic agent name:password of an agent in memory or in agents.json; unknown: 401. Prints every message
 //              part received ("[part] <Type> <body JSON>") and answers a Response with CurrentTime, NextRequest and,
 //              on the agent's first call, on a CheckDefs or RequestDef part or after the defs file changed, the Defs.
+//              After answering, each DeviceResult part (per sensor result) and SensorStatusChange part is rendered
+//              by the sensor's server class (SensorRenderer): "[render] <sensor id> ... <server class>", then
+//              "  channel <id> <name> = <value>", "  log <LogRecord JSON>" and "  block <type> <JSON>" lines.
 // Removing an agent from agents.json (or deleting the file) while the stand-in runs makes that agent get 401.
 
 using System;
 using System.IO;
+using System.Linq;
 
 namespace Garbedor.Collector.Stub
 {
@@ -39,6 +51,12 @@ namespace Garbedor.Collector.Stub
             string password = "secret";
             string defsPath = null;
             int interval = 5;
+            string sensors = null;
+            string render = null;
+            string binary = null;
+            string agentClass = null;
+            string definition = null;
+            string address = null;
 
             for (int i = 0; i < args.Length; i++)
             {
@@ -65,10 +83,39 @@ namespace Garbedor.Collector.Stub
                         interval = int.Parse(value);
                         i++;
                         break;
+                    case "--sensors":
+                        sensors = value;
+                        i++;
+                        break;
+                    case "--render":
+                        render = value;
+                        i++;
+                        break;
+                    case "--binary":
+                        binary = value;
+                        i++;
+                        break;
+                    case "--class":
+                        agentClass = value;
+                        i++;
+                        break;
+                    case "--definition":
+                        definition = value;
+                        i++;
+                        break;
+                    case "--address":
+                        address = value;
+                        i++;
+                        break;
                     default:
                         Console.Error.WriteLine($"Unknown option '{args[i]}'.");
                         return Usage();
                 }
+            }
+
+            if (render != null)
+            {
+                return Render(new SensorRenderer(sensors), render, binary, agentClass, definition, address);
             }
 
             if (string.IsNullOrEmpty(defsPath) || string.IsNullOrEmpty(user) || string.IsNullOrEmpty(password))
@@ -83,14 +130,33 @@ namespace Garbedor.Collector.Stub
                 return 2;
             }
 
-            var collector = new StubCollector(port, user, password, defsPath, interval);
+            var collector = new StubCollector(port, user, password, defsPath, interval, new SensorRenderer(sensors));
             collector.Run();
+            return 0;
+        }
+
+        private static int Render(SensorRenderer renderer, string resultPath, string binary, string agentClass, string definitionPath, string address)
+        {
+            if (string.IsNullOrEmpty(binary))
+            {
+                return Usage();
+            }
+
+            foreach (string path in new[] { resultPath, definitionPath }.Where(p => p != null && !File.Exists(p)))
+            {
+                Console.Error.WriteLine($"File '{path}' does not exist.");
+                return 2;
+            }
+
+            string definition = definitionPath != null ? File.ReadAllText(definitionPath) : "{}";
+            renderer.RenderResult(Path.GetFileName(resultPath), binary, agentClass, definition, address, File.ReadAllText(resultPath), DateTime.UtcNow);
             return 0;
         }
 
         private static int Usage()
         {
-            Console.Error.WriteLine("Usage: Garbedor.Collector.Stub --defs <defs.json> [--port 5080] [--user portaluser] [--password secret] [--interval 5]");
+            Console.Error.WriteLine("Usage: Garbedor.Collector.Stub --defs <defs.json> [--port 5080] [--user portaluser] [--password secret] [--interval 5] [--sensors <folder>]");
+            Console.Error.WriteLine("       Garbedor.Collector.Stub --render <result.json> --binary <assembly name> [--definition <def.json>] [--address <device address>] [--class <agent class>] [--sensors <folder>]");
             return 2;
         }
     }

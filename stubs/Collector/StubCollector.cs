@@ -22,6 +22,7 @@ namespace Garbedor.Collector.Stub
         private readonly string _defsPath;
         private readonly string _agentsPath;
         private readonly int _interval;
+        private readonly SensorRenderer _renderer;
 
         // agent name -> password (mirror of agents.json)
         private Dictionary<string, string> _agents = new();
@@ -30,7 +31,7 @@ namespace Garbedor.Collector.Stub
         // agent name -> last-write time of the defs file when its Defs were last sent to that agent
         private readonly Dictionary<string, DateTime> _defsSent = new();
 
-        public StubCollector(int port, string portalUser, string portalPassword, string defsPath, int interval)
+        public StubCollector(int port, string portalUser, string portalPassword, string defsPath, int interval, SensorRenderer renderer)
         {
             _port = port;
             _portalUser = portalUser;
@@ -38,6 +39,7 @@ namespace Garbedor.Collector.Stub
             _defsPath = defsPath;
             _agentsPath = Path.Combine(Path.GetDirectoryName(defsPath), "agents.json");
             _interval = interval;
+            _renderer = renderer;
         }
 
         public void Run()
@@ -52,6 +54,7 @@ namespace Garbedor.Collector.Stub
             Console.WriteLine($"Collector stand-in listening on http://127.0.0.1:{_port}/ (portal user '{_portalUser}', interval {_interval} s)");
             Console.WriteLine($"Defs file {_defsPath}: {Describe(defs)}");
             Console.WriteLine($"Agents file {_agentsPath}: {_agents.Count} agent(s)");
+            Console.WriteLine($"Sensors folder {_renderer.SensorsFolder}");
 
             while (true)
             {
@@ -210,6 +213,12 @@ namespace Garbedor.Collector.Stub
             }
 
             WriteJson(context, 200, JsonEngine.ToJson(response));
+
+            // After answering, so that a slow or failing plug-in never holds the agent up.
+            foreach (var part in parts)
+            {
+                _renderer.Render(part, ReadDefs);
+            }
         }
 
         private Defs ReadDefs()

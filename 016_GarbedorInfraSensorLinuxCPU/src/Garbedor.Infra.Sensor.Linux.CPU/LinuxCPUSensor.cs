@@ -17,13 +17,13 @@ namespace Garbedor.Infra.Sensor.Linux.CPU
         /// </summary>
         protected override void CheckLimits(Sample sample)
         {
-            if (_state.LastSensorStatus == SensorState.SENSOR_RESULT_OK)
+            if (_state.LastSensorStatus == Constants.SENSOR_RESULT_OK)
             {
                 if (_definition.CPUWarningLevel.HasValue)
                 {
                     if (sample.Value > _definition.CPUWarningLevel.Value)
                     {
-                        SetStatus(SensorState.SENSOR_RESULT_WARNING, (short)ResultCode.CPUTooHighWarning, 0, string.Empty);
+                        SetStatus(Constants.SENSOR_RESULT_WARNING, (short)ResultCode.CPUTooHighWarning, 0, string.Empty);
                     }
                 }
 
@@ -31,7 +31,7 @@ namespace Garbedor.Infra.Sensor.Linux.CPU
                 {
                     if (sample.Value > _definition.CPUErrorLevel.Value)
                     {
-                        SetStatus(SensorState.SENSOR_RESULT_ERROR, (short)ResultCode.CPUTooHighError, 0, string.Empty);
+                        SetStatus(Constants.SENSOR_RESULT_ERROR, (short)ResultCode.CPUTooHighError, 0, string.Empty);
                     }
                 }
             }
@@ -119,11 +119,11 @@ namespace Garbedor.Infra.Sensor.Linux.CPU
                                         TimestampUtc = NullableDateTime.UtcNow(localTimeOffset)
                                     };
                                 }
-                                SetStatus(SensorState.SENSOR_RESULT_OK, (short)ResultCode.OK, 0, string.Empty);
+                                SetStatus(Constants.SENSOR_RESULT_OK, (short)ResultCode.OK, 0, string.Empty);
                             }
                             else
                             {
-                                SetStatus(SensorState.SENSOR_RESULT_ERROR, (short)ResultCode.UnexpectedEmptyResult, 0, string.Empty);
+                                SetStatus(Constants.SENSOR_RESULT_ERROR, (short)ResultCode.UnexpectedEmptyResult, 0, string.Empty);
                             }
 
                         }
@@ -133,23 +133,23 @@ namespace Garbedor.Infra.Sensor.Linux.CPU
                     }
                     else
                     {
-                        SetStatus(SensorState.SENSOR_RESULT_ERROR, (short)ResultCode.UnexpectedEmptyResult, 1, string.Empty);
+                        SetStatus(Constants.SENSOR_RESULT_ERROR, (short)ResultCode.UnexpectedEmptyResult, 1, string.Empty);
                     }
                 }
                 else
                 {
-                    SetStatus(SensorState.SENSOR_RESULT_ERROR, (short)ResultCode.UnexpectedEmptyResult, 0, string.Empty);
+                    SetStatus(Constants.SENSOR_RESULT_ERROR, (short)ResultCode.UnexpectedEmptyResult, 0, string.Empty);
                 }
             }
             else
             {
-                var code = ((commandResponse.ResultCode == LinuxCommandResultCode.UnknownHost) ? ResultCode.InvalidHost :
-                    ((commandResponse.ResultCode == LinuxCommandResultCode.ErrorOccured) ? ResultCode.TimeoutError :
-                            ((commandResponse.ResultCode == LinuxCommandResultCode.ResolveHostFailed) ? ResultCode.HostnameLookupError :
-                                ((commandResponse.ResultCode == LinuxCommandResultCode.SshConnectionFailed) ? ResultCode.TestingError :
-                                    ((commandResponse.ResultCode == LinuxCommandResultCode.CommandFailed) ? ResultCode.TestingError : ResultCode.TestingError)))));
+                var code = ((commandResponse.ResultCode == LinuxCommandResultCode.InvalidHost) ? ResultCode.InvalidHost :
+                    ((commandResponse.ResultCode == LinuxCommandResultCode.ExecuteTimeout) ? ResultCode.TimeoutError :
+                            ((commandResponse.ResultCode == LinuxCommandResultCode.HostnameLookupError) ? ResultCode.HostnameLookupError :
+                                ((commandResponse.ResultCode == LinuxCommandResultCode.ConnectionError) ? ResultCode.UnknownError :
+                                    ((commandResponse.ResultCode == LinuxCommandResultCode.ExecuteException) ? ResultCode.UnknownError : ResultCode.UnknownError)))));
 
-                SetStatus(SensorState.SENSOR_RESULT_ERROR, (short)code, commandResponse.ErrorCode, commandResponse.ErrorMessage);
+                SetStatus(Constants.SENSOR_RESULT_ERROR, (short)code, commandResponse.ErrorCode, commandResponse.ErrorMessage);
             }
             _state.LastIpAddressResolved = commandResponse.IPAddressResolved;
             return sample;
@@ -157,7 +157,7 @@ namespace Garbedor.Infra.Sensor.Linux.CPU
 
         protected override bool CanBeIgnored(short resultCode)
         {
-            return resultCode <= (short)ResultCode.TestingError;
+            return resultCode <= (short)ResultCode.UnknownError;
         }
 
         protected override short GetInvalidHostResultCode()

@@ -65,7 +65,7 @@ namespace Garbedor.Infra.Sensor.Linux.CPU
                     Type = DataFeedDefType.Float,
                     UnitOfMeasurement = "%",
                     Format = "0",
-                    RateUnit = RateUnitEnum.Value,
+                    RateUnit = RateUnitEnum.none,
                     UnitAdjustmentFactor = 0,
                     UseSpace = false
                 }
@@ -126,7 +126,7 @@ namespace Garbedor.Infra.Sensor.Linux.CPU
                     if (cpuLoadPercent.HasValue)
                     {
                         deviceLogTypeId = LogRecord.LOG_SUCCEEDED;
-                        sv_cpuLoadPercent = LanguageTagHelper.CreateSensorValueTag(cpuLoadPercent, "0", "%", RateUnitEnum.Value, 0, false);
+                        sv_cpuLoadPercent = LanguageTagHelper.CreateSensorValueTag(cpuLoadPercent, "0", "%", RateUnitEnum.none, 0, false);
                         message = string.Format("(LogOK,{0})", sv_cpuLoadPercent);
                     }
                     break;
@@ -134,8 +134,8 @@ namespace Garbedor.Infra.Sensor.Linux.CPU
                     if (cpuLoadPercent.HasValue)
                     {
                         deviceLogTypeId = LogRecord.LOG_WARNING;
-                        sv_cpuLoadPercent = LanguageTagHelper.CreateSensorValueTag(cpuLoadPercent, "0", "%", RateUnitEnum.Value, 0, false);
-                        sv_cpuLoadThreshold = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Integer.FromValue(definition.CPUWarningLevel), "0", "%", RateUnitEnum.Value, 0, false);
+                        sv_cpuLoadPercent = LanguageTagHelper.CreateSensorValueTag(cpuLoadPercent, "0", "%", RateUnitEnum.none, 0, false);
+                        sv_cpuLoadThreshold = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Integer.FromValue(definition.CPUWarningLevel), "0", "%", RateUnitEnum.none, 0, false);
                         message = string.Format("(LOGW1,{0},{1})", sv_cpuLoadPercent, sv_cpuLoadThreshold);
                     }
                     break;
@@ -143,8 +143,8 @@ namespace Garbedor.Infra.Sensor.Linux.CPU
                     if (cpuLoadPercent.HasValue)
                     {
                         deviceLogTypeId = LogRecord.LOG_ERROR;
-                        sv_cpuLoadPercent = LanguageTagHelper.CreateSensorValueTag(cpuLoadPercent, "0", "%", RateUnitEnum.Value, 0, false);
-                        sv_cpuLoadThreshold = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Integer.FromValue(definition.CPUErrorLevel), "0", "%", RateUnitEnum.Value, 0, false);
+                        sv_cpuLoadPercent = LanguageTagHelper.CreateSensorValueTag(cpuLoadPercent, "0", "%", RateUnitEnum.none, 0, false);
+                        sv_cpuLoadThreshold = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Integer.FromValue(definition.CPUErrorLevel), "0", "%", RateUnitEnum.none, 0, false);
                         message = string.Format("(LOGE1,{0},{1})", sv_cpuLoadPercent, sv_cpuLoadThreshold);
                     }
                     break;

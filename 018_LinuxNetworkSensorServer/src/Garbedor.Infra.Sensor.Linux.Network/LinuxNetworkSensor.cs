@@ -141,19 +141,19 @@ namespace Garbedor.Infra.Sensor.Linux.Network
             {
                 switch (commandResult.ResultCode)
                 {
-                    case LinuxCommandResultCode.ScmpUnreachable:
+                    case LinuxCommandResultCode.InvalidHost:
                         SetStatus("ERROR", 11101, commandResult.ErrorCode, commandResult.ErrorMessage);
                         break;
-                    case LinuxCommandResultCode.SshCommandError:
+                    case LinuxCommandResultCode.HostnameLookupError:
                         SetStatus("ERROR", 11102, commandResult.ErrorCode, commandResult.ErrorMessage);
                         break;
-                    case LinuxCommandResultCode.SshCommandTimeOut:
+                    case LinuxCommandResultCode.ConnectionError:
                         SetStatus("ERROR", 11103, commandResult.ErrorCode, commandResult.ErrorMessage);
                         break;
-                    case LinuxCommandResultCode.SshConnectionTimeOut:
+                    case LinuxCommandResultCode.AuthenticationError:
                         SetStatus("ERROR", 11104, commandResult.ErrorCode, commandResult.ErrorMessage);
                         break;
-                    case LinuxCommandResultCode.SshNotConnected:
+                    case LinuxCommandResultCode.ExecuteTimeout:
                         SetStatus("ERROR", 11105, commandResult.ErrorCode, commandResult.ErrorMessage);
                         break;
                     default:

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Garbedor.Infra.Shared;
 using Garbedor.Infra.SensorHelper;
+using LogMessageCategory = Garbedor.Infra.SensorHelper.DeviceLogType;
 
 namespace Garbedor.Infra.Sensor.Linux.Network
 {
@@ -82,7 +83,7 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
                 Type = DataFeedDefType.Float,
                 UnitOfMeasurement = "kByte",
                 Format = "#,##0.00",
-                RateUnit = RateUnitEnum.PerSecond,
+                RateUnit = RateUnitEnum.second,
                 UnitAdjustmentFactor = 0,
                 UseSpace = false
             },
@@ -94,7 +95,7 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
                 Type = DataFeedDefType.Float,
                 UnitOfMeasurement = "kByte",
                 Format = "#,##0.00",
-                RateUnit = RateUnitEnum.PerSecond,
+                RateUnit = RateUnitEnum.second,
                 UnitAdjustmentFactor = 0,
                 UseSpace = false
             },
@@ -106,7 +107,7 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
                 Type = DataFeedDefType.Float,
                 UnitOfMeasurement = "kByte",
                 Format = "#,##0.00",
-                RateUnit = RateUnitEnum.PerSecond,
+                RateUnit = RateUnitEnum.second,
                 UnitAdjustmentFactor = 0,
                 UseSpace = false
             },
@@ -118,7 +119,7 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
                 Type = DataFeedDefType.Long,
                 UnitOfMeasurement = "Packets",
                 Format = "#,##0",
-                RateUnit = RateUnitEnum.PerSecond,
+                RateUnit = RateUnitEnum.second,
                 UnitAdjustmentFactor = 0,
                 UseSpace = false
             },
@@ -130,7 +131,7 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
                 Type = DataFeedDefType.Long,
                 UnitOfMeasurement = "Packets",
                 Format = "#,##0",
-                RateUnit = RateUnitEnum.PerSecond,
+                RateUnit = RateUnitEnum.second,
                 UnitAdjustmentFactor = 0,
                 UseSpace = false
             },
@@ -142,7 +143,7 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
                 Type = DataFeedDefType.Long,
                 UnitOfMeasurement = "Packets",
                 Format = "#,##0",
-                RateUnit = RateUnitEnum.PerSecond,
+                RateUnit = RateUnitEnum.second,
                 UnitAdjustmentFactor = 0,
                 UseSpace = false
             }
@@ -203,8 +204,8 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
                     if (!bytesTotalPerSecond.HasValue)
                         break;
                     deviceLogTypeId = (short)LogMessageCategory.Ok;
-                    var bytesTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesReceivedPerSecond, "#,##0.00", "kByte", RateUnitEnum.PerSecond, 0, true);
-                    var receivedBytesTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesSentPerSecond, "#,##0.00", "kByte", RateUnitEnum.PerSecond, 0, true);
+                    var bytesTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesReceivedPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
+                    var receivedBytesTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesSentPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
                     message = "(LogOK" + "," + bytesTotalPerSecondTag + "," + receivedBytesTotalPerSecondTag + ")";
                     break;
                 }
@@ -213,10 +214,10 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
                     if (!bytesTotalPerSecond.HasValue)
                         break;
                     deviceLogTypeId = (short)LogMessageCategory.Warning;
-                    var bytesTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesTotalPerSecond, "#,##0.00", "kByte", RateUnitEnum.PerSecond, 0, true);
-                    var bytesReceivedTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesReceivedPerSecond, "#,##0.00", "kByte", RateUnitEnum.PerSecond, 0, true);
-                    var bytesSentTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesSentPerSecond, "#,##0.00", "kByte", RateUnitEnum.PerSecond, 0, true);
-                    var perSecondTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Long.FromValue(definition.WarningLevel), "0", "kByte", RateUnitEnum.PerSecond, 0, true);
+                    var bytesTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesTotalPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
+                    var bytesReceivedTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesReceivedPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
+                    var bytesSentTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesSentPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
+                    var perSecondTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Long.FromValue(definition.WarningLevel), "0", "kByte", RateUnitEnum.second, 0, true);
                     message = "(LOGW1" + "," + bytesTotalPerSecondTag + "," + perSecondTag + "," + bytesReceivedTotalPerSecondTag + "," + bytesSentTotalPerSecondTag + ")";
                     break;
                 }
@@ -225,10 +226,10 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
                     if (!bytesTotalPerSecond.HasValue)
                         break;
                     deviceLogTypeId = (short)LogMessageCategory.Error;
-                    var bytesTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesTotalPerSecond, "#,##0.00", "kByte", RateUnitEnum.PerSecond, 0, true);
-                    var bytesReceivedTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesReceivedPerSecond, "#,##0.00", "kByte", RateUnitEnum.PerSecond, 0, true);
-                    var bytesSentTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesSentPerSecond, "#,##0.00", "kByte", RateUnitEnum.PerSecond, 0, true);
-                    var perSecondTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Long.FromValue(definition.ErrorLevel), "0", "Byte", RateUnitEnum.PerSecond, 0, true);
+                    var bytesTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesTotalPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
+                    var bytesReceivedTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesReceivedPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
+                    var bytesSentTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesSentPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
+                    var perSecondTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Long.FromValue(definition.ErrorLevel), "0", "Byte", RateUnitEnum.second, 0, true);
                     message = "(LOGE1" + "," + bytesTotalPerSecondTag + "," + perSecondTag + "," + bytesReceivedTotalPerSecondTag + "," + bytesSentTotalPerSecondTag + ")";
                     break;
                 }

@@ -6,6 +6,12 @@ namespace Garbedor.Infra.Shared
     [DataContract]
     public class LogRecord
     {
+        // device-log-type codes of DeviceLogTypeId (Garbedor.Infra.SensorHelper.Constants.DEVICE_LOG_TYPE_*)
+        public const short LOG_SUCCEEDED = 0;
+        public const short LOG_WARNING = 1;
+        public const short LOG_ERROR = 2;
+        public const short LOG_UNKNOWN = 3;
+
         [DataMember(Name = "T")]
         public string TimestampString { get; set; }
 

@@ -337,6 +337,7 @@ namespace Garbedor.Infra.Agent.Sensor
                             {
                                 isReady = false;
                                 _state = ItemWorkerState.StoppedForDelete;
+                                break;
                             }
                             _deviceDef = _sensors.GetDeviceDef(_sensorDef!.DeviceId);
                             if (_deviceDef == null || _deviceDef.Hash != _sensorDef.DeviceHash)

@@ -27,6 +27,8 @@ namespace Garbedor.Infra.SensorHelper
   [DataContract]
   public class ErrorInfoData
   {
+    public const string TYPE_ID = "ErrorInfo";
+
     [DataMember]
     public short ResultCode { get; set; }
     [DataMember]
@@ -118,6 +120,8 @@ namespace Garbedor.Infra.SensorHelper
   [DataContract]
   public class LinuxCPUOverviewData
   {
+    public const string TYPE_ID = "LinuxCPUOverview";
+
     [DataMember]
     public string IPAddressResolved { get; set; }
     [DataMember]

@@ -19,14 +19,14 @@ namespace Garbedor.Infra.Sensor.Linux.Network.Adhoc
             LinuxCommandResult result = new LinuxCommand(30).ExecuteCommand(
             "cat /proc/net/dev",
                 _definition.DeviceAddress,
-                _credentials[0].Item1,
-                _credentials[0].Item2);
+                _credentials.FirstOrDefault()?.Item1,
+                _credentials.FirstOrDefault()?.Item2);
 
             if (!result.Success) 
 			{
 				switch (result.ResultCode)
 				{
-					case LinuxCommandResultCode.InvalidHostname:
+					case LinuxCommandResultCode.InvalidHost:
 						throw new Exception("Invalid hostname");
 
 					case LinuxCommandResultCode.HostnameLookupError:
@@ -38,10 +38,10 @@ namespace Garbedor.Infra.Sensor.Linux.Network.Adhoc
 					case LinuxCommandResultCode.AuthenticationError:
 						throw new System.Security.Authentication.AuthenticationException("Invalid credentials");
 
-					case LinuxCommandResultCode.TimeoutError:
+					case LinuxCommandResultCode.ExecuteTimeout:
 						throw new TimeoutException("The connection to the device timed out");
 
-					case LinuxCommandResultCode.UnknownError:
+					case LinuxCommandResultCode.SshException:
 						throw new Renci.SshNet.Common.SshException(result.ErrorMessage);
 
 					default:

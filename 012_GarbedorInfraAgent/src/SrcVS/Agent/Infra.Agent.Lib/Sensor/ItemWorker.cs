@@ -49,7 +49,7 @@ public abstract class ItemWorker : IAsyncTask
             _startTime.Set(DateTime.UtcNow);
             _stopTime.Set(null);
 
-            Execute(0);
+            Execute(o);
             _stopTime.Set(DateTime.UtcNow);
             if (_stopTime.Get() != null && _startTime.Get() != null)
             {
