@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Garbedor.Infra.Shared;
 using Garbedor.Infra.SensorHelper;
+using DeviceLogTypeId = Garbedor.Infra.SensorHelper.DeviceLogType;
 
 namespace Garbedor.Infra.Sensor.Linux.Memory
 {

@@ -31,6 +31,9 @@ namespace Garbedor.Collector.Stub
         // agent name -> last-write time of the defs file when its Defs were last sent to that agent
         private readonly Dictionary<string, DateTime> _defsSent = new();
 
+        // agent name -> the public key it sent (CredentialStoreInfo), to encrypt the defs file's credentials for it
+        private readonly Dictionary<string, CredentialStoreInfo> _agentKeys = new();
+
         public StubCollector(int port, string portalUser, string portalPassword, string defsPath, int interval, SensorRenderer renderer)
         {
             _port = port;
@@ -164,6 +167,10 @@ namespace Garbedor.Collector.Stub
             }
 
             var parts = message?.MessageParts ?? new List<SerializedMessagePart>();
+            foreach (var part in parts.Where(p => p.Type.Name == MessagePartType.NameValue.CredentialStoreInfo))
+            {
+                _agentKeys[name] = (CredentialStoreInfo)part.GetMessagePart();
+            }
 
             // Reasons to send the Defs: first call since the start, asked for, or the file changed since last sent.
             DateTime defsTime = File.GetLastWriteTimeUtc(_defsPath);
@@ -187,7 +194,7 @@ namespace Garbedor.Collector.Stub
             {
                 try
                 {
-                    answerParts.Add(new SerializedMessagePart(ReadDefs()));
+                    answerParts.Add(new SerializedMessagePart(EncryptCredentials(ReadDefs(), name)));
                     _defsSent[name] = defsTime;
                     defsNote = $"Defs sent ({reason})";
                 }
@@ -219,6 +226,36 @@ namespace Garbedor.Collector.Stub
             {
                 _renderer.Render(part, ReadDefs);
             }
+        }
+
+        /// <summary>
+        /// The defs file holds plain user names and passwords; the agent gets them encrypted with its public key
+        /// (RSA, OAEP), as CredentialStore decrypts them.
+        /// </summary>
+        private Defs EncryptCredentials(Defs defs, string agentName)
+        {
+            if (defs.CredentialInfos == null || defs.CredentialInfos.Count == 0)
+            {
+                return defs;
+            }
+
+            if (!_agentKeys.TryGetValue(agentName, out CredentialStoreInfo key))
+            {
+                Console.WriteLine($"[credentials] no public key of {agentName} yet: credentials left out");
+                defs.CredentialInfos = null;
+                return defs;
+            }
+
+            using (var rsa = RSA.Create())
+            {
+                rsa.ImportParameters(new RSAParameters { Exponent = Convert.FromBase64String(key.RsaExponent), Modulus = Convert.FromBase64String(key.RsaModulus) });
+                foreach (var info in defs.CredentialInfos.Values)
+                {
+                    info.EncryptedUid = Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(info.EncryptedUid ?? string.Empty), RSAEncryptionPadding.OaepSHA1));
+                    info.EncryptedPwd = Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(info.EncryptedPwd ?? string.Empty), RSAEncryptionPadding.OaepSHA1));
+                }
+            }
+            return defs;
         }
 
         private Defs ReadDefs()

@@ -100,19 +100,19 @@ namespace Garbedor.Infra.Sensor.Linux.Memory
             {
                 switch (commandResult.ResultCode)
                 {
-                    case LinuxCommandResultCode.UserNamePasswordIncorrect:
+                    case LinuxCommandResultCode.InvalidHost:
                         SetStatus("ERROR", 11001, commandResult.ErrorCode, commandResult.ErrorMessage);
                         break;
-                    case LinuxCommandResultCode.UserNameIncorrect:
+                    case LinuxCommandResultCode.HostnameLookupError:
                         SetStatus("ERROR", 11002, commandResult.ErrorCode, commandResult.ErrorMessage);
                         break;
-                    case LinuxCommandResultCode.PasswordIncorrect:
+                    case LinuxCommandResultCode.ConnectionError:
                         SetStatus("ERROR", 11003, commandResult.ErrorCode, commandResult.ErrorMessage);
                         break;
-                    case LinuxCommandResultCode.DeviceConnectFailure:
+                    case LinuxCommandResultCode.AuthenticationError:
                         SetStatus("ERROR", 11004, commandResult.ErrorCode, commandResult.ErrorMessage);
                         break;
-                    case LinuxCommandResultCode.NotConnected:
+                    case LinuxCommandResultCode.ExecuteTimeout:
                         SetStatus("ERROR", 11005, commandResult.ErrorCode, commandResult.ErrorMessage);
                         break;
                     default:

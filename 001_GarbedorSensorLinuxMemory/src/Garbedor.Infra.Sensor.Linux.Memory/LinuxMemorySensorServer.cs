@@ -105,7 +105,7 @@ namespace Garbedor.Infra.Sensor.Linux.Memory
                     Type = DataFeedDefType.Long,
                     UnitOfMeasurement = "MByte",
                     Format = "#,##0",
-                    RateUnit = RateUnitEnum.None,
+                    RateUnit = RateUnitEnum.none,
                     UnitAdjustmentFactor = 0,
                     UseSpace = true
                 },
@@ -117,7 +117,7 @@ namespace Garbedor.Infra.Sensor.Linux.Memory
                     Type = DataFeedDefType.Float,
                     UnitOfMeasurement = "%",
                     Format = "0",
-                    RateUnit = RateUnitEnum.None,
+                    RateUnit = RateUnitEnum.none,
                     UnitAdjustmentFactor = 0,
                     UseSpace = false
                 },
@@ -129,7 +129,7 @@ namespace Garbedor.Infra.Sensor.Linux.Memory
                     Type = DataFeedDefType.Long,
                     UnitOfMeasurement = "MByte",
                     Format = "#,##0",
-                    RateUnit = RateUnitEnum.None,
+                    RateUnit = RateUnitEnum.none,
                     UnitAdjustmentFactor = 0,
                     UseSpace = true
                 },
@@ -141,7 +141,7 @@ namespace Garbedor.Infra.Sensor.Linux.Memory
                     Type = DataFeedDefType.Float,
                     UnitOfMeasurement = "%",
                     Format = "0",
-                    RateUnit = RateUnitEnum.None,
+                    RateUnit = RateUnitEnum.none,
                     UnitAdjustmentFactor = 0,
                     UseSpace = false
                 },
@@ -153,7 +153,7 @@ namespace Garbedor.Infra.Sensor.Linux.Memory
                     Type = DataFeedDefType.Long,
                     UnitOfMeasurement = "MByte",
                     Format = "#,##0",
-                    RateUnit = RateUnitEnum.None,
+                    RateUnit = RateUnitEnum.none,
                     UnitAdjustmentFactor = 0,
                     UseSpace = true
                 },
@@ -165,7 +165,7 @@ namespace Garbedor.Infra.Sensor.Linux.Memory
                     Type = DataFeedDefType.Float,
                     UnitOfMeasurement = "%",
                     Format = "0",
-                    RateUnit = RateUnitEnum.None,
+                    RateUnit = RateUnitEnum.none,
                     UnitAdjustmentFactor = 0,
                     UseSpace = false
                 }

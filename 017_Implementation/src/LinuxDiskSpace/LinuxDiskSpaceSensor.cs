@@ -21,13 +21,13 @@ namespace Garbedor.Infra.Sensor.Linux.DiskSpace
 
 				if (_definition.DiskFreeWarningLevel != null) {
 					if (sample.FreeDiskSpacePercent < _definition.DiskFreeWarningLevel) {
-						SetStatus("WARNING", (short)ResultCode.DiskFreeWarningLevel, 0, string.Empty);
+						SetStatus("WARNING", (short)ResultCode.FreeDiskSpaceTooLowWarning, 0, string.Empty);
 					}
 				}
 
 				if (_definition.DiskFreeErrorLevel != null) {
 					if (sample.FreeDiskSpacePercent < _definition.DiskFreeErrorLevel) {
-						SetStatus("ERROR", (short)ResultCode.DiskFreeErrorLevel, 0, string.Empty);
+						SetStatus("ERROR", (short)ResultCode.FreeDiskSpaceTooLowError, 0, string.Empty);
 					}
 				}
 			}
@@ -64,34 +64,34 @@ namespace Garbedor.Infra.Sensor.Linux.DiskSpace
 							long.TryParse(values[3].Substring(0, values[3].Length-1), out freeDiskSpace);
 						}
 
-						SetStatus("OK", (short)ResultCode.ResultOK, 0, string.Empty);
+						SetStatus("OK", (short)ResultCode.OK, 0, string.Empty);
 					} else {
-						SetStatus("ERROR", (short)ResultCode.ResultDataError, 1, string.Empty);
+						SetStatus("ERROR", (short)ResultCode.UnexpectedEmptyResult, 1, string.Empty);
 					}
 
 				} else {
-					SetStatus("ERROR", (short)ResultCode.ResultDataError, 0, string.Empty);
+					SetStatus("ERROR", (short)ResultCode.UnexpectedEmptyResult, 0, string.Empty);
 				}
 
 			} else {
 				switch(linuxResult.ResultCode) {
-					case LinuxCommandResultCode.InvalidHostname:
-						SetStatus("ERROR", (short)ResultCode.ResultInvalidHostnameOrIpAddress, linuxResult.ErrorCode, linuxResult.ErrorMessage);
+					case LinuxCommandResultCode.InvalidHost:
+						SetStatus("ERROR", (short)ResultCode.InvalidHost, linuxResult.ErrorCode, linuxResult.ErrorMessage);
 						break;
-					case LinuxCommandResultCode.Timeout:
-						SetStatus("ERROR", (short)ResultCode.ResultTimeout, linuxResult.ErrorCode, linuxResult.ErrorMessage);
+					case LinuxCommandResultCode.ExecuteTimeout:
+						SetStatus("ERROR", (short)ResultCode.TimeoutError, linuxResult.ErrorCode, linuxResult.ErrorMessage);
 						break;
-					case LinuxCommandResultCode.AccessDenied:
-						SetStatus("ERROR", (short)ResultCode.ResultAccessDenied, linuxResult.ErrorCode, linuxResult.ErrorMessage);
+					case LinuxCommandResultCode.AuthenticationError:
+						SetStatus("ERROR", (short)ResultCode.AuthenticationError, linuxResult.ErrorCode, linuxResult.ErrorMessage);
 						break;
-					case LinuxCommandResultCode.SocketError:
-						SetStatus("ERROR", (short)ResultCode.ResultSocketError, linuxResult.ErrorCode, linuxResult.ErrorMessage);
+					case LinuxCommandResultCode.ConnectionError:
+						SetStatus("ERROR", (short)ResultCode.ConnectionError, linuxResult.ErrorCode, linuxResult.ErrorMessage);
 						break;
-					case LinuxCommandResultCode.AgentError:
-						SetStatus("ERROR", (short)ResultCode.ResultAgentError, linuxResult.ErrorCode, linuxResult.ErrorMessage);
+					case LinuxCommandResultCode.LocalCommandException:
+						SetStatus("ERROR", (short)ResultCode.UnknownError, linuxResult.ErrorCode, linuxResult.ErrorMessage);
 						break;
 					default:
-						SetStatus("ERROR", (short)ResultCode.ResultSensorError, linuxResult.ErrorCode, linuxResult.ErrorMessage);
+						SetStatus("ERROR", (short)ResultCode.UnknownError, linuxResult.ErrorCode, linuxResult.ErrorMessage);
 						break;
 				}
 			}
@@ -111,12 +111,12 @@ namespace Garbedor.Infra.Sensor.Linux.DiskSpace
 
 		protected override short GetInvalidHostResultCode()
 		{
-			return (short)ResultCode.ResultInvalidHostnameOrIpAddress;
+			return (short)ResultCode.InvalidHost;
 		}
 
 		protected override short GetErrorIgnoredResultCode()
 		{
-			return (short)ResultCode.ResultErrorIgnored;
+			return (short)ResultCode.ErrorIgnored;
 		}
 
 		protected override SensorResult CalculateDevicePeriodResult(SensorState state)

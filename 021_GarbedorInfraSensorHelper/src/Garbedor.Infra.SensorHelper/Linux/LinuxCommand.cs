@@ -152,12 +152,12 @@ namespace Garbedor.Infra.SensorHelper.Linux
             }
             catch (ArgumentException ex)
             {
-                if (ex.Message.Equals("host", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(ex.ParamName, "host", StringComparison.OrdinalIgnoreCase))
                 {
                     result.ResultCode = LinuxCommandResultCode.InvalidHost;
                     result.ErrorMessage = ex.Message;
                 }
-                else if (ex.Message.Equals("username", StringComparison.OrdinalIgnoreCase) || ex.Message.Equals("password", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(ex.ParamName, "username", StringComparison.OrdinalIgnoreCase) || string.Equals(ex.ParamName, "password", StringComparison.OrdinalIgnoreCase))
                 {
                     result.ResultCode = LinuxCommandResultCode.AuthenticationError;
                     result.ErrorMessage = "Invalid credentials";

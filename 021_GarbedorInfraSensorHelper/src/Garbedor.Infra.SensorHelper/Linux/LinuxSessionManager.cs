@@ -21,16 +21,18 @@ namespace Garbedor.Infra.SensorHelper.Linux
         {
             lock (_padlock)
             {
-                if (!AlwaysUseNewClient && _clientDictionary.ContainsKey(ipAddress.ToString()))
+                // one client per host and account: another user on the same host gets a session of its own
+                var key = string.Join("\n", ipAddress, username, password);
+                if (!AlwaysUseNewClient && _clientDictionary.ContainsKey(key))
                 {
-                    return _clientDictionary[ipAddress.ToString()];
+                    return _clientDictionary[key];
                 }
 
-                var newClient = new LinuxClient(ipAddress, username, password, RemoveClient);
+                var newClient = new LinuxClient(ipAddress, username, password, _ => RemoveClient(key));
 
                 if (!AlwaysUseNewClient)
                 {
-                    _clientDictionary.Add(ipAddress.ToString(), newClient);
+                    _clientDictionary.Add(key, newClient);
                 }
 
                 return newClient;

@@ -5,6 +5,11 @@ namespace Garbedor.Infra.SensorHelper
 {
   public class LanguageTagHelper
   {
+    public static string CreateSensorValueTag(SensorValue value, string formatString, string unitOfMeasurement)
+    {
+      return CreateSensorValueTag(value, formatString, unitOfMeasurement, RateUnitEnum.none, 0, false);
+    }
+
     public static string CreateSensorValueTag(SensorValue value, string formatString, string unitOfMeasurement, RateUnitEnum rateUnit, int unitAdjustmentFactor, bool useSpace)
     {
       if (value.HasValue)
