@@ -302,12 +302,13 @@ namespace Garbedor.Infra.Sensor.Connect
                 }
                 catch (SocketException ex)
                 {
-                    switch (ex.ErrorCode)
+                    switch (ex.SocketErrorCode)
                     {
-                        case 10054: //10054 means “Connection reset by peer”, meaning the port is closed. 
+                        case SocketError.ConnectionReset: //10054 means “Connection reset by peer”, meaning the port is closed. 
+                        case SocketError.ConnectionRefused: // the same answer as Linux reports it
                             _udpConnectSuccessfull = true;
                             break;
-                        case 10060: // timeout
+                        case SocketError.TimedOut: // timeout
                             _udpConnectSuccessfull = false;
                             break;
                         default:

@@ -275,7 +275,7 @@ namespace Garbedor.Infra.Sensor.External.Http
             var resultCode = (ExternalHttpResultCodeEnum)sample.ResultCode;
             switch (resultCode)
             {
-                case ExternalHttpResultCodeEnum.Ok:
+                case ExternalHttpResultCodeEnum.OK:
                     {
                         if (sample.DataIsMissing)
                         {
@@ -289,34 +289,34 @@ namespace Garbedor.Infra.Sensor.External.Http
                         }
                         break;
                     }
-                case ExternalHttpResultCodeEnum.ErrorExceptionOccured:
+                case ExternalHttpResultCodeEnum.ExecuteProbeError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogEEP,{0},{1},{2})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName), LanguageTagHelper.CreateLiteralTag(sample.Error.Code));
                         break;
                     }
 
-                case ExternalHttpResultCodeEnum.ErrorExceptionNotHandled:
+                case ExternalHttpResultCodeEnum.ExecuteProbeNoResult:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogEEN,{0},{1},{2})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName), LanguageTagHelper.CreateLiteralTag(sample.Error.Code));
                         break;
                     }
-                case ExternalHttpResultCodeEnum.WarningIncomingTimeTooHigh:
+                case ExternalHttpResultCodeEnum.TotalTimeTooHighWarning:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Warning;
                         valueTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Integer.FromValue(definition.TotalTimeValueTooHighWarningLevel), "#,##0", "ms");
                         message = string.Format("(LogWHT,{0},{1},{2})", url, totalTimeTag, valueTag);
                         break;
                     }
-                case ExternalHttpResultCodeEnum.ErrorIncomingTimeTooHigh:
+                case ExternalHttpResultCodeEnum.TotalTimeTooHighError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         valueTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Integer.FromValue(definition.TotalTimeValueTooHighErrorLevel), "#,##0", "ms");
                         message = string.Format("(LogEHT,{0},{1},{2})", url, totalTimeTag, valueTag);
                         break;
                     }
-                case ExternalHttpResultCodeEnum.WarningIncomingBytesTooLow:
+                case ExternalHttpResultCodeEnum.TotalBytesTooLowWarning:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Warning;
                         valueTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Integer.FromValue(definition.TotalBytesValueTooLowWarningLevel), "#,##0", "Byte");
@@ -325,7 +325,7 @@ namespace Garbedor.Infra.Sensor.External.Http
                         message = string.Format("(LogWLB,{0},{1},{2})", url, totalBytesTag, valueTag);
                         break;
                     }
-                case ExternalHttpResultCodeEnum.WarningIncomingBytesTooHigh:
+                case ExternalHttpResultCodeEnum.TotalBytesTooHighWarning:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Warning;
                         valueTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Integer.FromValue(definition.TotalBytesValueTooHighWarningLevel), "#,##0", "Byte");
@@ -333,7 +333,7 @@ namespace Garbedor.Infra.Sensor.External.Http
                         message = string.Format("(LogWHB,{0},{1},{2})", url, totalBytesTag, valueTag);
                         break;
                     }
-                case ExternalHttpResultCodeEnum.ErrorIncomingBytesTooLow:
+                case ExternalHttpResultCodeEnum.TotalBytesTooLowError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         valueTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Integer.FromValue(definition.TotalBytesValueTooLowErrorLevel), "#,##0", "Byte");
@@ -341,7 +341,7 @@ namespace Garbedor.Infra.Sensor.External.Http
                         message = string.Format("(LogELB,{0},{1},{2})", url, totalBytesTag, valueTag);
                         break;
                     }
-                case ExternalHttpResultCodeEnum.ErrorIncomingBytesTooHigh:
+                case ExternalHttpResultCodeEnum.TotalBytesTooHighError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         valueTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Integer.FromValue(definition.TotalBytesValueTooHighErrorLevel), "#,##0", "Byte");
@@ -349,73 +349,73 @@ namespace Garbedor.Infra.Sensor.External.Http
                         message = string.Format("(LogEHB,{0},{1},{2})", url, totalBytesTag, valueTag);
                         break;
                     }
-                case ExternalHttpResultCodeEnum.ErrorTcpPortTimeout:
+                case ExternalHttpResultCodeEnum.TcpConnectionTimeout:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogTCPT,{0},{1})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName));
                         break;
                     }
 
-                case ExternalHttpResultCodeEnum.ErrorTcpPortError:
+                case ExternalHttpResultCodeEnum.TcpConnectionError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogTCPE,{0},{1})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName));
                         break;
                     }
 
-                case ExternalHttpResultCodeEnum.ErrorLookupError:
+                case ExternalHttpResultCodeEnum.DnsLookupError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogDNS,{0},{1})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName));
                         break;
                     }
 
-                case ExternalHttpResultCodeEnum.ErrorHttpTimeout:
+                case ExternalHttpResultCodeEnum.HttpReceiveTimeout:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogHTTPR,{0},{1})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName));
                         break;
                     }
 
-                case ExternalHttpResultCodeEnum.ErrorHttpPartial:
+                case ExternalHttpResultCodeEnum.HttpProtocolError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogHTTPP,{0},{1})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName));
                         break;
                     }
 
-                case ExternalHttpResultCodeEnum.ErrorHttpOtherError:
+                case ExternalHttpResultCodeEnum.HttpError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogHTTPE,{0},{1})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName));
                         break;
                     }
 
-                case ExternalHttpResultCodeEnum.ErrorHttpAuthentication:
+                case ExternalHttpResultCodeEnum.HttpPostDataError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogHTTPD,{0},{1})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName));
                         break;
                     }
-                case ExternalHttpResultCodeEnum.ErrorPatternMatchNoMatch:
+                case ExternalHttpResultCodeEnum.PatternMatchNoMatchError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogPMNM,{0},{1},{2})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName), LanguageTagHelper.CreateLiteralTag(matchPatternString));
                         break;
                     }
-                case ExternalHttpResultCodeEnum.ErrorPatternMatchUnexpectedMatch:
+                case ExternalHttpResultCodeEnum.PatternMatchUnexpectedMatchError:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogPMUM,{0},{1},{2})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName), LanguageTagHelper.CreateLiteralTag(matchPatternString));
                         break;
                     }
-                case ExternalHttpResultCodeEnum.ErrorPatternMatchDidNotRespond:
+                case ExternalHttpResultCodeEnum.PatternMatchNoRecentDateFound:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogPMRD,{0},{1})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName));
                         break;
                     }
-                case ExternalHttpResultCodeEnum.ErrorPatternMatchTimedOutWhileRetrieving:
+                case ExternalHttpResultCodeEnum.PatternMatchUnexpectedRecentDateFound:
                     {
                         deviceLogTypeId = (short)SensorStatusEnum.Error;
                         message = string.Format("(LogPMUD,{0},{1})", url, LanguageTagHelper.CreateLiteralTag(sample.CheckpointName));
@@ -468,7 +468,7 @@ namespace Garbedor.Infra.Sensor.External.Http
                 return retVal;
             }
 
-            if (sample.ResultCode != (short)ExternalHttpResultCodeEnum.Ok)
+            if (sample.ResultCode != (short)ExternalHttpResultCodeEnum.OK)
             {
                 if (sample.Error == null)
                 {

@@ -23,7 +23,7 @@ namespace Garbedor.Infra.Sensor.External.Http
         public override string UserName { get => this.UserNameEncrypted; set => CalculateUserNameAndPassword(value, this.Password); }
 
         [Location(Tab = "AdvancedTab", Section = "SettingsSection", Ordinal = 3)]
-        [DataType(DataType.Password)]
+        [DataType(System.ComponentModel.DataAnnotations.DataType.Password)]
         public override string Password
         {
             get

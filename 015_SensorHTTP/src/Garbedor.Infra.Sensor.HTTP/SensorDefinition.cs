@@ -155,7 +155,7 @@ namespace Garbedor.Infra.Sensor.HTTP
         /// </summary>
         [DataMember(Name = "TO")]
         [Range(1, 90000)]
-        [SensorValueLimitedBy(nameof(SampleFrequency), 1)]
+        [SensorValueLimitedBy("SampleFrequency", 1)]
         public int Timeout { get; set; } = 20000;
 
         /// <summary>
@@ -200,7 +200,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "http://www.analytics-demo.example",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)",
                             }
                         )
@@ -215,7 +215,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "http://www.vendor-site.example/doesnotexist",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = string.Empty,
                             }
                         )
@@ -230,7 +230,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "http://www.unknownsite987654321.com",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = string.Empty,
                             }
                         )
@@ -245,7 +245,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "http://unknown.vendor-site.example",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = string.Empty,
                             }
                         )
@@ -260,7 +260,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "https://sample-target.example",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)",
                             }
                         )
@@ -275,7 +275,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "http://www.vendor-site.example/doesnotexist",
                                 ExpectedHttpStatusCode = HttpStatusCode.NotFound,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = string.Empty,
                             }
                         )
@@ -290,7 +290,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "https://www.secure-shop.example",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = string.Empty,
                             }
                         )
@@ -305,7 +305,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "http://www.analytics-demo.example",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = string.Empty,
                                 MatchPattern = new List<PatternMatch>
                                 {
@@ -324,7 +324,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "http://www.analytics-demo.example",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = string.Empty,
                                 MatchPattern = new List<PatternMatch>
                                 {
@@ -343,7 +343,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "http://www.analytics-demo.example",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = string.Empty,
                                 MatchPattern = new List<PatternMatch>
                                 {
@@ -362,7 +362,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "http://www.analytics-demo.example",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)",
                                 TotalTimeValueTooHighWarningLevel = 100,
                                 TotalTimeValueTooHighErrorLevel = 110,
@@ -379,7 +379,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "http://www.analytics-demo.example",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)",
 
                                 TotalBytesValueTooHighErrorLevel = 500
@@ -396,7 +396,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "https://sample-target.example/headers",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.GET,
+                                Method = HttpSensorMethod.Get,
                                 UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)",
                                 MatchPattern = new List<PatternMatch>
                                 {
@@ -415,7 +415,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "https://app.monitor-portal.example/Account/Login?ReturnUrl=%2fReport",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.POST,
+                                Method = HttpSensorMethod.Post,
                                 UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)",
                                 PostData = "UserName=monitor@vendor-site.example&Password=PASSWORD_PLACEHOLDER",
                                 ContentType = "application/x-www-form-urlencoded"
@@ -432,7 +432,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "https://app.monitor-portal.example/Account/Login?ReturnUrl=%2fReport",
                                 ExpectedHttpStatusCode = HttpStatusCode.Found,
-                                Method = HttpSensorMethod.POST,
+                                Method = HttpSensorMethod.Post,
                                 UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)",
                                 PostData = "UserName=monitor@vendor-site.example&Password=PASSWORD_PLACEHOLDER",
                                 ContentType = "application/x-www-form-urlencoded",
@@ -450,7 +450,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                             {
                                 URL = "https://sample-target.example/post",
                                 ExpectedHttpStatusCode = HttpStatusCode.OK,
-                                Method = HttpSensorMethod.POST,
+                                Method = HttpSensorMethod.Post,
                                 UserAgent = string.Empty,
                                 PostData = "Type=911&Subtype=964&Nickname=porky",
                                 ContentType = "application/x-www-form-urlencoded",

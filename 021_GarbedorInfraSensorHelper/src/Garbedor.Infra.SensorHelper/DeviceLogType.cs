@@ -14,6 +14,7 @@ namespace Garbedor.Infra.SensorHelper
 
         public const Int16 Ok = OK;
         public const Int16 Information = OK;
+        public const Int16 Detail = OK;
         public const Int16 UnhandledError = Error;
         public const Int16 UnknownError = Unknown;
     }

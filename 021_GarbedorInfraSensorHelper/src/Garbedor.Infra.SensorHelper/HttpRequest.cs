@@ -249,9 +249,9 @@ namespace Garbedor.Infra.SensorHelper
 
             if (task.IsFaulted)
             {
-                if (task.Exception != null && task.Exception.InnerException is HttpRequestException)
+                if (task.Exception != null && task.Exception.InnerException is System.Net.Http.HttpRequestException)
                 {
-                    var httpRequestException = (HttpRequestException)task.Exception.InnerException;
+                    var httpRequestException = (System.Net.Http.HttpRequestException)task.Exception.InnerException;
                     if (httpRequestException.InnerException is WebException)
                     {
                         var webEx = (WebException)httpRequestException.InnerException;

@@ -18,7 +18,7 @@ namespace Garbedor.Infra.Shared
             get { return _dateTimeUtc.HasValue; }
         }
 
-        public static NullableDateTime Create(DateTime? dateTimeUtc)
+        public static NullableDateTime Create(DateTime? dateTimeUtc = null)
         {
             if (dateTimeUtc != null)
             {

@@ -7,7 +7,6 @@ namespace Garbedor.Infra.Sensor.Connect
 
     using Garbedor.Infra.Shared;
     using Garbedor.Infra.Shared.Messaging;
-    using Garbedor.Infra.Shared.Sensors;
     using Garbedor.Infra.SensorHelper;
 
     /// <summary>
@@ -42,7 +41,7 @@ namespace Garbedor.Infra.Sensor.Connect
 
             string description = String.Format("Connection time to port {0}", definition.Port.ToString("0"));
             string displayName = "";
-            if (definition.ConnectType == ConnectTypeEnum.TCP)
+            if (definition.ConnectType == (int)ConnectSensorDefinition.ConnectTypeEnum.Tcp)
             {
                 displayName = String.Format("Connect to TCP port {0}", definition.Port.ToString("0"));
             }
@@ -58,7 +57,7 @@ namespace Garbedor.Infra.Sensor.Connect
                     DataFeedId = 0,
                     Description = description,
                     DisplayName = displayName,
-                    Type = DataFeedDefType.Info,
+                    Type = DataFeedDefType.Integer,
                     UnitOfMeasurement = "ms",
                     Format = "#,##0",
                     RateUnit = RateUnitEnum.none,

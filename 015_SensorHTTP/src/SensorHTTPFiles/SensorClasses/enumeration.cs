@@ -5,6 +5,11 @@ namespace Garbedor.Infra.Sensor.HTTP
     public enum DataFeed { TotalTime, DownloadTime, DownloadSize, ConnectionTime, ResolveTime }
 
     /// <summary>
+    /// The error code of a sensor result (no codes beyond the result code so far)
+    /// </summary>
+    public enum HttpErrorCode { NoErrors = 0 }
+
+    /// <summary>
     /// All possible values for the result code of the sensor run
     /// </summary>
     public enum ResultCode

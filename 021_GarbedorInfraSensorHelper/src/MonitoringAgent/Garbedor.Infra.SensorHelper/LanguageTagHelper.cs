@@ -5,9 +5,9 @@ namespace Garbedor.Infra.SensorHelper
 {
   public class LanguageTagHelper
   {
-    public static string CreateSensorValueTag(SensorValue value, string formatString, string unitOfMeasurement)
+    public static string CreateSensorValueTag(SensorValue value, string format, string unitOfMeasurement)
     {
-      return CreateSensorValueTag(value, formatString, unitOfMeasurement, RateUnitEnum.none, 0, false);
+      return CreateSensorValueTag(value, format, unitOfMeasurement, RateUnitEnum.none, 0, false);
     }
 
     public static string CreateSensorValueTag(SensorValue value, string formatString, string unitOfMeasurement, RateUnitEnum rateUnit, int unitAdjustmentFactor, bool useSpace)

@@ -31,7 +31,7 @@ namespace Garbedor.Infra.Sensor.HTTP
 
             // Do matching only if the request was otherwise succesful
             HttpRequestResultCode postprocessedResultCode;
-            if (requestResult.ResultCode == HttpRequestResultCode.NoError)
+            if (requestResult.ResultCode == HttpRequestResultCode.OK)
             {
                 postprocessedResultCode = DoPostProcessing(requestResult);
             }
@@ -90,7 +90,7 @@ namespace Garbedor.Infra.Sensor.HTTP
             if (matches != null)
             {
                 resultCode = PerformPatternMatch(requestResult, matches);
-                if (resultCode != HttpRequestResultCode.NoError)
+                if (resultCode != HttpRequestResultCode.OK)
                 {
                     requestResult.Success = false;
                 }
@@ -102,7 +102,7 @@ namespace Garbedor.Infra.Sensor.HTTP
 
         private static HttpRequestResultCode PerformPatternMatch(HttpRequestResult requestResult, List<PatternMatch> patternMatches)
         {
-            var result = HttpRequestResultCode.NoError;
+            var result = HttpRequestResultCode.OK;
             if (patternMatches.Count > 0)
             {
                 var firstPatternMatch = patternMatches.First();
@@ -115,18 +115,18 @@ namespace Garbedor.Infra.Sensor.HTTP
                 switch (firstPatternMatch.Match(inputToMatch))
                 {
                     case PatternMatch.PatternMatchResult.OK:
-                        result = HttpRequestResultCode.NoError;
+                        result = HttpRequestResultCode.OK;
                         break;
-                    case PatternMatch.PatternMatchResult.ErrorInvalidPattern:
+                    case PatternMatch.PatternMatchResult.RecentDateTimeFound:
                         result = HttpRequestResultCode.MatchPatternUnexpectedMatch;
                         break;
-                    case PatternMatch.PatternMatchResult.ErrorNoMatchFor:
+                    case PatternMatch.PatternMatchResult.ErrorNoMatch:
                         result = HttpRequestResultCode.MatchPatternNoMatch;
                         break;
-                    case PatternMatch.PatternMatchResult.ErrorCircular:
+                    case PatternMatch.PatternMatchResult.NoRecentDateTimeFound:
                         result = HttpRequestResultCode.MatchPatternNoMatch;
                         break;
-                    case PatternMatch.PatternMatchResult.ErrorUnexpectedMatch:
+                    case PatternMatch.PatternMatchResult.ErrorMatch:
                         result = HttpRequestResultCode.MatchPatternUnexpectedMatch;
                         break;
                 }
@@ -197,7 +197,7 @@ namespace Garbedor.Infra.Sensor.HTTP
             // Does not contain success
             switch (postprocessedResultCode)
             {
-                case HttpRequestResultCode.InvalidUri:
+                case HttpRequestResultCode.InvalidURI:
                     status = "ERROR";
                     httpSensorResult = ResultCode.InvalidURI;
                     return;
@@ -207,7 +207,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                     httpSensorResult = ResultCode.HostnameLookupError;
                     return;
 
-                case HttpRequestResultCode.TimeoutError:
+                case HttpRequestResultCode.Timeout:
                     status = "ERROR";
                     httpSensorResult = ResultCode.TimeoutError;
                     return;
@@ -222,7 +222,7 @@ namespace Garbedor.Infra.Sensor.HTTP
                     httpSensorResult = ResultCode.HttpProtocolError;
                     return;
 
-                case HttpRequestResultCode.HttpExceptionError:
+                case HttpRequestResultCode.HttpException:
                     status = "ERROR";
                     httpSensorResult = ResultCode.HttpException;
                     return;

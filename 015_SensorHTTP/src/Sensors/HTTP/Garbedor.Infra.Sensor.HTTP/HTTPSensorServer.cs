@@ -102,11 +102,11 @@ namespace Garbedor.Infra.Sensor.HTTP
     {
       return new List<DataFeedDef>
       {
-        new DataFeedDef{ DataFeedId = 0, Description = "Total time", DisplayName = "Total time", Type = DataFeedDefType.Integer, UnitOfMeasurement="ms", Format="0", RateUnit = RateUnitEnum.AsData, UnitAdjustmentFactor = 0, UseSpace = false },
-        new DataFeedDef{ DataFeedId = 1, Description = "Download time", DisplayName = "Download time", Type = DataFeedDefType.Integer, UnitOfMeasurement="ms", Format="0", RateUnit = RateUnitEnum.AsData, UnitAdjustmentFactor = 0, UseSpace = false },
-        new DataFeedDef{ DataFeedId = 2, Description = "Download size (Bytes)", DisplayName = "Download size", Type = DataFeedDefType.Integer, UnitOfMeasurement="Byte", Format="0", RateUnit = RateUnitEnum.AsData, UnitAdjustmentFactor = 0, UseSpace = false },
-        new DataFeedDef{ DataFeedId = 3, Description = "Connection time", DisplayName = "Connection time", Type = DataFeedDefType.Integer, UnitOfMeasurement="ms", Format="0", RateUnit = RateUnitEnum.AsData, UnitAdjustmentFactor = 0, UseSpace = false },
-        new DataFeedDef{ DataFeedId = 4, Description = "Resolve time", DisplayName = "Resolve time", Type = DataFeedDefType.Integer, UnitOfMeasurement="ms", Format="0", RateUnit = RateUnitEnum.AsData, UnitAdjustmentFactor = 0, UseSpace = false },
+        new DataFeedDef{ DataFeedId = 0, Description = "Total time", DisplayName = "Total time", Type = DataFeedDefType.Integer, UnitOfMeasurement="ms", Format="0", RateUnit = RateUnitEnum.none, UnitAdjustmentFactor = 0, UseSpace = false },
+        new DataFeedDef{ DataFeedId = 1, Description = "Download time", DisplayName = "Download time", Type = DataFeedDefType.Integer, UnitOfMeasurement="ms", Format="0", RateUnit = RateUnitEnum.none, UnitAdjustmentFactor = 0, UseSpace = false },
+        new DataFeedDef{ DataFeedId = 2, Description = "Download size (Bytes)", DisplayName = "Download size", Type = DataFeedDefType.Integer, UnitOfMeasurement="Byte", Format="0", RateUnit = RateUnitEnum.none, UnitAdjustmentFactor = 0, UseSpace = false },
+        new DataFeedDef{ DataFeedId = 3, Description = "Connection time", DisplayName = "Connection time", Type = DataFeedDefType.Integer, UnitOfMeasurement="ms", Format="0", RateUnit = RateUnitEnum.none, UnitAdjustmentFactor = 0, UseSpace = false },
+        new DataFeedDef{ DataFeedId = 4, Description = "Resolve time", DisplayName = "Resolve time", Type = DataFeedDefType.Integer, UnitOfMeasurement="ms", Format="0", RateUnit = RateUnitEnum.none, UnitAdjustmentFactor = 0, UseSpace = false },
       };
     }
 

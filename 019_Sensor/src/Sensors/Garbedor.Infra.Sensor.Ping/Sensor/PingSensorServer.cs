@@ -58,10 +58,10 @@ namespace Garbedor.Infra.Sensor.Ping
 					DataFeedId = 0,
 					Description = "Ping Roundtrip (ms)",
 					DisplayName = "Ping roundtrip",
-					Type = DataFeedDefType.Num,
+					Type = DataFeedDefType.Long,
 					UnitOfMeasurement = "ms",
 					Format = "#,##0",
-					RateUnit = RateUnitEnum.None,
+					RateUnit = RateUnitEnum.none,
 					UnitAdjustmentFactor = 0,
 					UseSpace = false
 				},
@@ -70,10 +70,10 @@ namespace Garbedor.Infra.Sensor.Ping
 					DataFeedId = 1,
 					Description = "Ping Packetloss %",
 					DisplayName = "Ping packetloss",
-					Type = DataFeedDefType.Num,
+					Type = DataFeedDefType.Long,
 					UnitOfMeasurement = "%",
 					Format = "0",
-					RateUnit = RateUnitEnum.None,
+					RateUnit = RateUnitEnum.none,
 					UnitAdjustmentFactor = 0,
 					UseSpace = false
 				}

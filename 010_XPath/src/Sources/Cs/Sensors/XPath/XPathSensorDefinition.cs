@@ -64,7 +64,7 @@ namespace Garbedor.Infra.Sensor.XPath
             DisplayName = "";
             FormatString = "";
             UnitOfMeasurement = "";
-            RateUnit = RateUnitEnum.None;
+            RateUnit = RateUnitEnum.none;
             UnitAdjustmentFactor = 0;
             // levels
             ValueTooLowWarningLevel = null;
@@ -92,7 +92,7 @@ namespace Garbedor.Infra.Sensor.XPath
                                 ResultValueType = DataFeedDefType.Double,
                                 FormatString = "0",
                                 UnitOfMeasurement = "degC",
-                                RateUnit = RateUnitEnum.None,
+                                RateUnit = RateUnitEnum.none,
                                 UnitAdjustmentFactor = 0
                             })
                     },
@@ -107,7 +107,7 @@ namespace Garbedor.Infra.Sensor.XPath
                                 ResultValueType = DataFeedDefType.Double,
                                 FormatString = "0",
                                 UnitOfMeasurement = "degC",
-                                RateUnit = RateUnitEnum.None,
+                                RateUnit = RateUnitEnum.none,
                                 UnitAdjustmentFactor = 0,
                                 ValueTooLowWarningLevel = 18d,
                                 ValueTooLowErrorLevel = 15d,
@@ -126,7 +126,7 @@ namespace Garbedor.Infra.Sensor.XPath
                                 ResultValueType = DataFeedDefType.Decimal,
                                 FormatString = ",#.00",
                                 UnitOfMeasurement = "usd",
-                                RateUnit = RateUnitEnum.None,
+                                RateUnit = RateUnitEnum.none,
                                 UnitAdjustmentFactor = 0,
                                 IgnoreDataNotAvailable = false
                             })
