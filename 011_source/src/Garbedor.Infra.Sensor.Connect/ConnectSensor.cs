@@ -291,6 +291,7 @@ namespace Garbedor.Infra.Sensor.Connect
                     _stopwatch.Reset();
                     _stopwatch.Start();
                     EndPoint remoteEndPoint = new IPEndPoint(ipAddress, port);
+                    udpSocket.Connect(remoteEndPoint); // a connected socket gets the "port unreachable" answer on Linux too
                     byte[] toSend = System.Text.Encoding.UTF8.GetBytes("CONNECT");
                     udpSocket.SendTo(toSend, toSend.Length, SocketFlags.None, remoteEndPoint);
 
