@@ -130,11 +130,11 @@ namespace Garbedor.Infra.Sensor.SNMP
 
             this.SecondSNMPOperation = SNMPOperationEnum.SingleValue;
 
-            this.ResultValueType = DataFeedDefType.TypeDouble;
-            this.ResultValueOperation = ResultValueOperationEnum.NoOperation;
+            this.ResultValueType = DataFeedDefType.Double;
+            this.ResultValueOperation = ResultValueOperationEnum.Simple;
             this.FormatString = "";
             this.UnitOfMeasurement = "";
-            this.RateUnit = RateUnitEnum.Raw;
+            this.RateUnit = RateUnitEnum.none;
             this.UnitAdjustmentFactor = 0;
             this.ValueTooLowWarningLevel = null;
             this.ValueTooLowErrorLevel = null;
@@ -164,11 +164,11 @@ namespace Garbedor.Infra.Sensor.SNMP
 
                             SNMPVersion = 2,
                             SNMPTimeout = 30,
-                            ResultValueType = DataFeedDefType.TypeFloat,
-                            ResultValueOperation = ResultValueOperationEnum.Difference,
+                            ResultValueType = DataFeedDefType.Float,
+                            ResultValueOperation = ResultValueOperationEnum.Percentage,
                             FormatString = "##0.00",
                             UnitOfMeasurement = "%",
-                            RateUnit = RateUnitEnum.Raw,
+                            RateUnit = RateUnitEnum.none,
                             UnitAdjustmentFactor = 0,
                             ValueTooLowErrorLevel = 5f,
                             ValueTooLowWarningLevel = 20f,
@@ -191,11 +191,11 @@ namespace Garbedor.Infra.Sensor.SNMP
 
                             SNMPVersion = 1,
                             SNMPTimeout = 30,
-                            ResultValueType = DataFeedDefType.TypeFloat,
-                            ResultValueOperation = ResultValueOperationEnum.Difference,
+                            ResultValueType = DataFeedDefType.Float,
+                            ResultValueOperation = ResultValueOperationEnum.Percentage,
                             FormatString = "##0.00",
                             UnitOfMeasurement = "%",
-                            RateUnit = RateUnitEnum.Raw,
+                            RateUnit = RateUnitEnum.none,
                             UnitAdjustmentFactor = 0,
                             ValueTooLowErrorLevel = 5f,
                             ValueTooLowWarningLevel = 20f,
@@ -218,11 +218,11 @@ namespace Garbedor.Infra.Sensor.SNMP
 
                             SNMPVersion = 1,
                             SNMPTimeout = 30,
-                            ResultValueType = DataFeedDefType.TypeFloat,
-                            ResultValueOperation = ResultValueOperationEnum.Difference,
+                            ResultValueType = DataFeedDefType.Float,
+                            ResultValueOperation = ResultValueOperationEnum.Percentage,
                             FormatString = "##0.00",
                             UnitOfMeasurement = "%",
-                            RateUnit = RateUnitEnum.Raw,
+                            RateUnit = RateUnitEnum.none,
                             UnitAdjustmentFactor = 0,
                             ValueTooLowErrorLevel = 5f,
                             ValueTooLowWarningLevel = 20f,
@@ -245,11 +245,11 @@ namespace Garbedor.Infra.Sensor.SNMP
 
                             SNMPVersion = 1,
                             SNMPTimeout = 30,
-                            ResultValueType = DataFeedDefType.TypeFloat,
-                            ResultValueOperation = ResultValueOperationEnum.Difference,
+                            ResultValueType = DataFeedDefType.Float,
+                            ResultValueOperation = ResultValueOperationEnum.Percentage,
                             FormatString = "##0.00",
                             UnitOfMeasurement = "%",
-                            RateUnit = RateUnitEnum.Raw,
+                            RateUnit = RateUnitEnum.none,
                             UnitAdjustmentFactor = 0,
                             ValueTooLowErrorLevel = 5f,
                             ValueTooLowWarningLevel = 20f,
@@ -269,11 +269,11 @@ namespace Garbedor.Infra.Sensor.SNMP
                             SNMPVersion = 2,
                             SNMPTimeout = 3,
 
-                            ResultValueType = DataFeedDefType.TypeDouble,
-                            ResultValueOperation = ResultValueOperationEnum.NoOperation,
+                            ResultValueType = DataFeedDefType.Double,
+                            ResultValueOperation = ResultValueOperationEnum.Simple,
                             FormatString = "0",
                             UnitOfMeasurement = "",
-                            RateUnit = RateUnitEnum.Raw,
+                            RateUnit = RateUnitEnum.none,
                             UnitAdjustmentFactor = 0,
                             ValueTooLowErrorLevel = null,
                             ValueTooLowWarningLevel = null,
@@ -294,10 +294,10 @@ namespace Garbedor.Infra.Sensor.SNMP
                             SNMPTimeout = 3,
 
                             FormatString = "",
-                            ResultValueType = DataFeedDefType.TypeTime,
-                            ResultValueOperation = ResultValueOperationEnum.NoOperation,
+                            ResultValueType = DataFeedDefType.TimeSpan,
+                            ResultValueOperation = ResultValueOperationEnum.Simple,
                             UnitOfMeasurement = "",
-                            RateUnit = RateUnitEnum.Raw,
+                            RateUnit = RateUnitEnum.none,
                             UnitAdjustmentFactor = 0,
                             IgnoreDataNotAvailable = false
                         } as object) },
@@ -313,10 +313,10 @@ namespace Garbedor.Infra.Sensor.SNMP
 
                             SNMPVersion = 2,
 
-                            ResultValueType = DataFeedDefType.TypeCounter32,
-                            ResultValueOperation = ResultValueOperationEnum.CounterPerUnit,
+                            ResultValueType = DataFeedDefType.UInteger,
+                            ResultValueOperation = ResultValueOperationEnum.Rate,
                             UnitOfMeasurement = "Octets",
-                            RateUnit = RateUnitEnum.PerSecond,
+                            RateUnit = RateUnitEnum.second,
                             UnitAdjustmentFactor = 0,
 
                             IgnoreDataNotAvailable = false
@@ -334,10 +334,10 @@ namespace Garbedor.Infra.Sensor.SNMP
 
                             SNMPVersion = 2,
 
-                            ResultValueType = DataFeedDefType.TypeCounter32,
-                            ResultValueOperation = ResultValueOperationEnum.CounterPerUnit,
+                            ResultValueType = DataFeedDefType.UInteger,
+                            ResultValueOperation = ResultValueOperationEnum.Rate,
                             UnitOfMeasurement = "Octets",
-                            RateUnit = RateUnitEnum.PerSecond,
+                            RateUnit = RateUnitEnum.second,
                             UnitAdjustmentFactor = 0,
 
                             IgnoreDataNotAvailable = false
@@ -359,11 +359,11 @@ namespace Garbedor.Infra.Sensor.SNMP
 
                             SNMPVersion = 1,
                             SNMPTimeout = 3,
-                            ResultValueType = DataFeedDefType.TypeFloat,
-                            ResultValueOperation = ResultValueOperationEnum.Difference,
+                            ResultValueType = DataFeedDefType.Float,
+                            ResultValueOperation = ResultValueOperationEnum.Percentage,
                             FormatString = "##0.00",
                             UnitOfMeasurement = "%",
-                            RateUnit = RateUnitEnum.Raw,
+                            RateUnit = RateUnitEnum.none,
                             UnitAdjustmentFactor = 0,
                             ValueTooLowErrorLevel = 5f,
                             ValueTooLowWarningLevel = 20f,
@@ -384,11 +384,11 @@ namespace Garbedor.Infra.Sensor.SNMP
                             SNMPVersion = 1,
                             SNMPTimeout = 3,
 
-                            ResultValueType = DataFeedDefType.TypeDouble,
-                            ResultValueOperation = ResultValueOperationEnum.NoOperation,
+                            ResultValueType = DataFeedDefType.Double,
+                            ResultValueOperation = ResultValueOperationEnum.Simple,
                             FormatString = "N0",
                             UnitOfMeasurement = "%",
-                            RateUnit = RateUnitEnum.Raw,
+                            RateUnit = RateUnitEnum.none,
                             UnitAdjustmentFactor = 0,
                             ValueTooLowErrorLevel = null,
                             ValueTooLowWarningLevel = null,
@@ -409,11 +409,11 @@ namespace Garbedor.Infra.Sensor.SNMP
                             SNMPVersion = 2,
                             SNMPTimeout = 3,
 
-                            ResultValueType = DataFeedDefType.TypeCounter64,
-                            ResultValueOperation = ResultValueOperationEnum.CounterPerUnit,
+                            ResultValueType = DataFeedDefType.ULong,
+                            ResultValueOperation = ResultValueOperationEnum.Rate,
                             FormatString = "N0",
                             UnitOfMeasurement = "KByte",
-                            RateUnit = RateUnitEnum.PerSecond,
+                            RateUnit = RateUnitEnum.second,
                             UnitAdjustmentFactor = -3,
                             ValueTooLowErrorLevel = null,
                             ValueTooLowWarningLevel = null,
@@ -434,11 +434,11 @@ namespace Garbedor.Infra.Sensor.SNMP
                                 SNMPVersion = 2,
                                 SNMPTimeout = 3,
 
-                                ResultValueType = DataFeedDefType.TypeCounter64,
-                                ResultValueOperation = ResultValueOperationEnum.NoOperation,
+                                ResultValueType = DataFeedDefType.ULong,
+                                ResultValueOperation = ResultValueOperationEnum.Simple,
                                 FormatString = "N0",
                                 UnitOfMeasurement = "%",
-                                RateUnit = RateUnitEnum.Raw,
+                                RateUnit = RateUnitEnum.none,
                                 ValueTooLowErrorLevel = null,
                                 ValueTooLowWarningLevel = null,
                                 ValueTooHighErrorLevel = null,

@@ -15,6 +15,10 @@ namespace Garbedor.Infra.SensorHelper
         public const Int16 Ok = OK;
         public const Int16 Information = OK;
         public const Int16 Detail = OK;
+        public const Int16 Success = OK;
+        public const Int16 LogOK = OK;
+        public const Int16 LogW = Warning;
+        public const Int16 LogE = Error;
         public const Int16 UnhandledError = Error;
         public const Int16 UnknownError = Unknown;
     }

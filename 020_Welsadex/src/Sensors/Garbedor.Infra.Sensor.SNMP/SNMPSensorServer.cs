@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Garbedor.Infra.Shared;
 using Garbedor.Infra.SensorHelper;
+using DeviceLogTypeEnum = Garbedor.Infra.SensorHelper.DeviceLogType;
 
 namespace Garbedor.Infra.Sensor.SNMP
 {
@@ -75,7 +76,7 @@ namespace Garbedor.Infra.Sensor.SNMP
         {
             var result = new List<DataFeedDef>();
 
-            if (definition.ResultValueOperation == ResultValueOperationEnum.SpecificCharOnly)
+            if (definition.ResultValueOperation == ResultValueOperationEnum.Enumeration)
             {
                 result.Add(
                     new DataFeedDef
@@ -88,7 +89,7 @@ namespace Garbedor.Infra.Sensor.SNMP
                         Type = DataFeedDefType.String,
 
                         UnitOfMeasurement = string.Empty,
-                        RateUnit = RateUnitEnum.AsIs,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = 0,
                         Format = string.Empty,
                         UseSpace = false
@@ -431,6 +432,46 @@ namespace Garbedor.Infra.Sensor.SNMP
         }
 
         #region Private Methods
+        private SensorValue ComputeSensorValue(SNMPSensorDefinition definition, string sensorValueJson)
+        {
+            try
+            {
+                SensorValue result;
+                switch (definition.ResultValueOperation)
+                {
+                    case ResultValueOperationEnum.Simple:
+                    case ResultValueOperationEnum.Percentage:
+                        result = SensorValueFactory.Parse(definition.ResultValueType, sensorValueJson);
+                        break;
+
+                    case ResultValueOperationEnum.Rate:
+                        double factor;
+                        bool useMultiplication;
+                        this.DetermineMultiplicationFactor(definition.RateUnit, out useMultiplication, out factor);
+
+                        var value = SensorValueFactory.Parse(definition.ResultValueType, sensorValueJson);
+                        result = useMultiplication ? value * factor : value;
+                        break;
+
+                    case ResultValueOperationEnum.Enumeration:
+                        SensorValue intValue = SensorValueFactory.Parse(DataFeedDefType.Integer, sensorValueJson);
+                        result = intValue.HasValue
+                            ? SensorValueFactory.String.FromValue(EnumMappingLib.GetEnumValue(definition.EnumMapping ?? string.Empty, ((SensorValueInteger)intValue).Value))
+                            : SensorValueFactory.Null;
+                        break;
+
+                    default:
+                        throw new InvalidOperationException(string.Format("Unknown operation {0}.", definition.ResultValueOperation));
+                }
+
+                return result;
+            }
+            catch
+            {
+                throw new InvalidOperationException(string.Format("Exception occurred during ComputeSensorValue({0},{1}).", definition, sensorValueJson));
+            }
+        }
+
         /// <summary>
         /// Calculates a multiplication factor which is used in interpreting between storage storage values and 
         /// values that are communicated to the Garbedor system.
@@ -443,42 +484,42 @@ namespace Garbedor.Infra.Sensor.SNMP
         {
             switch (rateUnit)
             {
-                case RateUnitEnum.AsIs:
+                case RateUnitEnum.none:
                     useMultiplication = false;
                     factor = 1;
                     break;
 
-                case RateUnitEnum.MillisecondsToSeconds:
+                case RateUnitEnum.millisecond:
                     useMultiplication = true;
                     factor = 1 / (double)1000;
                     break;
 
-                case RateUnitEnum.OneSecond:
+                case RateUnitEnum.second:
                     useMultiplication = false;
                     factor = 1;
                     break;
 
-                case RateUnitEnum.OneMinute:
+                case RateUnitEnum.minute:
                     useMultiplication = true;
                     factor = 60;
                     break;
 
-                case RateUnitEnum.OneHour:
+                case RateUnitEnum.hour:
                     useMultiplication = true;
                     factor = 60 * 60;
                     break;
 
-                case RateUnitEnum.OneDay:
+                case RateUnitEnum.day:
                     useMultiplication = true;
                     factor = 60 * 60 * 24;
                     break;
 
-                case RateUnitEnum.OneMonth:
+                case RateUnitEnum.month:
                     useMultiplication = true;
                     factor = 60 * 60 * 24 * 30;
                     break;
 
-                case RateUnitEnum.OneYear:
+                case RateUnitEnum.year:
                     useMultiplication = true;
                     factor = 60 * 60 * 24 * 365;
                     break;

@@ -11,8 +11,6 @@ namespace Garbedor.Infra.Sensor.SNMP
 {
   public class SnmpLib
   {
-    private static readonly Object _padlock = new Object();
-
     public static string GetValue(
         string community,
         int timeout,
@@ -20,7 +18,7 @@ namespace Garbedor.Infra.Sensor.SNMP
         IPAddress ipAddress,
         string oid)
     {
-      lock (_padlock)
+      lock (SnmpSessionManager.GetSNMPIPEndPoint(ipAddress)) // one request at a time per device
       {
         return GetValueThreadSafe(
           community,
@@ -61,7 +59,7 @@ namespace Garbedor.Infra.Sensor.SNMP
             new OctetString(community),
             new List<Variable> { variable });
 
-          var response = message.GetResponse(60000, ipEndPoint);
+          var response = message.GetResponse(timeout, ipEndPoint);
 
           if (response.Pdu().ErrorStatus.ToInt32() != 0)
           {
@@ -112,7 +110,7 @@ namespace Garbedor.Infra.Sensor.SNMP
       string oid,
       bool useFullRange)
     {
-      lock (_padlock)
+      lock (SnmpSessionManager.GetSNMPIPEndPoint(ipAddress)) // one request at a time per device
       {
         return GetTableThreadSafe(
           community,

@@ -27,7 +27,7 @@ namespace Garbedor.Infra.Sensor.SNMP
         {
             try
             {
-                IPAddress ip = DnsLookup.FindIpAddress(_deviceAddress);
+                IPAddress ip = DnsLookup.FindIpAddress(_deviceAddress, false);
 
                 var objectDefinitionsList = ParseSnmpObjectDefinition(_definition);
                 var results = GetSnmpResults(ip, objectDefinitionsList);
@@ -106,7 +106,7 @@ namespace Garbedor.Infra.Sensor.SNMP
                         string result;
                         switch (objectDefinition.SNMPOperation)
                         {
-                            case SNMPOperationEnum.Get:
+                            case SNMPOperationEnum.SingleValue:
                             {
                                 if (objectDefinition.Index != null)
                                 {
@@ -216,13 +216,13 @@ namespace Garbedor.Infra.Sensor.SNMP
         {
             switch (definition.ResultValueOperation)
             {
-                case ResultValueOperationEnum.Value:
+                case ResultValueOperationEnum.Simple:
                     return false;
-                case ResultValueOperationEnum.Rate:
+                case ResultValueOperationEnum.Percentage:
                     return true;
-                case ResultValueOperationEnum.RateCompare:
+                case ResultValueOperationEnum.Rate:
                     return false;  
-                case ResultValueOperationEnum.EnumValue:
+                case ResultValueOperationEnum.Enumeration:
                     return false;
                 default:
                     throw new InvalidOperationException(string.Format("Unknown ResultValueOperation {0}", definition.ResultValueOperation));
@@ -251,15 +251,15 @@ namespace Garbedor.Infra.Sensor.SNMP
 
             switch (_definition.ResultValueOperation)
             {
-                case ResultValueOperationEnum.Value:
-                case ResultValueOperationEnum.EnumValue:
+                case ResultValueOperationEnum.Simple:
+                case ResultValueOperationEnum.Enumeration:
                     if (snmpResults[0] == null)
                     {
                         return SensorValueFactory.Null;
                     }
                     else
                     {
-                        if (snmpObjectDefinitionList[0].SNMPOperation == SNMPOperationEnum.Get)
+                        if (snmpObjectDefinitionList[0].SNMPOperation == SNMPOperationEnum.SingleValue)
                         {
                             var convertedValue = Convert.ChangeType(snmpResults[0], valueType);
                             returnValue = SensorValueFactory.Create(_definition.ResultValueType, convertedValue);
@@ -273,14 +273,14 @@ namespace Garbedor.Infra.Sensor.SNMP
                     }
                     break;
 
-                case ResultValueOperationEnum.Rate:
+                case ResultValueOperationEnum.Percentage:
                     if (snmpResults.Count >= 2)
                     {
                         //values to calculate %
                         double totalValue = 0;
                         double partValue = 0;
 
-                        if (snmpObjectDefinitionList[0].SNMPOperation == SNMPOperationEnum.Get)
+                        if (snmpObjectDefinitionList[0].SNMPOperation == SNMPOperationEnum.SingleValue)
                         {
                             totalValue = Convert.ToDouble(snmpResults[0]);
                         }
@@ -290,7 +290,7 @@ namespace Garbedor.Infra.Sensor.SNMP
                             totalValue = Convert.ToDouble(ComputeTableSum(tableValues, valueType));
                         }
 
-                        if (snmpObjectDefinitionList[1].SNMPOperation == SNMPOperationEnum.Get)
+                        if (snmpObjectDefinitionList[1].SNMPOperation == SNMPOperationEnum.SingleValue)
                         {
                             partValue = Convert.ToDouble(snmpResults[1]);
                         }
@@ -316,14 +316,14 @@ namespace Garbedor.Infra.Sensor.SNMP
                     }
                     break;
 
-                case ResultValueOperationEnum.RateCompare:
+                case ResultValueOperationEnum.Rate:
                     if (snmpResults[0] == null)
                     {
                         returnValue = SensorValueFactory.Null;
                     }
                     else
                     {
-                        if (snmpObjectDefinitionList[0].SNMPOperation == SNMPOperationEnum.Get)
+                        if (snmpObjectDefinitionList[0].SNMPOperation == SNMPOperationEnum.SingleValue)
                         {
                             var convertedValue = Convert.ChangeType(snmpResults[0], snmpObjectDefinitionList[0].Type);
                             var appkicableDataFeedDefType = DataFeedDef.GetAppkicableDataFeedDefType(snmpObjectDefinitionList[0].Type);
@@ -399,12 +399,12 @@ namespace Garbedor.Infra.Sensor.SNMP
         {
             switch (definition.ResultValueOperation)
             {
-                case ResultValueOperationEnum.Value:
-                case ResultValueOperationEnum.Rate:
+                case ResultValueOperationEnum.Simple:
+                case ResultValueOperationEnum.Percentage:
                     CheckForBoundaryValues(valueToCheck, resultValueType, definition, out status, out resultCode);
                     break;
 
-                case ResultValueOperationEnum.RateCompare:
+                case ResultValueOperationEnum.Rate:
                     if (valueToCheck.HasValue)
                     {
                         CheckForBoundaryValues(valueToCheck, resultValueType, definition, out status, out resultCode);
@@ -416,7 +416,7 @@ namespace Garbedor.Infra.Sensor.SNMP
                     }
                     break;
 
-                case ResultValueOperationEnum.EnumValue:
+                case ResultValueOperationEnum.Enumeration:
                     CheckForEnumValues(valueToCheck, definition, out status, out resultCode);
                     break;
             
@@ -610,7 +610,7 @@ namespace Garbedor.Infra.Sensor.SNMP
                 LastTime = state.LastSampleTime,              
             };
 
-            if (_definition.ResultValueOperation != ResultValueOperationEnum.EnumValue)
+            if (_definition.ResultValueOperation != ResultValueOperationEnum.Enumeration)
             {
                 result.Avg = SensorValueFactory.Average(_definition.ResultValueType, state.Samples.Select(s => s.Value).ToList());
                 result.Min = SensorValueFactory.Min(_definition.ResultValueType, state.Samples.Select(s => s.Value).ToList());

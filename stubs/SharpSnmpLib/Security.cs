@@ -1,0 +1,8 @@
+// Stand-in for Lextm.SharpSnmpLib.Security, written from its callers in 020_Welsadex (SnmpLib.cs): the privacy
+// provider of an SNMP v3 message, which the v1/v2c calls pass as null.
+namespace Lextm.SharpSnmpLib.Security
+{
+    public interface IPrivacyProvider
+    {
+    }
+}
