@@ -117,8 +117,8 @@ namespace Garbedor.Tests
             sensor.Load(definition, null, "127.0.0.1");
 
             var first = Sample(definition, sensor);
-            Thread.Sleep(1100);
             Walk(SysGroup); // traffic on lo
+            Thread.Sleep(3500); // snmpd keeps the interface counters for a few seconds
             var second = Sample(definition, sensor);
 
             Assert.Equal(("UNKNOWN", OK, null), (first.Status, first.Snapshot.ResultCode, first.Snapshot.LastValue));
