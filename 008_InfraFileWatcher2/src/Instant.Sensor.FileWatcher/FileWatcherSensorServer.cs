@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Garbedor.Infra.Shared;
 using Garbedor.Infra.SensorHelper;
+using LogTypeIds = Garbedor.Infra.SensorHelper.DeviceLogType;
 
 namespace Garbedor.Infra.Sensor.FileWatcher
 {
@@ -53,7 +54,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
                                 DisplayName = definition.DisplayName,
                                 Type = DataFeedDefType.String, // Always return string values.
                                 UnitOfMeasurement = string.Empty,
-                                RateUnit = RateUnitEnum.None,
+                                RateUnit = RateUnitEnum.none,
                                 UnitAdjustmentFactor = 0,
                                 Format = string.Empty,
                                 UseSpace = false
@@ -421,28 +422,28 @@ namespace Garbedor.Infra.Sensor.FileWatcher
                 case ResultCode.FileCountTooHighWarning:
                     logTypeId = LogTypeIds.Warning;
                     value = Convert.ChangeType(definition.FileCountTooHighWarningLevel.Value, DataFeedDef.GetApplicableType(DataFeedDefType.Integer));
-                    thresholdAsText = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Create(DataFeedDefType.Integer, value), "N0", "", RateUnitEnum.None, 0, false);
+                    thresholdAsText = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Create(DataFeedDefType.Integer, value), "N0", "", RateUnitEnum.none, 0, false);
                     message = string.Format("(LogFCWH,{0},{1})", countAsText, thresholdAsText);
                     break;
 
                 case ResultCode.FileCountTooHighError:
                     logTypeId = LogTypeIds.Error;
                     value = Convert.ChangeType(definition.FileCountTooHighErrorLevel.Value, DataFeedDef.GetApplicableType(DataFeedDefType.Integer));
-                    thresholdAsText = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Create(DataFeedDefType.Integer, value), "N0", "", RateUnitEnum.None, 0, false);
+                    thresholdAsText = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Create(DataFeedDefType.Integer, value), "N0", "", RateUnitEnum.none, 0, false);
                     message = string.Format("(LogFCEH,{0},{1})", countAsText, thresholdAsText);
                     break;
 
                 case ResultCode.FileCountTooLowWarning:
                     logTypeId = LogTypeIds.Warning;
                     value = Convert.ChangeType(definition.FileCountTooLowWarningLevel.Value, DataFeedDef.GetApplicableType(DataFeedDefType.Integer));
-                    thresholdAsText = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Create(DataFeedDefType.Integer, value), "N0", "", RateUnitEnum.None, 0, false);
+                    thresholdAsText = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Create(DataFeedDefType.Integer, value), "N0", "", RateUnitEnum.none, 0, false);
                     message = string.Format("(LogFCWL,{0},{1})", countAsText, thresholdAsText);
                     break;
 
                 case ResultCode.FileCountTooLowError:
                     logTypeId = LogTypeIds.Error;
                     value = Convert.ChangeType(definition.FileCountTooLowErrorLevel.Value, DataFeedDef.GetApplicableType(DataFeedDefType.Integer));
-                    thresholdAsText = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Create(DataFeedDefType.Integer, value), "N0", "", RateUnitEnum.None, 0, false);
+                    thresholdAsText = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Create(DataFeedDefType.Integer, value), "N0", "", RateUnitEnum.none, 0, false);
                     message = string.Format("(LogFCEL,{0},{1})", countAsText, thresholdAsText);
                     break;
 
@@ -587,7 +588,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
                         logTypeId = LogTypeIds.Warning;
                         value = Convert.ChangeType(definition.ValueTooHighWarningLevel.Value, DataFeedDef.GetApplicableType(DataFeedDefType.Integer));
                         thresholdAsText = this.CreateSensorValueTagInteger(lastValue);
-                        countAsText = this.CreateSensorValueTagInteger(SensorValueFactory.Create(definition.ResultValueType, value));
+                        countAsText = this.CreateSensorValueTagInteger(SensorValueFactory.Create(DataFeedDefType.Integer, value));
                         message = string.Format("(LogCSWH,{0},{1})", thresholdAsText, countAsText);
                     }
                     break;
@@ -598,7 +599,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
                         logTypeId = LogTypeIds.Error;
                         value = Convert.ChangeType(definition.ValueTooHighErrorLevel.Value, DataFeedDef.GetApplicableType(DataFeedDefType.Integer));
                         thresholdAsText = this.CreateSensorValueTagInteger(lastValue);
-                        countAsText = this.CreateSensorValueTagInteger(SensorValueFactory.Create(definition.ResultValueType, value));
+                        countAsText = this.CreateSensorValueTagInteger(SensorValueFactory.Create(DataFeedDefType.Integer, value));
                         message = string.Format("(LogCSEH,{0},{1})", thresholdAsText, countAsText);
                     }
                     break;
@@ -609,7 +610,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
                         logTypeId = LogTypeIds.Warning;
                         value = Convert.ChangeType(definition.ValueTooLowWarningLevel.Value, DataFeedDef.GetApplicableType(DataFeedDefType.Integer));
                         thresholdAsText = this.CreateSensorValueTagInteger(lastValue);
-                        countAsText = this.CreateSensorValueTagInteger(SensorValueFactory.Create(definition.ResultValueType, value));
+                        countAsText = this.CreateSensorValueTagInteger(SensorValueFactory.Create(DataFeedDefType.Integer, value));
                         message = string.Format("(LogCSWL,{0},{1})", thresholdAsText, countAsText);
                     }
                     break;
@@ -620,7 +621,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
                         logTypeId = LogTypeIds.Error;
                         value = Convert.ChangeType(definition.ValueTooLowErrorLevel.Value, DataFeedDef.GetApplicableType(DataFeedDefType.Integer));
                         thresholdAsText = this.CreateSensorValueTagInteger(lastValue);
-                        countAsText = this.CreateSensorValueTagInteger(SensorValueFactory.Create(definition.ResultValueType, value));
+                        countAsText = this.CreateSensorValueTagInteger(SensorValueFactory.Create(DataFeedDefType.Integer, value));
                         message = string.Format("(LogCSEL,{0},{1})", thresholdAsText, countAsText);
                     }
                     break;
@@ -713,8 +714,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
                 SensorValue result;
                 switch (definition.ResultValueOperation)
                 {
-                    case ResultValueOperationEnum.None:
-                    case ResultValueOperationEnum.Regex:
+                    case ResultValueOperationEnum.Simple:
                         result = SensorValueFactory.Parse(definition.ResultValueType, sensorValueJson);
                         break;
 
@@ -766,48 +766,48 @@ namespace Garbedor.Infra.Sensor.FileWatcher
             switch (rateUnit)
             {
                 // Internal: one per second
-                case RateUnitEnum.None:
+                case RateUnitEnum.none:
                     useMultiplication = false;
                     factor = 1;
                     break;
 
                 // One per millisecond: Multiply by 0.001 (=1/1000)
-                case RateUnitEnum.PerMillisecond:
+                case RateUnitEnum.millisecond:
                     useMultiplication = true;
                     factor = 0.001;
                     break;
 
                 // Per second
-                case RateUnitEnum.PerSecond:
+                case RateUnitEnum.second:
                     useMultiplication = false;
                     factor = 1;
                     break;
 
                 // Per minute: Multiply by 60
-                case RateUnitEnum.PerMinute:
+                case RateUnitEnum.minute:
                     useMultiplication = true;
                     factor = 60;
                     break;
                 // Per hour: Multiply by 3600
-                case RateUnitEnum.PerHour:
+                case RateUnitEnum.hour:
                     useMultiplication = true;
                     factor = 3600;
                     break;
 
                 // Per day: Multiply by 86400
-                case RateUnitEnum.PerDay:
+                case RateUnitEnum.day:
                     useMultiplication = true;
                     factor = 24 * 3600;
                     break;
 
                 // Per month (30 days): Multiply by 2.592 * 10^6
-                case RateUnitEnum.PerMonth:
+                case RateUnitEnum.month:
                     useMultiplication = true;
                     factor = 30 * 24 * 3600;
                     break;
 
                 // Per year (365 days): Multiply by 3.1536 * 10^7
-                case RateUnitEnum.PerYear:
+                case RateUnitEnum.year:
                     useMultiplication = true;
                     factor = 365 * 24 * 3600;
                     break;
@@ -821,7 +821,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 
         private string CreateSensorValueTag(FileWatcherSensorDefinition definition, SensorValue sensorValue)
         {
-            return LanguageTagHelper.CreateSensorValueTag(sensorValue, definition.FormatString, definition.UnitOfMeasurement, definition.RateUnit, definition.UnitAdjustmentFactor);
+            return LanguageTagHelper.CreateSensorValueTag(sensorValue, definition.FormatString, definition.UnitOfMeasurement, definition.RateUnit, definition.UnitAdjustmentFactor, false);
         }
 
         private string CreateSensorValueTagInteger(SensorValue sensorValue)

@@ -30,11 +30,11 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 
             Description = "";
             DisplayName = "";
-            ResultValueType = DataFeedDefType.Current;
-            ResultValueOperation = ResultValueOperationEnum.None;
+            ResultValueType = DataFeedDefType.Double;
+            ResultValueOperation = ResultValueOperationEnum.Simple;
             FormatString = "";
             UnitOfMeasurement = "";
-            RateUnit = RateUnitEnum.Day;
+            RateUnit = RateUnitEnum.day;
             UnitAdjustmentFactor = 0;
             ValueTooLowWarningLevel = null;
             ValueTooLowErrorLevel = null;
@@ -233,8 +233,8 @@ namespace Garbedor.Infra.Sensor.FileWatcher
                         { FilePath = @"C:\Test\FileWatcherValue.txt", 
                           FileWatcherSelectOperation = FileWatcherSelectOperationEnum.None,
                           FileWatcherContentOperation = FileWatcherContentOperationEnum.Value,
-                          ResultValueType = DataFeedDefType.Current,
-                          ResultValueOperation = ResultValueOperationEnum.None, 
+                          ResultValueType = DataFeedDefType.Double,
+                          ResultValueOperation = ResultValueOperationEnum.Simple, 
                           FormatString = "N0" }) }, 
                     { "9. File Not Found", 
                         new Tuple<string, string, object>("", "@@AGENT", new FileWatcherSensorDefinition() 

@@ -207,7 +207,7 @@ namespace Garbedor.Infra.Sensor.AgentWatcher
 			string lastText;
 			if (etv.HasValue)
 			{
-				lastText = LanguageTagHelper.CreateSensorValueTag(etv, "N0", "s", RateUnitEnum.Time, 0, true);
+				lastText = LanguageTagHelper.CreateSensorValueTag(etv, "N0", "s", RateUnitEnum.none, 0, true);
 			}
 			else
 			{

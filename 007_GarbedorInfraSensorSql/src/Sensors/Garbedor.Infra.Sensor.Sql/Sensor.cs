@@ -24,6 +24,7 @@ namespace Garbedor.Infra.Sensor.Sql
         {
             //Use a status text of 'OK' for a valid sample. 
             List<string> values;
+            Exception error = null;
 
             try
             {
@@ -53,16 +54,17 @@ namespace Garbedor.Infra.Sensor.Sql
                     conn.Close();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 values = null;
+                error = ex;
             }
 
             if (values == null)
             {
                 //No data, set status and snapshot accordingly
-                status = string.Empty;
-                snapshot = new SensorSnapshot();
+                status = error == null ? string.Empty : "ERROR";
+                snapshot = new SensorSnapshot { ErrorCode = error?.HResult ?? 0, ErrorMessage = error?.Message };
             }
             else
             {
@@ -81,7 +83,7 @@ namespace Garbedor.Infra.Sensor.Sql
             {
                 Status = status,
                 Timestamp = NullableDateTime.UtcNow(localTimeOffset),
-                Values = values,
+                Values = values ?? _definition.Fields.Select(f => (string)null).ToList(),
             };
             AddSample(sample);
         }
@@ -91,7 +93,7 @@ namespace Garbedor.Infra.Sensor.Sql
             //Result is simply a collection of all samples
             return new SensorResult
             {
-                Samples = _state.Samples
+                Samples = _state.Samples.ToList()
             };
         }
 

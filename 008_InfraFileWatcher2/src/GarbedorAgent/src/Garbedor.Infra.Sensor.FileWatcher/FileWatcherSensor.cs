@@ -75,7 +75,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 						var win32Error = 0;
 						string errorMessage;
 
-						if (impersonateUser.ErrorType == ImpersonateUser.ErrorTypeEnum.ImpersonateUserLogon)
+						if (impersonateUser.ErrorType == ImpersonateUser.ErrorTypeEnum.LogonError)
 						{
 							resultCode = ResultCode.ImpersonateLogonError;
 							win32Error = impersonateUser.Win32Error;
@@ -120,6 +120,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 
 				var sample = new Sample();
 				_state.LastFileContent = null;
+				SetResult("OK", ResultCode.OK, 0, string.Empty);
 				var utcNow = NullableDateTime.UtcNow(localTimeOffset);
 				var fileCount = GetFileInfo(filePath, utcNow.Value, out fileInfo);
 				sample.FileCount = fileCount;
@@ -230,8 +231,8 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 
 			switch (_definition.ResultValueOperation)
 			{
-				case ResultValueOperationEnum.LastValue:
-				case ResultValueOperationEnum.Enum:
+				case ResultValueOperationEnum.Simple:
+				case ResultValueOperationEnum.Enumeration:
 					{
 						if (string.IsNullOrWhiteSpace(content))
 						{
@@ -265,7 +266,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 						}
 					}
 					break;
-				case ResultValueOperationEnum.Derived:
+				case ResultValueOperationEnum.Rate:
 					{						
 						if (string.IsNullOrWhiteSpace(content))
 						{
@@ -295,11 +296,11 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 		{
 			switch (definition.ResultValueOperation)
 			{
-				case ResultValueOperationEnum.LastValue:
+				case ResultValueOperationEnum.Simple:
 				case ResultValueOperationEnum.Percentage:
 					CheckForBoundaryValues(valueToCheck, resultValueType, definition, out status, out resultCode);
 					break;
-				case ResultValueOperationEnum.Derived:
+				case ResultValueOperationEnum.Rate:
 					if (valueToCheck.HasValue)
 					{
 						CheckForBoundaryValues(valueToCheck, resultValueType, definition, out status, out resultCode);
@@ -310,7 +311,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 						resultCode = ResultCode.OK;
 					}
 					break;
-				case ResultValueOperationEnum.Enum:
+				case ResultValueOperationEnum.Enumeration:
 					CheckForEnumValues(valueToCheck, definition, out status, out resultCode);
 					break;
 				default:
@@ -893,7 +894,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 					sensorResult.LastValue = sample.Value;
 
 					// Don't do an AVG, MIN, MAX calculation for Enum values
-					if (_definition.ResultValueOperation != ResultValueOperationEnum.Enum)
+					if (_definition.ResultValueOperation != ResultValueOperationEnum.Enumeration)
 					{
 						sensorResult.Avg = SensorValueFactory.Average(_definition.ResultValueType, state.Samples.Select(s => s.Value).ToList());
 						sensorResult.Min = SensorValueFactory.Min(_definition.ResultValueType, state.Samples.Select(s => s.Value).ToList());

@@ -1,5 +1,14 @@
 namespace Garbedor.Infra.Sensor.FileWatcher
 {
+	public static class Enums
+	{
+		public enum DataFeedId
+		{
+			FileCount = 0,
+			FileValue = 1
+		}
+	}
+
 	public enum FileWatcherSelectOperationEnum
 	{
 		None = 0,
