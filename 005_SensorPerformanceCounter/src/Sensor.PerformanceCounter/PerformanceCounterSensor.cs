@@ -41,7 +41,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                         errorCode = helper.Win32Error;
                         errorMessage = helper.ErrorMessage;
                         break;
-                     case ImpersonateUser.ErrorTypeEnum.UnauthorizedAccessError:
+                     case ImpersonateUser.ErrorTypeEnum.CounterCreateError:
                         performanceCounterSensorResult = ResultCode.CounterCreateError;
                         errorCode = helper.Win32Error;
                         errorMessage = helper.ErrorMessage;
@@ -224,7 +224,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
          if (_definition.IgnoreCounterNotAvailable && status == "ERROR" && result <= ResultCode.PerformanceCounterNotFound)
          {
             _state.LastSensorStatus = "UNKNOWN";
-            _state.LastSensorResultCode = (int)ResultCode.PerformanceCounterNotAvailable;
+            _state.LastSensorResultCode = (int)ResultCode.ErrorIgnored;
             _state.LastSensorErrorCode = (short)result;
             _state.LastSensorErrorMessage = errorMessage;
          }

@@ -90,7 +90,7 @@ namespace Garbedor.Infra.Sensor.WMI
                         UnitOfMeasurement = "%",
                         FormatString = "#,##0.00",
                         ResultValueType = DataFeedDefType.Decimal,
-                        RateUnit = RateUnitEnum.None,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = 0
                     }) },
                     { "2.  Free Space on Nebula", new Tuple<string,string,object>("10.180.1.23", "perf", new WMISensorDefinition
@@ -105,8 +105,8 @@ namespace Garbedor.Infra.Sensor.WMI
                         IgnoreWMIDataNotAvailable = false,
                         UnitOfMeasurement = "Byte",
                         FormatString = "#,##0",
-                        ResultValueType = DataFeedDefType.Integer64,
-                        RateUnit = RateUnitEnum.None,
+                        ResultValueType = DataFeedDefType.Long,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = -3
                     })},
                     { "3.  Free Space % on Nebula", new Tuple<string,string,object>("10.180.1.23", "perf", new WMISensorDefinition
@@ -122,7 +122,7 @@ namespace Garbedor.Infra.Sensor.WMI
                         UnitOfMeasurement = "%",
                         FormatString = "#,##0.00",
                         ResultValueType = DataFeedDefType.Decimal,
-                        RateUnit = RateUnitEnum.None,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = 0
                     }) },
                     { "4.  Free Physical Memory on Nebula", new Tuple<string,string,object>("10.180.1.23", "perf", new WMISensorDefinition
@@ -136,8 +136,8 @@ namespace Garbedor.Infra.Sensor.WMI
                         ValueTooHighErrorLevel = Double.MaxValue,
                         UnitOfMeasurement = "kByte",
                         FormatString = "#,##0",
-                        ResultValueType = DataFeedDefType.Integer64,
-                        RateUnit = RateUnitEnum.None,
+                        ResultValueType = DataFeedDefType.Long,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = 0,
                         IgnoreWMIDataNotAvailable = false
                     }) },
@@ -153,8 +153,8 @@ namespace Garbedor.Infra.Sensor.WMI
                         IgnoreWMIDataNotAvailable = false,
                         UnitOfMeasurement = "Byte",
                         FormatString = "#,##0",
-                        ResultValueType = DataFeedDefType.Integer64,
-                        RateUnit = RateUnitEnum.None,
+                        ResultValueType = DataFeedDefType.Long,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = 0
                     }) },
                     { "6.  Processor / Processor % on local machine", new Tuple<string,string,object>("127.0.0.1", "@@AGENT", new WMISensorDefinition
@@ -170,7 +170,7 @@ namespace Garbedor.Infra.Sensor.WMI
                         UnitOfMeasurement = "%",
                         FormatString = "#,##0.00",
                         ResultValueType = DataFeedDefType.Float,
-                        RateUnit = RateUnitEnum.None,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = 0
                     }) },
                     { "7.  Processes / total count on Nebula", new Tuple<string,string,object>("10.180.1.23", "perf", new WMISensorDefinition
@@ -185,8 +185,8 @@ namespace Garbedor.Infra.Sensor.WMI
                         IgnoreWMIDataNotAvailable = false,
                         UnitOfMeasurement = "",
                         FormatString = "#,##0",
-                        ResultValueType = DataFeedDefType.Integer32,
-                        RateUnit = RateUnitEnum.None,
+                        ResultValueType = DataFeedDefType.Integer,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = 0
                     }) },
                     { "8.  Processes / svchost.exe count on Nebula", new Tuple<string,string,object>("10.180.1.23", "perf", new WMISensorDefinition
@@ -201,8 +201,8 @@ namespace Garbedor.Infra.Sensor.WMI
                         IgnoreWMIDataNotAvailable = false,
                         UnitOfMeasurement = "",
                         FormatString = "#,##0",
-                        ResultValueType = DataFeedDefType.Integer32,
-                        RateUnit = RateUnitEnum.None,
+                        ResultValueType = DataFeedDefType.Integer,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = 0
                     }) },
                     { "9.  Processes / notepad.exe is running?", new Tuple<string,string,object>("127.0.0.1", "@@AGENT", new WMISensorDefinition
@@ -217,8 +217,8 @@ namespace Garbedor.Infra.Sensor.WMI
                         IgnoreWMIDataNotAvailable = false,
                         UnitOfMeasurement = "",
                         FormatString = "#,##0",
-                        ResultValueType = DataFeedDefType.Integer32,
-                        RateUnit = RateUnitEnum.None,
+                        ResultValueType = DataFeedDefType.Integer,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = 0
                     }) },
                     { "10. local machine / Temperature", new Tuple<string,string,object>("127.0.0.1", "@@AGENT", new WMISensorDefinition
@@ -233,8 +233,8 @@ namespace Garbedor.Infra.Sensor.WMI
                         IgnoreWMIDataNotAvailable = true,
                         UnitOfMeasurement = "",
                         FormatString = "#,##0",
-                        ResultValueType = DataFeedDefType.Integer32,
-                        RateUnit = RateUnitEnum.None,
+                        ResultValueType = DataFeedDefType.Integer,
+                        RateUnit = RateUnitEnum.none,
                         UnitAdjustmentFactor = 0
                     })},
                     { "11. SqlTestCluster - number of nodes with Up status", new Tuple<string,string,object>("10.180.1.83", "perf", new WMISensorDefinition
@@ -249,8 +249,8 @@ namespace Garbedor.Infra.Sensor.WMI
                        IgnoreWMIDataNotAvailable = true,
                        UnitOfMeasurement = "",
                        FormatString = "#,##0",
-                       ResultValueType = DataFeedDefType.Integer32,
-                       RateUnit = RateUnitEnum.None,
+                       ResultValueType = DataFeedDefType.Integer,
+                       RateUnit = RateUnitEnum.none,
                        UnitAdjustmentFactor = 0,
                        WMIAuthenticationLevel = AuthenticationLevel.PacketPrivacy,
                        WMINamespace = @"root\mscluster"

@@ -36,8 +36,8 @@ namespace Garbedor.Infra.Sensor.WMI
 
         private ManagementObjectSearcher SetupObjectSearcher()
         {
-            var username = _credentials[0].Item1;
-            var password = _credentials[0].Item2;
+            var username = _credentials.FirstOrDefault()?.Item1;
+            var password = _credentials.FirstOrDefault()?.Item2;
             var connectionOptions = new ConnectionOptions
                 {
                     Authentication = _definition.WMIAuthenticationLevel,

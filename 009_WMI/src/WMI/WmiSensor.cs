@@ -86,7 +86,7 @@ namespace Garbedor.Infra.Sensor.WMI
 
                     AddSample(new Sample
                     {
-                        Value = SensorValueFactory.Create(_definition.ResultValueType, measuredData.Value).ToString()
+                        Value = SensorValueFactory.Create(_definition.ResultValueType, Convert.ChangeType(measuredData.Value, DataFeedDef.GetApplicableType(_definition.ResultValueType))).ToString()
                     });
                     SetResult("OK", ResultCode.OK, 0, string.Empty);
                     _state.LastSampleTime = NullableDateTime.UtcNow(localTimeOffset);
@@ -140,7 +140,7 @@ namespace Garbedor.Infra.Sensor.WMI
 
                                 AddSample(new Sample
                                 {
-                                    Value = SensorValueFactory.Create(_definition.ResultValueType, measuredData.Value).ToString()
+                                    Value = SensorValueFactory.Create(_definition.ResultValueType, Convert.ChangeType(measuredData.Value, DataFeedDef.GetApplicableType(_definition.ResultValueType))).ToString()
                                 });
                                 SetResult("OK", ResultCode.OK, 0, string.Empty);
                                 _state.LastSampleTime = NullableDateTime.UtcNow(localTimeOffset);
@@ -270,7 +270,7 @@ namespace Garbedor.Infra.Sensor.WMI
                     }
                 case (CimType.SInt32):
                     {
-                        result = (defType == DataFeedDefType.Int);
+                        result = (defType == DataFeedDefType.Integer);
                         break;
                     }
                 case (CimType.SInt64):
@@ -285,7 +285,7 @@ namespace Garbedor.Infra.Sensor.WMI
                     }
                 case (CimType.UInt32):
                     {
-                        result = (defType == DataFeedDefType.UInt);
+                        result = (defType == DataFeedDefType.UInteger);
                         break;
                     }
                 case (CimType.UInt64):

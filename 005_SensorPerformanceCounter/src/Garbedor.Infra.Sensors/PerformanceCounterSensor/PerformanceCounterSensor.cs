@@ -7,7 +7,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using Garbedor.Infra.Shared;
-using Garbedor.Infra.Shared.Sensors;
+using DeviceLogTypeId = Garbedor.Infra.SensorHelper.DeviceLogType;
 using Garbedor.Infra.SensorHelper;
 using Tuple = System.Tuple;
 
@@ -133,7 +133,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                                 IgnoreCounterNotAvailable = false,
                                 FormatString = "#,##0",
                                 UnitOfMeasurement = "Bytes",
-                                RateUnit = RateUnitEnum.NonRate,
+                                RateUnit = RateUnitEnum.none,
                                 UnitAdjustmentFactor = 0
                             }) },
 
@@ -151,7 +151,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                                 IgnoreCounterNotAvailable = false,
                                 FormatString = "0.00",
                                 UnitOfMeasurement = "%",
-                                RateUnit = RateUnitEnum.NonRate,
+                                RateUnit = RateUnitEnum.none,
                                 UnitAdjustmentFactor = 0
                             }) },
 
@@ -169,7 +169,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                                 IgnoreCounterNotAvailable = false,
                                 FormatString = "#,##0",
                                 UnitOfMeasurement = "Bytes",
-                                RateUnit = RateUnitEnum.Rate,
+                                RateUnit = RateUnitEnum.second,
                                 UnitAdjustmentFactor = 0
                             }) },
 
@@ -187,7 +187,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                                 IgnoreCounterNotAvailable = false,
                                 FormatString = "0.00",
                                 UnitOfMeasurement = "%",
-                                RateUnit = RateUnitEnum.NonRate,
+                                RateUnit = RateUnitEnum.none,
                                 UnitAdjustmentFactor = 0
                             }) },
 
@@ -205,7 +205,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                                 IgnoreCounterNotAvailable = false,
                                 FormatString = "#,##0",
                                 UnitOfMeasurement = "Get Requests",
-                                RateUnit = RateUnitEnum.Rate,
+                                RateUnit = RateUnitEnum.second,
                                 UnitAdjustmentFactor = 0
                             }) },
 
@@ -223,7 +223,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                                 IgnoreCounterNotAvailable = false,
                                 FormatString = "0.00",
                                 UnitOfMeasurement = "%",
-                                RateUnit = RateUnitEnum.NonRate,
+                                RateUnit = RateUnitEnum.none,
                                 UnitAdjustmentFactor = 0
                             }) },
 
@@ -241,7 +241,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                                 IgnoreCounterNotAvailable = false,
                                 FormatString = "0.00",
                                 UnitOfMeasurement = "%",
-                                RateUnit = RateUnitEnum.NonRate,
+                                RateUnit = RateUnitEnum.none,
                                 UnitAdjustmentFactor = 0
                             }) },
 
@@ -259,7 +259,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                                 IgnoreCounterNotAvailable = false,
                                 FormatString = "0.00",
                                 UnitOfMeasurement = "%",
-                                RateUnit = RateUnitEnum.NonRate,
+                                RateUnit = RateUnitEnum.none,
                                 UnitAdjustmentFactor = 0
                             }) }
 
@@ -416,7 +416,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                     break;
                 case ResultCode.CounterCreateError:
                     level = DeviceLogTypeId.Error;
-                    message = String.Format("(LogECC,{0},{1},{2})", definition.CounterCategory.CreateLiteralTag(), definition.CounterName.CreateLiteralTag(), definition.CounterInstance.CreateLiteralTag());
+                    message = String.Format("(LogECC,{0},{1},{2})", LanguageTagHelper.CreateLiteralTag(definition.CounterCategory), LanguageTagHelper.CreateLiteralTag(definition.CounterName), LanguageTagHelper.CreateLiteralTag(definition.CounterInstance));
                     break;
                 case ResultCode.LogonError:
                     level = DeviceLogTypeId.Error;
@@ -428,19 +428,19 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
                     break;
                 case ResultCode.PerformanceCounterNotFound:
                     level = DeviceLogTypeId.Error;
-                    message = String.Format("(LogENF,{0},{1},{2})", definition.CounterCategory.CreateLiteralTag(), definition.CounterName.CreateLiteralTag(), definition.CounterInstance.CreateLiteralTag());
+                    message = String.Format("(LogENF,{0},{1},{2})", LanguageTagHelper.CreateLiteralTag(definition.CounterCategory), LanguageTagHelper.CreateLiteralTag(definition.CounterName), LanguageTagHelper.CreateLiteralTag(definition.CounterInstance));
                     break;
                 case ResultCode.AccessDenied:
                     level = DeviceLogTypeId.Error;
-                    message = String.Format("(LogEAD,{0},{1},{2})", definition.CounterCategory.CreateLiteralTag(), definition.CounterName.CreateLiteralTag(), definition.CounterInstance.CreateLiteralTag());
+                    message = String.Format("(LogEAD,{0},{1},{2})", LanguageTagHelper.CreateLiteralTag(definition.CounterCategory), LanguageTagHelper.CreateLiteralTag(definition.CounterName), LanguageTagHelper.CreateLiteralTag(definition.CounterInstance));
                     break;
                 case (ResultCode.ErrorIgnored):
                     level = DeviceLogTypeId.Detail;
-                    message = String.Format("(LogE,{0})", resultCode.CreateLiteralTag());
+                    message = String.Format("(LogE,{0})", LanguageTagHelper.CreateLiteralTag(resultCode));
                     break;
                 default:
                     level = DeviceLogTypeId.Error;
-                    message = String.Format("(LogE,{0})", resultCode.CreateLiteralTag());
+                    message = String.Format("(LogE,{0})", LanguageTagHelper.CreateLiteralTag(resultCode));
                     break;
             }
 
@@ -464,7 +464,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
         #region Log Blocks
         public IEnumerable<Tuple<string, string>> GetLogBlocksForResult(PerformanceCounterSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndUtc, short detailCode, Func<Guid, string> blobText, Func<Guid, byte[]> blobBinary)
         {
-            var dataFeedDefType = DataFeedDefType.Double;
+            var dataFeedDefType = DataFeedDefType.Float;
             if (result != null)
             {
                 var logBlocks = new List<Tuple<string, string>>();
@@ -507,7 +507,7 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
 
         public IEnumerable<Tuple<string, string>> GetLogBlocksForSnapshot(PerformanceCounterSensorDefinition definition, string deviceAddress, string status, SensorSnapshot snapshot, DateTime timestampUtc, short detailCode, Func<Guid, string> blobText, Func<Guid, byte[]> blobBinary)
         {
-            var dataFeedDefType = DataFeedDefType.Double;
+            var dataFeedDefType = DataFeedDefType.Float;
             if (snapshot != null)
             {
                 var logBlocks = new List<Tuple<string, string>>();
