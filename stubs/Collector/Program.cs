@@ -14,6 +14,8 @@
 //   --interval  seconds between the agent's calls, set through Response.NextRequest (default 5)
 //   --sensors   folder of the plug-in DLLs (default 012_GarbedorInfraAgent/bin/Debug/net10.0 under the current
 //               directory, else the stand-in's own folder)
+//   --release   JSON file holding one AgentReleaseData in the wire form (NV version, DU download URL, AGU guard update,
+//               FN file name, FH hash, FHA hash algorithm, FC file count), sent once, in the next answer to /Message
 //
 // Render a sensor result without an agent (e.g. a server-only sensor), print as below and exit:
 //   dotnet run --project stubs/Collector -- --render result.json --binary Garbedor.Infra.Sensor.External.Http
@@ -36,6 +38,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using Garbedor.Infra.Shared.Messaging;
+using Garbedor.Shared.Messaging;
 
 namespace Garbedor.Collector.Stub
 {
@@ -57,6 +61,7 @@ namespace Garbedor.Collector.Stub
             string agentClass = null;
             string definition = null;
             string address = null;
+            string release = null;
 
             for (int i = 0; i < args.Length; i++)
             {
@@ -107,6 +112,10 @@ namespace Garbedor.Collector.Stub
                         address = value;
                         i++;
                         break;
+                    case "--release":
+                        release = value;
+                        i++;
+                        break;
                     default:
                         Console.Error.WriteLine($"Unknown option '{args[i]}'.");
                         return Usage();
@@ -131,6 +140,7 @@ namespace Garbedor.Collector.Stub
             }
 
             var collector = new StubCollector(port, user, password, defsPath, interval, new SensorRenderer(sensors));
+            collector.Release = release != null ? JsonEngine.FromJson<AgentReleaseData>(File.ReadAllText(release)) : null;
             collector.Run();
             return 0;
         }
@@ -155,7 +165,7 @@ namespace Garbedor.Collector.Stub
 
         private static int Usage()
         {
-            Console.Error.WriteLine("Usage: Garbedor.Collector.Stub --defs <defs.json> [--port 5080] [--user portaluser] [--password secret] [--interval 5] [--sensors <folder>]");
+            Console.Error.WriteLine("Usage: Garbedor.Collector.Stub --defs <defs.json> [--port 5080] [--user portaluser] [--password secret] [--interval 5] [--sensors <folder>] [--release <release.json>]");
             Console.Error.WriteLine("       Garbedor.Collector.Stub --render <result.json> --binary <assembly name> [--definition <def.json>] [--address <device address>] [--class <agent class>] [--sensors <folder>]");
             return 2;
         }

@@ -34,6 +34,9 @@ namespace Garbedor.Collector.Stub
         // agent name -> the public key it sent (CredentialStoreInfo), to encrypt the defs file's credentials for it
         private readonly Dictionary<string, CredentialStoreInfo> _agentKeys = new();
 
+        // an AgentReleaseData to send once (--release)
+        public AgentReleaseData Release { get; set; }
+
         public StubCollector(int port, string portalUser, string portalPassword, string defsPath, int interval, SensorRenderer renderer)
         {
             _port = port;
@@ -202,6 +205,13 @@ namespace Garbedor.Collector.Stub
                 {
                     defsNote = $"Defs NOT sent, defs file unreadable: {e.InnerException?.Message ?? e.Message}";
                 }
+            }
+
+            if (Release != null)
+            {
+                answerParts.Add(new SerializedMessagePart(Release));
+                defsNote += $", AgentReleaseData {Release.VersionNumber} sent";
+                Release = null;
             }
 
             var now = DateTime.UtcNow;

@@ -48,7 +48,7 @@ namespace Garbedor.ServiceGuard.ConsoleCommands.CommandDefs
 								result.AddErrorLine("Failed in sending restart message");
 							break;
 						case "RestartMe":
-							bool restartMeSucceeded = _pipe.SendMessage(pipeMessageHandler.CreateRestartMessageString());
+							bool restartMeSucceeded = _pipe.SendMessage(pipeMessageHandler.CreateRestartMeMessageString());
 							if (restartMeSucceeded)
 								result.AddLine("Sent RestartMe message");
 							else
@@ -64,9 +64,9 @@ namespace Garbedor.ServiceGuard.ConsoleCommands.CommandDefs
 						case "UpdateMe":
 							bool updateMeSucceeded = _pipe.SendMessage(pipeMessageHandler.CreateUpdateMeMessageString(null, null, true));
 							if (updateMeSucceeded)
-								result.AddLine("Sent Update message");
+								result.AddLine("Sent UpdateMe message");
 							else
-								result.AddErrorLine("Failed in sending Update message");
+								result.AddErrorLine("Failed in sending UpdateMe message");
 							break;
 						case "UpdateFailed":
 							AgentUpdateResult updateResult = (AgentUpdateResult)(-1);
@@ -86,9 +86,9 @@ namespace Garbedor.ServiceGuard.ConsoleCommands.CommandDefs
 							bool updateFailedSucceeded =
 								_pipe.SendMessage(pipeMessageHandler.CreateUpdateFailedMessageString(message, updateResult));
 							if (updateFailedSucceeded)
-								result.AddLine("Sent Update message");
+								result.AddLine("Sent UpdateFailed message");
 							else
-								result.AddErrorLine("Failed in sending Update message");
+								result.AddErrorLine("Failed in sending UpdateFailed message");
 							break;
 						case "help":
 							result.AddLine("Pipe command requires additional information to determine which message is sent: 'pipe <command>'");

@@ -61,6 +61,7 @@ namespace Garbedor.ServiceGuard.ConsoleCommands.CommandDefs
 			result.AddLine("Service: " + _service.GetName());
 			result.AddLine($"Status: {_service.GetStatus()}");
 			result.AddLine($"Last seen: {_service.LastSeen}");
+			result.AddLine($"Version: {_service.ServiceVersion} ({_service.ServiceProductVersion})");
 
 			result.AddLine(new string('-', Console.BufferWidth - 1));
 		}

@@ -415,7 +415,7 @@ public class CollectorHandler : ICollectorHandler
             var updateResultMessage = JsonConvert.DeserializeObject<PipeMessageDataUpdateResult>(message.Data);
             _messagePartQueue.AppendAgentUpdate(new AgentUpdateMessage()
                                         {
-                                            TimestampUtc = default,
+                                            TimestampUtc = MessagingDateTime.Now,
                                             Result = updateResultMessage.ErrorType.ToString(),
                                             ExceptionText = updateResultMessage.ErrorMessage
                                         });

@@ -152,7 +152,7 @@ namespace Garbedor.ServiceGuard.Lib.Service
 
                         Thread.Sleep(TimeSpan.FromSeconds(_settings.ServiceActionTimeout));
 
-                        return _process.HasExited;
+                        return _process?.HasExited ?? true;
                     }
                     else
                     {

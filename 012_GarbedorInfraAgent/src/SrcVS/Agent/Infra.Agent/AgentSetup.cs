@@ -17,6 +17,7 @@ using Garbedor.ServiceGuard.Lib.PipeCommunication;
 using Garbedor.ServiceGuard.Lib.Service;
 using Garbedor.ServiceGuard.Lib.StateManagement;
 using Garbedor.ServiceGuard.Lib.System;
+using Garbedor.ServiceGuard.Lib.Update;
 
 namespace Garbedor.Infra.Agent;
 
@@ -57,9 +58,11 @@ public static class AgentSetup
             .ConfigurePrimaryHttpMessageHandler<CollectorClientHandler>()
             .AddHttpMessageHandler<GzipCompressingHandler>();
 
-        // The agent updates no files of its own: the guard holds the downloader and the updater.
-        services.AddSingleton(sp => new StateManager(sp.GetRequiredService<IPipe>(), sp.GetRequiredService<IServiceControl>(),
-            sp.GetRequiredService<IOptions<StateSettings>>(), null, null, sp.GetRequiredService<ILogger<StateManager>>()));
+        // The agent installs the guard's update (UpdateMe), which the guard downloaded.
+        services.AddSingleton<IUpdateDownloaderUtilities, UpdateDownloaderUtilities>();
+        services.AddSingleton<IUpdateDownloader, UpdateDownloader>();
+        services.AddSingleton<IUpdateFiles, UpdateFiles>();
+        services.AddSingleton<StateManager>();
 
         bool interactive = !Console.IsInputRedirected;
         services.AddSingleton<ServiceControl>(sp =>
