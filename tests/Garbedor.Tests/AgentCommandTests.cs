@@ -15,26 +15,15 @@ namespace Garbedor.Tests
     /// <summary>
     /// Drives the agent's typed commands through the services as AgentSetup joins them.
     /// Console is global, so these tests run one at a time. `stop` writes the agent's memory file into the
-    /// machine-wide settings folder (no override exists), so each test puts back the memory files it found there.
+    /// machine-wide settings folder, which each test puts back as it found it (SettingsFolder).
     /// </summary>
     [Collection("AgentConsole")]
     public class AgentCommandTests : IDisposable
     {
         private const string CollectorUrl = "http://127.0.0.1:1";
-        private readonly string _folder = SettingsEngine.GetSettingsFileDirectory();
-        private readonly Dictionary<string, byte[]> _found;
+        private readonly SettingsFolder _settings = new();
 
-        public AgentCommandTests() => _found = MemoryFiles().ToDictionary(f => f, File.ReadAllBytes);
-
-        private IEnumerable<string> MemoryFiles() => Directory.GetFiles(_folder, "*.garbedor");
-
-        public void Dispose()
-        {
-            foreach (string file in MemoryFiles().Where(f => !_found.ContainsKey(f)).ToList())
-                File.Delete(file);
-            foreach (var (file, bytes) in _found.Where(kv => !File.Exists(kv.Key) || !File.ReadAllBytes(kv.Key).SequenceEqual(kv.Value)))
-                File.WriteAllBytes(file, bytes);
-        }
+        public void Dispose() => _settings.Dispose();
 
         private static ServiceProvider Provider(bool terminal)
         {

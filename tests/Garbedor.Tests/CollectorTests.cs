@@ -27,24 +27,19 @@ namespace Garbedor.Tests
     public class CollectorTests : IDisposable
     {
         private const string User = "portal-user", Password = "right";
-        private readonly string _folder = SettingsEngine.GetSettingsFileDirectory();
-        private readonly Dictionary<string, byte[]> _found;
+        private readonly SettingsFolder _settings = new();
         private readonly FakeCollector _collector = new(User, Password);
 
         public CollectorTests()
         {
-            _found = Directory.GetFiles(_folder).ToDictionary(f => f, File.ReadAllBytes);
-            File.Delete(Path.Combine(_folder, SettingsEngine.GetSettingsFileName())); // start unregistered
-            File.Delete(Path.Combine(_folder, SettingsEngine.GetUserFileName()));
+            File.Delete(Path.Combine(_settings.Path, SettingsEngine.GetSettingsFileName())); // start unregistered
+            File.Delete(Path.Combine(_settings.Path, SettingsEngine.GetUserFileName()));
         }
 
         public void Dispose()
         {
             _collector.Dispose();
-            foreach (string file in Directory.GetFiles(_folder).Where(f => !_found.ContainsKey(f)))
-                File.Delete(file);
-            foreach (var (file, bytes) in _found.Where(kv => !File.Exists(kv.Key) || !File.ReadAllBytes(kv.Key).SequenceEqual(kv.Value)))
-                File.WriteAllBytes(file, bytes);
+            _settings.Dispose();
         }
 
         private ServiceProvider Provider()
@@ -143,7 +138,7 @@ namespace Garbedor.Tests
         public async Task UserJsonInTheSettingsFolderRegistersTheAgent()
         {
             using var provider = Provider();
-            string userFile = Path.Combine(_folder, SettingsEngine.GetUserFileName());
+            string userFile = Path.Combine(_settings.Path, SettingsEngine.GetUserFileName());
             File.WriteAllText(userFile, $"{{\"Username\":\"{User}\",\"Password\":\"{Password}\",\"AccountName\":\"account-1\"}}");
             var collector = provider.GetRequiredService<ICollectorHandler>();
 

@@ -33,19 +33,10 @@ namespace Garbedor.Tests
         private static readonly SensorTypeDef CpuType = Type(G("71"), "Garbedor.Infra.Sensor.Linux.CPU", "Garbedor.Infra.Sensor.Linux.CPU.LinuxCPUSensor");
         private static readonly SensorTypeDef NetType = Type(G("72"), "Garbedor.Infra.Sensor.Linux.Network", "Garbedor.Infra.Sensor.Linux.Network.LinuxNetworkSensor");
         private static readonly SensorTypeDef MissingType = Type(G("73"), "Garbedor.Infra.Sensor.Missing", "Garbedor.Infra.Sensor.Missing.MissingSensor");
-        private readonly string _folder = SettingsEngine.GetSettingsFileDirectory();
-        private readonly Dictionary<string, byte[]> _found;
+        private readonly SettingsFolder _settings = new();
         private readonly LogCapture _log = new();
 
-        public SensorChainTests() => _found = Directory.GetFiles(_folder).ToDictionary(f => f, File.ReadAllBytes);
-
-        public void Dispose()
-        {
-            foreach (string file in Directory.GetFiles(_folder).Where(f => !_found.ContainsKey(f)))
-                File.Delete(file);
-            foreach (var (file, bytes) in _found.Where(kv => !File.Exists(kv.Key) || !File.ReadAllBytes(kv.Key).SequenceEqual(kv.Value)))
-                File.WriteAllBytes(file, bytes);
-        }
+        public void Dispose() => _settings.Dispose();
 
         private static Guid G(string tail) => new($"5eb50000-0000-4000-8000-0000000000{tail}");
 
@@ -189,7 +180,7 @@ namespace Garbedor.Tests
                 first.GetRequiredService<ITaskHandler>().Stop();
                 first.GetRequiredService<SensorWorkers>().StoreWorkers(new List<string>());
             }
-            Assert.True(File.Exists(Path.Combine(_folder, name + ".garbedor")));
+            Assert.True(File.Exists(Path.Combine(_settings.Path, name + ".garbedor")));
 
             cat.Stat = SensorPluginTests.FakeCommands.CpuStat(150, 100, 950); // +50 work of +200 jiffies: 25 %
             using var second = Provider(calibrate: false); // the memory file calibrates the service time

@@ -5,12 +5,11 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Garbedor.ServiceGuard.Lib.PipeCommunication;
 using Garbedor.ServiceGuard.Lib.PipeMessage;
-using Garbedor.ServiceGuard.Lib.StateManagement;
 
-namespace Garbedor.ServiceGuard;
+namespace Garbedor.ServiceGuard.Lib.StateManagement;
 
 /// <summary>
-/// Opens the pipe for the agent, tells it the guard is alive and runs the state manager.
+/// Starts the pipe, tells the other end (guard or agent) that this one is alive and runs the state manager.
 /// </summary>
 public class StateWorker : BackgroundService
 {
