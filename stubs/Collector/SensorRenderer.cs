@@ -82,6 +82,12 @@ namespace Garbedor.Collector.Stub
 
         public void RenderResult(string label, string binary, string agentClass, string definition, string address, string resultJson, DateTime periodEndUtc)
         {
+            if (string.IsNullOrEmpty(resultJson))
+            {
+                Console.WriteLine($"[render] {label}: no samples in the period");
+                return;
+            }
+
             Render(label, binary, agentClass, new Arguments(definition, resultJson, address, null, periodEndUtc),
                 "GetDataFeedValue", "GetLastDataFeedValue", "GetLogRecordsForResult", "GetLogBlocksForResult");
         }

@@ -348,6 +348,7 @@ namespace Garbedor.Tests
                     changed
                 }
             };
+            result = JsonEngine.FromJson<ExtHttp.SensorResult>(JsonEngine.ToJson(result)); // as the collector reads it
             var definition = new ExtHttp.SensorDefinition { Url = "https://shop.example/basket", TotalTimeValueTooHighWarningLevel = 500 };
             var server = new ExtHttp.ExternalHttpSensorServer();
 

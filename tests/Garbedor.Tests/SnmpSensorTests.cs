@@ -67,11 +67,11 @@ namespace Garbedor.Tests
         [Fact]
         public void Sensor_gets_uptime_and_processes_and_a_passed_high_level_warns()
         {
-            var uptime = Sample(Def(SysUpTime, "System.String", DataFeedDefType.String));
+            var uptime = Sample(Def(SysUpTime, "System.String", DataFeedDefType.TimeSpan)); // as the definition's example "6. Nebula, uptime"
             var processes = Sample(Def(HrSystemProcesses, set: d => d.ValueTooHighWarningLevel = 1));
 
             Assert.Equal(("OK", OK), (uptime.Status, uptime.Snapshot.ResultCode));
-            Assert.True(TimeSpan.TryParse(uptime.Snapshot.LastValue, out _));
+            Assert.True((TimeSpan)SensorValueFactory.TimeSpan.Parse(uptime.Snapshot.LastValue).GetValue() > TimeSpan.Zero);
             Assert.Equal(("WARNING", ValueTooHighWarning), (processes.Status, processes.Snapshot.ResultCode));
             Assert.True(double.Parse(processes.Snapshot.LastValue) > 1);
         }

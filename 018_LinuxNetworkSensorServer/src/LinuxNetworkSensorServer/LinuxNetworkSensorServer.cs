@@ -229,7 +229,7 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
                     var bytesTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesTotalPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
                     var bytesReceivedTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesReceivedPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
                     var bytesSentTotalPerSecondTag = LanguageTagHelper.CreateSensorValueTag(bytesSentPerSecond, "#,##0.00", "kByte", RateUnitEnum.second, 0, true);
-                    var perSecondTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Long.FromValue(definition.ErrorLevel), "0", "Byte", RateUnitEnum.second, 0, true);
+                    var perSecondTag = LanguageTagHelper.CreateSensorValueTag(SensorValueFactory.Long.FromValue(definition.ErrorLevel), "0", "kByte", RateUnitEnum.second, 0, true);
                     message = "(LOGE1" + "," + bytesTotalPerSecondTag + "," + perSecondTag + "," + bytesReceivedTotalPerSecondTag + "," + bytesSentTotalPerSecondTag + ")";
                     break;
                 }

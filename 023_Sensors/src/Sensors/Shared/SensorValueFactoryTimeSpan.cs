@@ -9,7 +9,7 @@ namespace Garbedor.Infra.Shared
     {
         protected override SensorValue ParseSpecific(string value)
         {
-            return FromValue(System.TimeSpan.FromSeconds(long.Parse(value, CultureInfo.InvariantCulture)));
+            return FromValue(System.TimeSpan.FromSeconds(double.Parse(value, CultureInfo.InvariantCulture)));
         }
 
         public override SensorValue FromValue(TimeSpan value)

@@ -25,6 +25,7 @@ namespace Garbedor.Infra.Shared
         public string TotalBytes { get; set; }
 
         [DataMember(Name = "T")]
+        public string _TimestampUtc { get { return TimestampUtc.ToString(); } set { TimestampUtc = NullableDateTime.Parse(value); } }
         public NullableDateTime TimestampUtc { get; set; }
 
         [DataMember(Name = "Er")]

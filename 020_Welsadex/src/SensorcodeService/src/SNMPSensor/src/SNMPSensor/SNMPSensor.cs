@@ -261,7 +261,9 @@ namespace Garbedor.Infra.Sensor.SNMP
                     {
                         if (snmpObjectDefinitionList[0].SNMPOperation == SNMPOperationEnum.SingleValue)
                         {
-                            var convertedValue = Convert.ChangeType(snmpResults[0], valueType);
+                            var convertedValue = valueType == typeof(TimeSpan)
+                                ? TimeSpan.Parse(snmpResults[0].ToString(), System.Globalization.CultureInfo.InvariantCulture)
+                                : Convert.ChangeType(snmpResults[0], valueType);
                             returnValue = SensorValueFactory.Create(_definition.ResultValueType, convertedValue);
                         }
                         else if (snmpObjectDefinitionList[0].SNMPOperation == SNMPOperationEnum.TableSum)
