@@ -3,13 +3,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Garbedor.ServiceGuard.Lib.Service;
 
-namespace Garbedor.ServiceGuard;
+namespace Garbedor.ServiceGuard.Lib.Service;
 
-/// <summary>
-/// Checks the agent's service every second: starts it when asked or after it stopped, stops it when asked.
-/// </summary>
 public class ServiceWorker : BackgroundService
 {
     private readonly ILogger<ServiceWorker> _logger;
@@ -23,7 +19,10 @@ public class ServiceWorker : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        while (!stoppingToken.IsCancellationRequested)
+
+        _logger.LogTrace("We are going to start, we have " + _serviceControl.GetServiceType() + " service control");
+
+        while (!stoppingToken.IsCancellationRequested && _serviceControl != null)
         {
             try
             {
@@ -36,5 +35,12 @@ public class ServiceWorker : BackgroundService
 
             await Task.Delay(1000, stoppingToken);
         }
+    }
+
+    public override async Task StopAsync(CancellationToken stoppingToken)
+    {
+        _serviceControl.Exit();
+        _logger.LogInformation("Service is stopping.");
+        await base.StopAsync(stoppingToken);
     }
 }
