@@ -42,8 +42,8 @@ namespace Garbedor.Infra.Agent.Lib
             {
                 var fromEnvironment = Environment.GetEnvironmentVariable(key.ToString()) ?? string.Empty;
                 var fromSettings = GetStringValue(fileName, key, Mode.PlainText);
-                var first = mode == Mode.EnvironmentFirst ? fromEnvironment : fromSettings;
-                return first != string.Empty ? first : (mode == Mode.EnvironmentFirst ? fromSettings : fromEnvironment);
+                var (first, second) = mode == Mode.EnvironmentFirst ? (fromEnvironment, fromSettings) : (fromSettings, fromEnvironment);
+                return first != string.Empty ? first : second;
             }
 
             byte[] salt = GetSalt(mode, fileName);
