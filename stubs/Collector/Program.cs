@@ -36,6 +36,7 @@
 // Removing an agent from agents.json (or deleting the file) while the stand-in runs makes that agent get 401.
 
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Garbedor.Infra.Shared.Messaging;
@@ -50,81 +51,29 @@ namespace Garbedor.Collector.Stub
             var stdout = new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true };
             Console.SetOut(stdout);
 
-            int port = 5080;
-            string user = "portaluser";
-            string password = "secret";
-            string defsPath = null;
-            int interval = 5;
-            string sensors = null;
-            string render = null;
-            string binary = null;
-            string agentClass = null;
-            string definition = null;
-            string address = null;
-            string release = null;
-
-            for (int i = 0; i < args.Length; i++)
+            string[] known = { "--port", "--user", "--password", "--defs", "--interval", "--sensors", "--render", "--binary", "--class", "--definition", "--address", "--release" };
+            var options = new Dictionary<string, string>();
+            for (int i = 0; i < args.Length; i += 2)
             {
-                string value = i + 1 < args.Length ? args[i + 1] : null;
-                switch (args[i])
+                if (!known.Contains(args[i]))
                 {
-                    case "--port":
-                        port = int.Parse(value);
-                        i++;
-                        break;
-                    case "--user":
-                        user = value;
-                        i++;
-                        break;
-                    case "--password":
-                        password = value;
-                        i++;
-                        break;
-                    case "--defs":
-                        defsPath = value;
-                        i++;
-                        break;
-                    case "--interval":
-                        interval = int.Parse(value);
-                        i++;
-                        break;
-                    case "--sensors":
-                        sensors = value;
-                        i++;
-                        break;
-                    case "--render":
-                        render = value;
-                        i++;
-                        break;
-                    case "--binary":
-                        binary = value;
-                        i++;
-                        break;
-                    case "--class":
-                        agentClass = value;
-                        i++;
-                        break;
-                    case "--definition":
-                        definition = value;
-                        i++;
-                        break;
-                    case "--address":
-                        address = value;
-                        i++;
-                        break;
-                    case "--release":
-                        release = value;
-                        i++;
-                        break;
-                    default:
-                        Console.Error.WriteLine($"Unknown option '{args[i]}'.");
-                        return Usage();
+                    Console.Error.WriteLine($"Unknown option '{args[i]}'.");
+                    return Usage();
                 }
+                options[args[i]] = i + 1 < args.Length ? args[i + 1] : null;
             }
+
+            string user = options.GetValueOrDefault("--user", "portaluser");
+            string password = options.GetValueOrDefault("--password", "secret");
+            string defsPath = options.GetValueOrDefault("--defs");
+            string sensors = options.GetValueOrDefault("--sensors");
+            string render = options.GetValueOrDefault("--render");
+            string release = options.GetValueOrDefault("--release");
 
             if (render != null)
             {
-                return Render(new SensorRenderer(sensors), render, binary, agentClass, definition, address);
+                return Render(new SensorRenderer(sensors), render, options.GetValueOrDefault("--binary"), options.GetValueOrDefault("--class"),
+                    options.GetValueOrDefault("--definition"), options.GetValueOrDefault("--address"));
             }
 
             if (string.IsNullOrEmpty(defsPath) || string.IsNullOrEmpty(user) || string.IsNullOrEmpty(password))
@@ -139,7 +88,8 @@ namespace Garbedor.Collector.Stub
                 return 2;
             }
 
-            var collector = new StubCollector(port, user, password, defsPath, interval, new SensorRenderer(sensors));
+            var collector = new StubCollector(int.Parse(options.GetValueOrDefault("--port", "5080")), user, password, defsPath,
+                int.Parse(options.GetValueOrDefault("--interval", "5")), new SensorRenderer(sensors));
             collector.Release = release != null ? JsonEngine.FromJson<AgentReleaseData>(File.ReadAllText(release)) : null;
             collector.Run();
             return 0;
