@@ -25,28 +25,8 @@ namespace Garbedor.Tests
 
         public void Dispose() => _settings.Dispose();
 
-        private static ServiceProvider Provider(bool terminal)
-        {
-            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
-            {
-                ["Pipe:Name"] = "GarbedorAgentTest" + Guid.NewGuid().ToString("N"),
-                ["Collector:CollectorUrl"] = CollectorUrl,
-                ["Collector:Timeout"] = "2",
-                ["State:LoadDataConnectTimeout"] = "1",
-                ["ServiceControl:ServiceName"] = "Garbedor.ServiceGuard",
-                ["ServiceControl:ProcessName"] = "Garbedor.ServiceGuard",
-            }).Build();
-
-            var services = new ServiceCollection();
-            services.AddLogging();
-            AgentSetup.AddServices(services, configuration, Array.Empty<string>(), RuntimeInformation.IsOSPlatform);
-            if (terminal)
-            {
-                // AgentSetup picks the console service control when stdin is a terminal; under the test runner it is not.
-                services.AddSingleton<ServiceControl>(sp => ActivatorUtilities.CreateInstance<ServiceControlConsole>(sp));
-            }
-            return services.BuildServiceProvider();
-        }
+        private static ServiceProvider Provider(bool terminal) => AgentProvider.Create(CollectorUrl,
+            new() { ["Collector:Timeout"] = "2", ["State:LoadDataConnectTimeout"] = "1" }, consoleControl: terminal);
 
         private static LocalCommandHandler Handler(ServiceProvider provider) =>
             ActivatorUtilities.CreateInstance<LocalCommandHandler>(provider);

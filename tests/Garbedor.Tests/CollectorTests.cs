@@ -42,24 +42,8 @@ namespace Garbedor.Tests
             _settings.Dispose();
         }
 
-        private ServiceProvider Provider()
-        {
-            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
-            {
-                ["Pipe:Name"] = "GarbedorAgentTest" + Guid.NewGuid().ToString("N"),
-                ["Collector:CollectorUrl"] = _collector.Url,
-                ["Collector:Timeout"] = "5",
-                ["State:LoadDataConnectTimeout"] = "1",
-                ["ServiceControl:ServiceName"] = "Garbedor.ServiceGuard",
-                ["ServiceControl:ProcessName"] = "Garbedor.ServiceGuard",
-            }).Build();
-
-            var services = new ServiceCollection();
-            services.AddLogging();
-            AgentSetup.AddServices(services, configuration, Array.Empty<string>(), RuntimeInformation.IsOSPlatform);
-            services.AddSingleton<ServiceControl>(sp => ActivatorUtilities.CreateInstance<ServiceControlConsole>(sp));
-            return services.BuildServiceProvider();
-        }
+        private ServiceProvider Provider() => AgentProvider.Create(_collector.Url,
+            new() { ["Collector:Timeout"] = "5", ["State:LoadDataConnectTimeout"] = "1" });
 
         private static string SavedName() =>
             SettingsEngine.GetStringValue(SettingsEngine.GetSettingsFileName(), SettingsEngine.key.AgentName, SettingsEngine.Mode.PlainText);

@@ -54,18 +54,7 @@ namespace Garbedor.Tests
 
         private ServiceProvider Provider(bool calibrate = true)
         {
-            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
-            {
-                ["Pipe:Name"] = "GarbedorAgentTest" + Guid.NewGuid().ToString("N"),
-                ["Collector:CollectorUrl"] = "http://127.0.0.1:1",
-                ["ServiceControl:ServiceName"] = "Garbedor.ServiceGuard",
-                ["ServiceControl:ProcessName"] = "Garbedor.ServiceGuard",
-            }).Build();
-            var services = new ServiceCollection();
-            services.AddLogging(b => b.AddProvider(_log));
-            AgentSetup.AddServices(services, configuration, Array.Empty<string>(), RuntimeInformation.IsOSPlatform);
-            services.AddSingleton<ServiceControl>(sp => ActivatorUtilities.CreateInstance<ServiceControlConsole>(sp));
-            var provider = services.BuildServiceProvider();
+            var provider = AgentProvider.Create("http://127.0.0.1:1", log: _log);
             if (calibrate) // the first collector answer does this in the agent
                 provider.GetRequiredService<AgentServiceTime>().Calibrate(DateTime.UtcNow, TimeSpan.Zero);
             return provider;
