@@ -10,6 +10,11 @@ namespace Garbedor.Infra.Sensor.Linux.Memory
     {
         public IEnumerable<string> GetLogRecordsForResult(LinuxMemorySensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+            {
+                return new List<string>();
+            }
+
             GetAvailableMemory(result, out long? availableMemory, out float? availablePercentage);
 
             var record = ComputeLogRecord(definition, deviceAddress,
