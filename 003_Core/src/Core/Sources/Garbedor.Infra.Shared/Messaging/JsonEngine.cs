@@ -103,7 +103,11 @@ namespace Garbedor.Shared.Messaging
         if (json.StartsWith("\"") && json.EndsWith("\"") && (json.Length >= 2))
           json = json.Substring(1, json.Length - 2);
 
-        var method = type.GetMethod("Parse");
+        var target = Nullable.GetUnderlyingType(type) ?? type;
+        if (target.IsEnum)
+          return Enum.Parse(target, json);
+
+        var method = target.GetMethod("Parse", new[] { typeof(string) });
         return method.Invoke(null, new object[] { json });
       }
 
