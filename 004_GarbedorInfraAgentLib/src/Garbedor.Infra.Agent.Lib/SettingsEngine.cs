@@ -211,6 +211,8 @@ namespace Garbedor.Infra.Agent.Lib
                         {
                             File.Copy(filePath + ".bak", filePath, true);
                         }
+
+                        return Encoding.Unicode.GetBytes("LEGACY_SALT_PLACEHOLDER");
                     }
                 }
 
