@@ -63,6 +63,11 @@ namespace Garbedor.Infra.Sensor.Sql
 
         public IEnumerable<string> GetLogRecordsForResult(SensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+            {
+                return new List<string>();
+            }
+
             List<LogRecord> records = new List<LogRecord>();
             foreach (var sample in result.Samples)
             {
@@ -76,7 +81,7 @@ namespace Garbedor.Infra.Sensor.Sql
         {
             LogRecord logSnapshot = new LogRecord
             {
-                DeviceLogTypeId = (short)DeviceLogType.Error,
+                DeviceLogTypeId = GetDeviceLogTypeId(status),
                 Message = "Status log",
                 TimestampUtc = DateTime.UtcNow,
             };
