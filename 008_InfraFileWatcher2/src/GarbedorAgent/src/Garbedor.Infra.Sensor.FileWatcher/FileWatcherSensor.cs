@@ -163,6 +163,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 									case FileWatcherContentOperationEnum.Value:
 										{
 											value = GetFileContentValue(fileInfo, localTimeOffset);
+											if (_state.LastSensorStatus != "OK") break;
 											if (value.HasValue)
 											{
 												sample.Value = value.ToString();
@@ -249,8 +250,8 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 						var values = content.Split(new char[] { '\t', '\n', ';' }, StringSplitOptions.RemoveEmptyEntries);
 						if (values.Length >= 2)
 						{
-							var x = Convert.ToDouble(values[0]);
-							var y = Convert.ToDouble(values[1]);
+							var x = Convert.ToDouble(values[0], CultureInfo.InvariantCulture);
+							var y = Convert.ToDouble(values[1], CultureInfo.InvariantCulture);
 							var z = 0.0;// Undefined value 
 
 							if (x > 0.0)
@@ -386,6 +387,13 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 			if (NoBoundariesSet(definition))
 			{
 				status = "OK";
+				resultCode = ResultCode.OK;
+				return;
+			}
+
+			if (!valueToCheck.HasValue)
+			{
+				status = "UNKNOWN";
 				resultCode = ResultCode.OK;
 				return;
 			}
@@ -710,7 +718,7 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 				}
 			}
 
-			if (_definition.HasFileUpdateTimeBounderiesSet)
+			if (_definition.HasFileUpdateTimeBounderiesSet && status != "ERROR")
 			{				
 				var fileTime = fileInfo.LastWriteTimeUtc;
 
