@@ -152,7 +152,7 @@ namespace Garbedor.Infra.Sensor.XPath
                 Avg = SensorValueFactory.Average(_definition.ResultValueType, state.Samples.Select(s => s.Value).ToList()),
                 Min = SensorValueFactory.Min(_definition.ResultValueType, state.Samples.Select(s => s.Value).ToList()),
                 Max = SensorValueFactory.Max(_definition.ResultValueType, state.Samples.Select(s => s.Value).ToList()),
-                Count = _state.Samples.Count
+                Count = state.Samples.Count
             };
         }
 
