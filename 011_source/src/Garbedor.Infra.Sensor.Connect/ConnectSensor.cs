@@ -284,7 +284,7 @@ namespace Garbedor.Infra.Sensor.Connect
             //
             bool _udpConnectSuccessfull = false;
 
-            using (Socket udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            using (Socket udpSocket = new Socket(ipAddress.AddressFamily, SocketType.Dgram, ProtocolType.Udp))
             {
                 try
                 {
@@ -296,7 +296,7 @@ namespace Garbedor.Infra.Sensor.Connect
                     udpSocket.SendTo(toSend, toSend.Length, SocketFlags.None, remoteEndPoint);
 
                     udpSocket.ReceiveTimeout = timeout;
-                    EndPoint recvEndPoint = new IPEndPoint(IPAddress.Any, 0);
+                    EndPoint recvEndPoint = new IPEndPoint(ipAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
                     byte[] recvBuffer = new byte[2048];
                     udpSocket.ReceiveFrom(recvBuffer, ref recvEndPoint);
                     _udpConnectSuccessfull = true;
