@@ -50,10 +50,16 @@ namespace Garbedor.Infra.Agent.Sensor
                 var isTaken = Monitor.TryEnter(_lockObject, TimeSpan.FromMilliseconds(_sensorDef!.SamplePeriod));
                 if (isTaken)
                 {
-                    DemandValidState(ItemWorkerState.Started);
-                    UnloadSensor(true);
-                    _state = ItemWorkerState.StoppedForMaintenance;
-                    Monitor.Exit(_lockObject);
+                    try
+                    {
+                        DemandValidState(ItemWorkerState.Started);
+                        UnloadSensor(true);
+                        _state = ItemWorkerState.StoppedForMaintenance;
+                    }
+                    finally
+                    {
+                        Monitor.Exit(_lockObject);
+                    }
                 }
                 else
                 {
@@ -75,10 +81,16 @@ namespace Garbedor.Infra.Agent.Sensor
                 var isTaken = Monitor.TryEnter(_lockObject, TimeSpan.FromMilliseconds(_sensorDef!.SamplePeriod));
                 if (isTaken)
                 {
-                    DemandValidState(ItemWorkerState.Started);
-                    UnloadSensor(false);
-                    _state = ItemWorkerState.StoppedForDelete;
-                    Monitor.Exit(_lockObject);
+                    try
+                    {
+                        DemandValidState(ItemWorkerState.Started);
+                        UnloadSensor(false);
+                        _state = ItemWorkerState.StoppedForDelete;
+                    }
+                    finally
+                    {
+                        Monitor.Exit(_lockObject);
+                    }
                 }
                 else
                 {
