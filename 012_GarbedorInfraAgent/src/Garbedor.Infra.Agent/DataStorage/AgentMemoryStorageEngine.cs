@@ -27,7 +27,7 @@ public class AgentMemoryStorageEngine
         if (File.Exists(memoryFileName))
         {
             var myMemory = JsonConvert.DeserializeObject<AgentMemoryData>(File.ReadAllText(memoryFileName));
-            if (myMemory.IsValid())
+            if (myMemory != null && myMemory.IsValid())
             {
                 logger.LogInformation("Valid memory data file read.");
                 return myMemory;
