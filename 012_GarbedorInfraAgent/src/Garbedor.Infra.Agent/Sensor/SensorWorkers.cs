@@ -393,9 +393,14 @@ namespace Garbedor.Infra.Agent.Sensor
 
         private void CreateNewAdhocActionWorkersIfApplicable()
         {
+            List<AdhocActionDef> adhocActionDefs;
+            lock (_adhocActionDefs)
+            {
+                adhocActionDefs = _adhocActionDefs.Values.ToList();
+            }
             lock (_adhocActionWorkers)
             {
-                foreach (var adhocActionDef in _adhocActionDefs.Values)
+                foreach (var adhocActionDef in adhocActionDefs)
                 {
                     if (!_adhocActionWorkers.Any(w => w.AdhocActionId == adhocActionDef.AdhocActionId))
                     {
@@ -548,7 +553,7 @@ namespace Garbedor.Infra.Agent.Sensor
 
         public AdhocActionDef? GetAdhocActionDef(Guid adhocActionId)
         {
-            lock (this)
+            lock (_adhocActionDefs)
             {
                 return _adhocActionDefs.Where(a => a.Key == adhocActionId).Select(a => a.Value).SingleOrDefault();
             }
