@@ -151,7 +151,14 @@ internal class Worker
             Log.Info("Worker started.");
             while (!_finished)
             {
-                HandleUserSettingsFile();
+                try
+                {
+                    HandleUserSettingsFile();
+                }
+                catch (Exception userSettingsException)
+                {
+                    Log.Error(string.Empty, userSettingsException);
+                }
 
                 HandleLocalCommand();
 
@@ -180,6 +187,7 @@ internal class Worker
         catch (Exception ex)
         {
             Log.Error(string.Empty, ex);
+            LocalCommandQueue.MarkBackgroundWorkerIsFinished();
         }
     }
 
@@ -237,7 +245,7 @@ internal class Worker
                     break;
                 case WorkerCommand.stop:
                 case WorkerCommand.pause:
-                    if (!_active.Get()) throw new InvalidOperationException(string.Format("{0} command received while inactive.", localCommand));
+                    if (!_active.Get() && localCommand == WorkerCommand.pause) throw new InvalidOperationException(string.Format("{0} command received while inactive.", localCommand));
                     _active.Set(false);
                     WaitUntilAllTasksStopped();
                     CloseSamplePeriodOfAllDevices();
