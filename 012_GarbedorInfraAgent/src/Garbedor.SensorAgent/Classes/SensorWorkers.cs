@@ -323,9 +323,14 @@ namespace Garbedor.Infra.Agent
 
     private void CreateNewAdhocActionWorkersIfApplicable()
     {
+      List<AdhocActionDef> adhocActionDefs;
+      lock (_adhocActionDefs)
+      {
+        adhocActionDefs = _adhocActionDefs.Values.ToList();
+      }
       lock (_adhocActionWorkers)
       {
-        foreach (var adhocActionDef in _adhocActionDefs.Values)
+        foreach (var adhocActionDef in adhocActionDefs)
         {
           if (!_adhocActionWorkers.Any(w => w.AdhocActionId == adhocActionDef.AdhocActionId))
           {
