@@ -142,6 +142,11 @@ public class CollectorHandler : ICollectorHandler
                 try
                 {
                     await ExecuteCommunication(StatusToCommunicate.Normal);
+                    if (!_agentCredentials.IsAvailable)
+                    {
+                        _logger.LogDebug("Unable to clear backlog (no credentials present)");
+                        return;
+                    }
                 }
                 catch (Exception e)
                 {
