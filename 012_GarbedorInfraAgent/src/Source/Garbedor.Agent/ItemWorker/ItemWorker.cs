@@ -66,9 +66,12 @@ namespace Garbedor.Infra.Agent
         protected void RequestBinariesIfNotPresent(AgentObjectTypeDefBase agentObject, ref bool goodToLoad, ref bool requireImmediateCommunicationToService)
         {
             RequestBinaryIfNotPresent(agentObject.Binary, ref goodToLoad, ref requireImmediateCommunicationToService);
-            foreach (var dependency in agentObject.Dependencies)
+            if (agentObject.Dependencies != null)
             {
-                RequestBinaryIfNotPresent(dependency, ref goodToLoad, ref requireImmediateCommunicationToService);
+                foreach (var dependency in agentObject.Dependencies)
+                {
+                    RequestBinaryIfNotPresent(dependency, ref goodToLoad, ref requireImmediateCommunicationToService);
+                }
             }
         }
 
