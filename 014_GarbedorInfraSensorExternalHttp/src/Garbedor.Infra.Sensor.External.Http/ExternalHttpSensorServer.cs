@@ -215,6 +215,11 @@ namespace Garbedor.Infra.Sensor.External.Http
 
         public IEnumerable<string> GetLogRecordsForResult(SensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+            {
+                return new List<string>();
+            }
+
             var samples = result.Samples ?? new List<HeartbeatSensorExternalHttpSample>();
 
             List<LogRecord> logs;
@@ -232,6 +237,8 @@ namespace Garbedor.Infra.Sensor.External.Http
 
         public IEnumerable<string> GetLogRecordsForSnapshot(SensorDefinition definition, string deviceAddress, string status, SensorSnapshot snapshot, DateTime timestampUtc)
         {
+            if (snapshot.Sample == null)
+                return new List<string>();
             var logs = new List<LogRecord>() { GetLogRecordForSample(definition, snapshot.Sample, timestampUtc, true) };
             return logs.Select(lr => lr.ToJson());
         }
