@@ -74,6 +74,11 @@ namespace Garbedor.Infra.Sensor.Linux.CPU
 
         public IEnumerable<string> GetLogRecordsForResult(LinuxCPUSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+            {
+                return new List<string>();
+            }
+
             LogRecord record = ComputeLogRecord(definition, deviceAddress, ComputeSensorValue(result.Avg), result.ResultCode, result.ErrorCode, result.ErrorMessage, periodEndTimeUtc);
 
             if (record != null)
