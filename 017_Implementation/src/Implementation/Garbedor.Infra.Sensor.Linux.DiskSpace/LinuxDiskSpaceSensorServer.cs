@@ -88,6 +88,8 @@ namespace Garbedor.Infra.Sensor.Linux.DiskSpace
         
         public IEnumerable<string> GetLogRecordsForResult(LinuxDiskSpaceSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+                return new List<string>();
             var record = ComputeLogRecord(definition, deviceAddress, SensorValueFactory.Long.FromValue(result.TotalDiskSpace), SensorValueFactory.Long.FromValue(result.FreeDiskSpace), SensorValueFactory.Float.FromValue(result.FreeDiskSpacePercent), result.ResultCode, result.ErrorCode, result.ErrorMessage, periodEndTimeUtc);
             if (record != null)
                 return new List<string> { record.ToJson() };
@@ -168,7 +170,7 @@ namespace Garbedor.Infra.Sensor.Linux.DiskSpace
 
                 case ResultCode.HostnameLookupError:
                     logType = DeviceLogType.Error;
-                    message = $"(LOGED,{LanguageTagHelper.CreateLiteralTag(deviceAddress)},{LanguageTagHelper.CreateLiteralTag(errorCode)})";
+                    message = $"(LOGU,{LanguageTagHelper.CreateLiteralTag(deviceAddress)},{LanguageTagHelper.CreateLiteralTag(resultCode)},{LanguageTagHelper.CreateLiteralTag(errorMessage)},{LanguageTagHelper.CreateLiteralTag(errorCode)})";
                     break;
 
                 case ResultCode.TimeoutError:
