@@ -82,6 +82,11 @@ namespace Garbedor.Infra.Sensor.Ping
 
 		public IEnumerable<string> GetLogRecordsForResult(PingSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
 		{
+			if (result == null)
+			{
+				return new List<string>();
+			}
+
 			var logRecord = ComputeLogRecord(definition, deviceAddress, SensorValueFactory.Long.FromValue(result.RoundtripAvg), SensorValueFactory.Integer.FromValue(result.PacketLossPercentage), 
 				result.IPAddressResolved, result.ResultCode, result.ErrorCode, result.ErrorMessage, periodEndTimeUtc);
 
@@ -150,7 +155,7 @@ namespace Garbedor.Infra.Sensor.Ping
 					break;
 
 				case ResultCode.PacketLossWarning:
-					if (roundTripAvg.HasValue)
+					if (packetLossPercentage.HasValue)
 					{
 						logResult = 1;
 						logTagPacketLossPercentage = LanguageTagHelper.CreateSensorValueTag(packetLossPercentage, "0", "%");
@@ -160,7 +165,7 @@ namespace Garbedor.Infra.Sensor.Ping
 					break;
 
 				case ResultCode.PacketLossError:
-					if (roundTripAvg.HasValue)
+					if (packetLossPercentage.HasValue)
 					{
 						logResult = 2;
 						logTagPacketLossPercentage = LanguageTagHelper.CreateSensorValueTag(packetLossPercentage, "0", "%");
