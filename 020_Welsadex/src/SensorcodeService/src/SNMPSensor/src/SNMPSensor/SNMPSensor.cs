@@ -101,6 +101,7 @@ namespace Garbedor.Infra.Sensor.SNMP
             {
                 try
                 {
+                    snmpResults.Clear();
                     foreach (var objectDefinition in snmpObjectDefinitionList)
                     {
                         string result;
@@ -496,6 +497,13 @@ namespace Garbedor.Infra.Sensor.SNMP
             if (NoBoundariesSet(definition))
             {
                 status = "OK";
+                resultCode = ResultCode.OK;
+                return;
+            }
+
+            if (!valueToCheck.HasValue)
+            {
+                status = "UNKNOWN";
                 resultCode = ResultCode.OK;
                 return;
             }
