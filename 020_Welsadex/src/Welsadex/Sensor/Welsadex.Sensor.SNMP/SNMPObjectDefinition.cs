@@ -6,9 +6,13 @@ namespace Garbedor.Infra.Sensor.SNMP
   [DataContract]
   public class SNMPObjectDefinition
   {
+    [DataMember]
     public string ObjectId { get; set; }
+    [DataMember]
     public SNMPOperationEnum SNMPOperation { get; set; }
+    [DataMember]
     public int? Index { get; set; }
+    [DataMember]
     public string TypeName { get; set; }
     public bool UseFullRange { get; set; } = true;
 
