@@ -145,6 +145,7 @@ namespace Garbedor.Infra.SensorHelper
                     if (!_isConnected.Get())
                     {
                         connectionTime = -1;
+                        tcpClient.Close();
                         try { tcpClient.EndConnect(result); } catch (Exception) { }
                         throw new HttpRequestException("Creating a connection timed out", HttpRequestResultCode.Timeout);
                     }
