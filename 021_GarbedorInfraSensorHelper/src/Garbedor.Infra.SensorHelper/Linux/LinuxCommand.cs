@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Renci.SshNet.Common;
 
@@ -38,6 +39,11 @@ namespace Garbedor.Infra.SensorHelper.Linux
 
         private LinuxSession GetOrCreateLinuxSession(string username, string password, IPAddress ipAddress)
         {
+            if (_linuxSession != null && !_linuxSession.GetIpAddress().Equals(ipAddress))
+            {
+                _linuxSession.Dispose();
+                _linuxSession = null;
+            }
             if (_linuxSession == null)
             {
                 _linuxSession = LinuxSessionManager.CreateLinuxSession(ipAddress, username, password);
@@ -208,7 +214,7 @@ namespace Garbedor.Infra.SensorHelper.Linux
                 using (var p = new Process())
                 {
                     p.StartInfo.FileName = "/bin/sh";
-                    p.StartInfo.Arguments = "-c \"" + cmd + "\"";
+                    p.StartInfo.Arguments = "-c \"" + EscapeQuotedArgument(cmd) + "\"";
                     p.StartInfo.UseShellExecute = false;
                     p.StartInfo.RedirectStandardOutput = true;
                     p.StartInfo.RedirectStandardError = true;
@@ -259,6 +265,16 @@ namespace Garbedor.Infra.SensorHelper.Linux
                         result.Success = false;
                         result.ResultCode = LinuxCommandResultCode.ExecuteTimeout;
                         result.ErrorMessage = "Timeout of command: " + cmd;
+                        try
+                        {
+                            if (!p.HasExited)
+                            {
+                                p.Kill(true);
+                            }
+                        }
+                        catch (InvalidOperationException)
+                        {
+                        }
                     }
 
                     result.IPAddressResolved = GetLocalIpAddress();
@@ -280,6 +296,25 @@ namespace Garbedor.Infra.SensorHelper.Linux
             }
 
             return result;
+        }
+
+        private static string EscapeQuotedArgument(string value)
+        {
+            var sb = new StringBuilder();
+            var backslashes = 0;
+            foreach (var c in value)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+                sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                backslashes = 0;
+                sb.Append(c);
+            }
+            sb.Append('\\', backslashes * 2);
+            return sb.ToString();
         }
 
         private string GetLocalIpAddress()
