@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 
 namespace Garbedor.Infra.SensorHelper.Linux
 {
+    [DataContract]
     public class LinuxStateBase<TSample> : StateBase<TSample>
     {
         [DataMember]
