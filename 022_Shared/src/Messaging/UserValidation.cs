@@ -5,8 +5,11 @@ namespace Garbedor.Infra.Shared.Messaging
     [DataContract]
     public class UserValidationRequest : IHasCredentials
     {
+        [DataMember]
         public string UserName { get; set; }
+        [DataMember]
         public string Password { get; set; }
+        [DataMember]
         public string Language { get; set; }
     }
 
