@@ -101,7 +101,7 @@ namespace Garbedor.Infra.Shared
 
         public static int IndexOfNth(this string s, string match, int nth)
         {
-            int index = 0, matchCount = 1;
+            int index = -1, matchCount = 1;
             
             if (!String.IsNullOrEmpty(s) && !String.IsNullOrEmpty(match))
             {
