@@ -113,6 +113,11 @@ namespace Garbedor.Infra.Shared
                 return DataFeedDefType.ULong;
             }
 
+            if (type == typeof(byte))
+            {
+                return DataFeedDefType.Byte;
+            }
+
             if (type == typeof(string))
             {
                 return DataFeedDefType.String;
