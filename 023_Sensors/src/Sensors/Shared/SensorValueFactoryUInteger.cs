@@ -25,7 +25,7 @@ namespace Garbedor.Infra.Shared
                 return SensorValueFactory.Null;
             }
 
-            uint avg = (uint)values.Cast<SensorValueUInteger>().Select(sv => (int)sv.Value).Average();
+            uint avg = (uint)values.Cast<SensorValueUInteger>().Select(sv => (long)sv.Value).Average();
             return FromValue(avg);
         }
 
@@ -33,6 +33,11 @@ namespace Garbedor.Infra.Shared
         {
             if (value1 is SensorValueUInteger && value2 is SensorValueUInteger)
             {
+                if (((SensorValueUInteger)value2).Value < ((SensorValueUInteger)value1).Value)
+                {
+                    return SensorValueFactory.Null;
+                }
+
                 return FromValue((uint)((((SensorValueUInteger)value2).Value - ((SensorValueUInteger)value1).Value) / totalSeconds));
             }
 
