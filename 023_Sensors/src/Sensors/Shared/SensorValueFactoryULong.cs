@@ -33,6 +33,11 @@ namespace Garbedor.Infra.Shared
         {
             if (value1 is SensorValueULong && value2 is SensorValueULong)
             {
+                if (((SensorValueULong)value2).Value < ((SensorValueULong)value1).Value)
+                {
+                    return SensorValueFactory.Null;
+                }
+
                 return FromValue((((SensorValueULong)value2).Value - ((SensorValueULong)value1).Value) / (ulong)totalSeconds);
             }
 
