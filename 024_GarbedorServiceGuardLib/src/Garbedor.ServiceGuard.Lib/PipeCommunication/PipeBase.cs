@@ -13,6 +13,7 @@ namespace Garbedor.ServiceGuard.Lib.PipeCommunication
 		protected const int _bufferSize = 2048;
 
 		private readonly StringBuilder _messageBuffer;
+		protected readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
 
 		public Guid Id { get; private set; }
 
@@ -48,8 +49,23 @@ namespace Garbedor.ServiceGuard.Lib.PipeCommunication
 		/// <returns></returns>
 		protected byte[] EncodeMessage(string message)
 		{
+            if (message.Length > 99999)
+                throw new ArgumentException("Message is too long for the 5 digit length prefix.", nameof(message));
             string encodedMessage = $"{message.Length:D5}{message}";
             return Encoding.UTF8.GetBytes(encodedMessage);
+		}
+
+		/// <summary>
+		///     Decodes the bytes of one read; a character split across two reads is completed by the next read.
+		/// </summary>
+		protected void DecodeMessage(byte[] buffer, int bytesRead)
+		{
+			var chars = new char[Encoding.UTF8.GetMaxCharCount(bytesRead)];
+			var charCount = _decoder.GetChars(buffer, 0, bytesRead, chars, 0);
+			if (charCount > 0)
+			{
+				DecodeMessage(new string(chars, 0, charCount));
+			}
 		}
 
 		/// <summary>
