@@ -41,6 +41,7 @@ namespace Garbedor.ServiceGuard.Lib.PipeCommunication
 						_stopTokenSource.Dispose();
 						_stopTokenSource = new CancellationTokenSource();
 						_stopToken = _stopTokenSource.Token;
+						_decoder.Reset();
 
 						_logger.LogDebug("Create new pipe client");
 						_pipeClient = CreatePipeClient();
@@ -167,7 +168,7 @@ namespace Garbedor.ServiceGuard.Lib.PipeCommunication
 				// Read the message...
 				if (bytesRead > 0)
 				{
-					DecodeMessage(Encoding.UTF8.GetString(messageInfo!.Buffer, 0, (int)bytesRead));
+					DecodeMessage(messageInfo!.Buffer, (int)bytesRead);
 
 					// restart process...
 					_logger.LogDebug("Message processed, start new read");
