@@ -1,5 +1,6 @@
 using System.Reflection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Garbedor.ServiceGuard.Lib.Update;
 using Garbedor.ServiceGuard.Lib.System;
@@ -12,6 +13,7 @@ namespace Garbedor.ServiceGuard.Lib.PipeMessage
     {
         public PipeMessage ProcessMessage(string messageString, ILogger logger)
         {
+            logger ??= NullLogger.Instance;
      		try
             {
 				PipeMessage message = JsonConvert.DeserializeObject<PipeMessage>(messageString)!;
