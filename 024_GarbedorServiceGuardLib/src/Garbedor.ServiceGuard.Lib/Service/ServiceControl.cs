@@ -88,7 +88,10 @@ namespace Garbedor.ServiceGuard.Lib.Service
                         _logger.LogDebug($"No action required. Auto-restart not enabled in settings {Environment.NewLine}"
                             + $"\t It has been {(int)(DateTime.Now - _lastTimeRunning).TotalSeconds} seconds since last running time signal");
                     }
-                    return;
+                    if (_settings.AutoRestart || !_startRequested)
+                    {
+                        return;
+                    }
                 }
 
                 // check if start request was asked
