@@ -23,7 +23,7 @@ namespace Garbedor.ServiceGuard.Lib.Service
 
             try
             {
-                return processes.Single(p => p.ProcessName == _settings.ProcessName);
+                return processes.FirstOrDefault(p => p.ProcessName == _settings.ProcessName);
             }
             catch (Exception ex)
             {
