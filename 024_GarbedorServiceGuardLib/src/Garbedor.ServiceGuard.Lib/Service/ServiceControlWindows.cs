@@ -77,7 +77,7 @@ namespace Garbedor.ServiceGuard.Lib.Service
                     _logger.LogDebug("Waiting for service status");
 
                     _service.WaitForStatus(ServiceControllerStatus.Running,
-                                           TimeSpan.FromMinutes(_settings.ServiceActionTimeout));
+                                           TimeSpan.FromSeconds(_settings.ServiceActionTimeout));
 
                     _logger.LogDebug("Service " + GetName() + " started");
 
