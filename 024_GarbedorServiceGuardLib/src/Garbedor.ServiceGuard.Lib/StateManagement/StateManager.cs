@@ -553,6 +553,8 @@ namespace Garbedor.ServiceGuard.Lib.StateManagement
                         // Stop downloading
                         _downloader.StopDownload();
                         _logger.LogError($"Downloading files for version {_updateVersion} timed out");
+                        _requireUpdate = false;
+                        _updateMe = false;
                         _pipe.SendMessage(_messageHandler.CreateUpdateFailedMessageString(_downloader.ErrorMessage, _downloader.ErrorType));
                         State = ControlState.Running;
                     }
