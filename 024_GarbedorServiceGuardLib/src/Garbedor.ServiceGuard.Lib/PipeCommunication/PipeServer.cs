@@ -33,6 +33,7 @@ namespace Garbedor.ServiceGuard.Lib.PipeCommunication
 			try
 			{
 				_isStopping = false;
+				_decoder.Reset();
 
 				_logger.LogDebug("Create new pipe server");
 				
@@ -136,7 +137,7 @@ namespace Garbedor.ServiceGuard.Lib.PipeCommunication
 
 				if (bytesRead > 0)
 				{
-					DecodeMessage(Encoding.UTF8.GetString(messageInfo!.Buffer, 0, (int)bytesRead));
+					DecodeMessage(messageInfo!.Buffer, (int)bytesRead);
 					BeginRead(new PipeMessageInfo(_bufferSize, messageInfo.Pipe));
                 }
 				else
