@@ -325,6 +325,11 @@ namespace Garbedor.Infra.Sensor.PerformanceCounter
 
         public IEnumerable<string> GetLogRecordsForResult(PerformanceCounterSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+            {
+                return new List<string>();
+            }
+
             var average = this.ComputeSensorValue(result.Avg);
             var last = this.ComputeSensorValue(result.LastValue);
 
