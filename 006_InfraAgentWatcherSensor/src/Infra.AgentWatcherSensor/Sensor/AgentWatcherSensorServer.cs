@@ -171,6 +171,11 @@ namespace Garbedor.Infra.Sensor.AgentWatcher
 		/// </remarks>
 		public IEnumerable<string> GetLogRecordsForResult(SensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
 		{
+			if (result == null)
+			{
+				return new List<string>();
+			}
+
 			var lrs = new List<LogRecord>();
 			string token = $"St{GetToken(result.Reason)}";
 			var resultCode = GetResultCode(result.Reason);
