@@ -187,6 +187,11 @@ namespace Garbedor.Infra.Sensor.FileWatcher
 
         public IEnumerable<string> GetLogRecordsForResult(FileWatcherSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+            {
+                return new List<string>();
+            }
+
             var countSensorValue = SensorValueFactory.Integer.FromValue(result.FileCount);
             var sizeSensorValue = SensorValueFactory.Long.FromValue(result.FileSize);
             var avgSensorValue = ComputeSensorValue(definition, result.Avg);
