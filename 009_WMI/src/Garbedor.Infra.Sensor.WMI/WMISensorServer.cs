@@ -75,6 +75,11 @@ namespace Garbedor.Infra.Sensor.WMI
 
         public IEnumerable<string> GetLogRecordsForResult(WMISensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+            {
+                return new List<string>();
+            }
+
             SensorValue avgValue = ComputeSensorValue(definition, result.Avg);
             SensorValue lastValue = ComputeSensorValue(definition, result.LastValue);
             LogRecord log = ComputeLogRecord(definition, avgValue, lastValue, result.ResultCode, result.ErrorCode, result.ErrorMessage, periodEndTimeUtc);
