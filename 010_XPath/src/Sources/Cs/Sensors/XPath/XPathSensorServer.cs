@@ -63,6 +63,11 @@ namespace Garbedor.Infra.Sensor.XPath
 
         public IEnumerable<string> GetLogRecordsForResult(XPathSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+            {
+                return new List<string>();
+            }
+
             var avg = ComputeSensorValue(definition, result.Avg);
             var lastValue = ComputeSensorValue(definition, result.LastValue);
 
