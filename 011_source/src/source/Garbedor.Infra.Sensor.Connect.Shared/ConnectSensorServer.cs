@@ -126,6 +126,11 @@ namespace Garbedor.Infra.Sensor.Connect
         /// <returns>Sensor value for a connect sensor</returns>
         public IEnumerable<string> GetLogRecordsForResult(ConnectSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+            {
+                return new List<string>();
+            }
+
             short logCode = 3;
             string logMessage = null;
             string testValue = string.Empty;
