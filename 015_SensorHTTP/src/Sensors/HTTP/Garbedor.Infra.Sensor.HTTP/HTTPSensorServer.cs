@@ -113,6 +113,8 @@ namespace Garbedor.Infra.Sensor.HTTP
     //implement GetLogRecordsForResult
     public IEnumerable<string> GetLogRecordsForResult(HTTPSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
     {
+      if (result == null)
+        return new List<string>();
       LogRecord logRecord = ComputeLogRecord(definition, result, periodEndTimeUtc);
       if (logRecord != null)
         return new List<string>() { logRecord.ToJson() };
