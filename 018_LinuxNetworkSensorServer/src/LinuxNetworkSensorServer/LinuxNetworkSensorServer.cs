@@ -152,6 +152,11 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
 
     public IEnumerable<string> GetLogRecordsForResult(LinuxNetworkSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
     {
+        if (result == null)
+        {
+            return new List<string>();
+        }
+
         var ownLogValue = ComputeLogRecord(definition,
             deviceAddress,
             ComputeSensorValue(result.KBytesTotalPerSecond),
