@@ -127,6 +127,11 @@ namespace Garbedor.Infra.Sensor.SNMP
         /// <returns></returns>
         public IEnumerable<string> GetLogRecordsForResult(SNMPSensorDefinition definition, string deviceAddress, SensorResult result, DateTime periodEndTimeUtc)
         {
+            if (result == null)
+            {
+                return new List<string>();
+            }
+
             var avgLogValue = ComputeSensorValue(definition, result.Avg);
             var lastLogValue = ComputeSensorValue(definition, result.LastValue);
 
