@@ -8,6 +8,7 @@ using Garbedor.Infra.Agent;
 using Garbedor.Infra.Agent.Collector;
 using Garbedor.Infra.Agent.Control;
 using Garbedor.Infra.Agent.Lib;
+using Garbedor.Infra.Agent.Queue;
 using Garbedor.Infra.Agent.Sensor;
 using Garbedor.Infra.Shared.Messaging;
 using Garbedor.ServiceGuard.ConsoleCommands;
@@ -132,6 +133,21 @@ namespace Garbedor.Tests
             Assert.Equal((User, Password, "account-1"), Assert.Single(_collector.Registrations));
             Assert.False(File.Exists(userFile));
             Assert.True(_collector.Agents.ContainsKey(SavedName()), $"saved '{SavedName()}'");
+        }
+
+        [Fact]
+        public async Task StopOfAnUnregisteredAgentWithQueuedMessagesReturns()
+        {
+            using var provider = Provider();
+            var collector = provider.GetRequiredService<ICollectorHandler>();
+            collector.Initialize();
+            Assert.True(collector.Start());
+            provider.GetRequiredService<IMessageQueue>().AppendRequestDef(new RequestDef());
+
+            var stop = Task.Run(() => collector.Stop(false));
+
+            Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(TimeSpan.FromSeconds(10))));
+            Assert.True(await stop);
         }
     }
 

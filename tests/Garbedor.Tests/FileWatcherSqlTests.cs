@@ -67,7 +67,8 @@ namespace Garbedor.Tests
         [InlineData("old.log", null, null, null, "12:00:00", "ERROR", (short)11528)]   // FileUpdateTimeTooOldError
         [InlineData("missing.txt", 1, null, null, null, "ERROR", (short)11502)]        // FileNotFound, kept by the count limit
         [InlineData("nodir/*.log", 1, null, null, null, "ERROR", (short)11503)]        // DirectoryDoesNotExists
-        public void File_watcher_applies_its_count_size_and_age_levels(string pattern, int? countLow, int? countHigh, long? sizeLow, string ageOld, string status, short code)
+        [InlineData("old.log", null, null, 10L, null, "ERROR", (short)11524, "12:00:00")] // the size error outweighs an age warning
+        public void File_watcher_applies_its_count_size_and_age_levels(string pattern, int? countLow, int? countHigh, long? sizeLow, string ageOld, string status, short code, string ageOldWarning = null)
         {
             WriteFile("a.log", "a");
             WriteFile("b.log", "b");
@@ -76,7 +77,7 @@ namespace Garbedor.Tests
             var run = Watch(new FW.FileWatcherSensorDefinition
             {
                 FilePath = Path.Combine(_folder, pattern), FileCountTooLowErrorLevel = countLow, FileCountTooHighWarningLevel = countHigh,
-                FileSizeTooLowErrorLevel = sizeLow, FileUpdateTimeTooOldErrorLevelString = ageOld
+                FileSizeTooLowErrorLevel = sizeLow, FileUpdateTimeTooOldErrorLevelString = ageOld, FileUpdateTimeTooOldWarningLevelString = ageOldWarning
             });
 
             Assert.Equal((status, code), (run.Status, run.Snapshot.ResultCode));

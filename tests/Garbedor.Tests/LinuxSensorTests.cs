@@ -190,6 +190,8 @@ namespace Garbedor.Tests
                 Assert.Equal(LinuxCommandResultCode.AuthenticationError, denied.ResultCode);
 
                 Assert.Equal("again\n", good.ExecuteCommand("echo again", SshHost, SshUser, SshPassword).CommandResult);
+                // the same command object sent to another host connects there (nothing listens), not through the first host's session
+                Assert.Equal(LinuxCommandResultCode.ConnectionError, good.ExecuteCommand("echo again", "127.0.0.3", SshUser, SshPassword).ResultCode);
             }
 
             using (var unreachable = new LinuxCommand(2))
@@ -236,6 +238,16 @@ namespace Garbedor.Tests
                 new CredentialInfoDef { EncryptedUid = Encrypt(SshUser), EncryptedPwd = Encrypt("not-the-password") }));
             run = RunMemory(new Mem.LinuxMemorySensorDefinition { Timeout = 10 }, store.GetSetOfCredentialInfosForSensor(["key"]), SshHost);
             Assert.Equal(("ERROR", MemAuthenticationError), (run.Status, run.Result.ResultCode));
+        }
+
+        [Fact]
+        public void LinuxCommand_runs_a_local_command_with_its_quotes_and_ends_it_at_the_timeout()
+        {
+            using var local = new LinuxCommand(1);
+            Assert.Equal("a  b\n", local.ExecuteCommand("echo \"a  b\"", "", null, null).CommandResult);
+
+            Assert.Equal(LinuxCommandResultCode.ExecuteTimeout, local.ExecuteCommand("sleep 7.5", "", null, null).ResultCode);
+            Assert.DoesNotContain(Process.GetProcessesByName("sleep"), p => File.ReadAllText($"/proc/{p.Id}/cmdline") == "sleep\07.5\0");
         }
 
         private static long? LocalTotalMemoryMb()

@@ -57,6 +57,7 @@ namespace Garbedor.Tests
             Assert.Equal(at, back.Statuses[sensorId].StatusChanges[0].Timestamp.ToDateTime());
             Assert.Contains("\"S\":\"stopped\"", parts[1].Body);
             Assert.Equal(AgentStatus.stopped, ((AgentStatusChange)parts[1].GetMessagePart()).Status);
+            Assert.Equal((AgentStatus.stopped, 42), (JsonEngine.FromJson<AgentStatus>(JsonEngine.ToJson(AgentStatus.stopped)), JsonEngine.FromJson<int>(JsonEngine.ToJson(42)))); // bare values
             Assert.Throws<ArgumentException>(() => MessagePartType.Parse("Unknown.1"));
         }
 

@@ -146,6 +146,17 @@ namespace Garbedor.Tests
             Assert.Equal((status, code, 1), (run.Status, run.Snapshot.ResultCode, run.Result.PacketsReceived));
         }
 
+        // Every packet lost: no roundtrip average, and the loss alone is logged.
+        [Fact]
+        public void Ping_that_loses_every_packet_logs_its_loss()
+        {
+            var result = new PingS.SensorResult { ResultCode = 10113, PacketsSent = 3, PacketsLost = 3, PacketLossPercentage = 100 };
+
+            var logs = new PingS.PingSensorServer().GetLogRecordsForResult(new PingS.PingSensorDefinition { PacketLossErrorLevelPercent = 50 }, "127.0.0.1", result, DateTime.UtcNow);
+
+            Assert.StartsWith("(LOGEL,", JsonEngine.FromJson<LogRecord>(Assert.Single(logs)).Message);
+        }
+
         // ---------------------------------------------------------------- HTTP
 
         private static (string Status, HttpS.SensorSnapshot Snapshot, HttpS.SensorResult Result) RunHttp(HttpS.HTTPSensorDefinition definition) =>

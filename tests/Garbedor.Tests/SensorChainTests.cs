@@ -161,6 +161,12 @@ namespace Garbedor.Tests
         {
             string name = "garbedor-test-" + Guid.NewGuid().ToString("N")[..8];
             SettingsEngine.SaveStringValue(SettingsEngine.GetSettingsFileName(), SettingsEngine.key.AgentName, name, SettingsEngine.Mode.PlainText);
+            File.WriteAllText(Path.Combine(_settings.Path, name + ".garbedor"), string.Empty); // as an interrupted write leaves it
+            using (var empty = Provider())
+            {
+                empty.GetRequiredService<SensorWorkers>().RestoreWorkers();
+                Assert.Empty(empty.GetRequiredService<SensorWorkers>().GetAllSensorWorkers());
+            }
             using var cat = new SensorPluginTests.FakeCommands { Stat = SensorPluginTests.FakeCommands.CpuStat(100, 100, 800) };
             using (var first = Provider())
             {

@@ -225,17 +225,20 @@ namespace Garbedor.Tests
 
                 var messages = new PipeMessageHandler();
                 string longText = new string('x', 5000); // more than one read of the pipe's 2048-byte buffer
+                var accented = new[] { new string('é', 3000), "x" + new string('é', 3000) }; // one of them has a two-byte character across two reads
                 Assert.True(server.SendMessage(messages.CreateUpdateFailedMessageString(longText, AgentUpdateResult.AU_ERROR_UNEXPECTED)));
                 Assert.True(server.SendMessage(messages.CreateRestartMessageString()));
                 Assert.True(client.SendMessage("not a pipe message"));
                 Assert.True(client.SendMessage(messages.CreateAliveMessageString()));
+                Assert.All(accented, text => Assert.True(server.SendMessage(text) && client.SendMessage(text)));
 
-                WaitFor(() => { lock (atClient) return atClient.Count == 2; }, "two messages at the client");
-                Assert.Equal(new[] { MessageType.UpdateResult, MessageType.Restart }, atClient.Select(m => m.Type));
+                WaitFor(() => { lock (atClient) return atClient.Count == 4; }, "four messages at the client");
+                Assert.Equal(new[] { MessageType.UpdateResult, MessageType.Restart }, atClient.Take(2).Select(m => m.Type));
                 Assert.Equal(longText, JsonConvert.DeserializeObject<PipeMessageDataUpdateResult>(atClient[0].Data).ErrorMessage);
-                WaitFor(() => { lock (atServer) return atServer.Count == 2; }, "two messages at the server");
+                WaitFor(() => { lock (atServer) return atServer.Count == 4; }, "four messages at the server");
                 Assert.Equal("not a pipe message", atServer[0]);
                 Assert.Equal(MessageType.Alive, JsonConvert.DeserializeObject<PipeMessage>(atServer[1]).Type);
+                Assert.Equal(accented, atServer.Skip(2));
             }
             finally
             {

@@ -82,8 +82,10 @@ namespace Garbedor.Tests
         {
             var descr = Sample(Def(IfDescr, "System.String", DataFeedDefType.String, d => { d.Index = 0; d.SNMPVersion = 1; }));
             var sum = Sample(Def(IfMtu, resultType: DataFeedDefType.Long, set: d => d.SNMPOperation = Snmp.SNMPOperationEnum.TableSum));
+            var noRow = Sample(Def(IfMtu, set: d => { d.Index = 99; d.ValueTooHighWarningLevel = 1; }));
 
             Assert.Equal(("OK", "lo"), (descr.Status, descr.Snapshot.LastValue));
+            Assert.Equal(("UNKNOWN", OK), (noRow.Status, noRow.Snapshot.ResultCode));
             Assert.Equal(("OK", Walk(IfMtu).Values.Sum(long.Parse).ToString()), (sum.Status, sum.Snapshot.LastValue));
         }
 
