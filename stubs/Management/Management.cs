@@ -1,5 +1,5 @@
 // Stand-in for System.Management (WMI) off Windows, where the served package throws PlatformNotSupportedException.
-// Written from its callers (009_WMI's sensor and WmiGetQueryResults action): the same namespace and types with only
+// Written from its callers (Garbedor.Infra.Sensor.WMI's sensor and WmiGetQueryResults action): the same namespace and types with only
 // the members they call. A query is answered from the JSON file that the environment variable GARBEDOR_WMI_DATA names
 // (see Wql.cs and example-data.json), for any machine; connection options and credentials are kept but not checked.
 using System.Collections;
