@@ -12,7 +12,7 @@
 //   --defs      JSON file holding one Defs object in the wire form (short DataMember names, see example-defs.json);
 //               required. It is read again whenever its last-write time changes.
 //   --interval  seconds between the agent's calls, set through Response.NextRequest (default 5)
-//   --sensors   folder of the plug-in DLLs (default 012_GarbedorInfraAgent/bin/Debug/net10.0 under the current
+//   --sensors   folder of the plug-in DLLs (default Garbedor.Infra.Agent/bin/Debug/net10.0 under the current
 //               directory, else the stand-in's own folder)
 //   --release   JSON file holding one AgentReleaseData in the wire form (NV version, DU download URL, AGU guard update,
 //               FN file name, FH hash, FHA hash algorithm, FC file count), sent once, in the next answer to /Message

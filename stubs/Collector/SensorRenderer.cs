@@ -37,7 +37,7 @@ namespace Garbedor.Collector.Stub
 
         public static string DefaultSensorsFolder()
         {
-            string agentOutput = Path.GetFullPath(Path.Combine("012_GarbedorInfraAgent", "bin", "Debug", "net10.0"));
+            string agentOutput = Path.GetFullPath(Path.Combine("Garbedor.Infra.Agent", "bin", "Debug", "net10.0"));
             return Directory.Exists(agentOutput) ? agentOutput : AppContext.BaseDirectory;
         }
 
