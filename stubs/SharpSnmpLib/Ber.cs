@@ -1,4 +1,4 @@
-// Stand-in for Lextm.SharpSnmpLib's wire format, written from its callers in 020_Welsadex (SnmpLib.cs): SNMP v1/v2c
+// Stand-in for Lextm.SharpSnmpLib's wire format, written from its callers in Garbedor.Infra.Sensor.SNMP (SnmpLib.cs): SNMP v1/v2c
 // messages in BER (community string, get / get-next / get-bulk requests, response PDUs with their variable bindings).
 using System;
 using System.Collections.Generic;

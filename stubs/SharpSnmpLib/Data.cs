@@ -1,5 +1,5 @@
 // Stand-in for the data types of Lextm.SharpSnmpLib (SharpSnmpLib 12, not served by any registry here), written from
-// its callers in 020_Welsadex (SnmpLib.cs): object identifiers, octet strings, integers and variable bindings, each
+// its callers in Garbedor.Infra.Sensor.SNMP (SnmpLib.cs): object identifiers, octet strings, integers and variable bindings, each
 // printed as those callers read them (numbers in decimal, octet strings as text, time ticks as a time span).
 using System;
 using System.Linq;

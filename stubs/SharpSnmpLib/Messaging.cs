@@ -1,5 +1,5 @@
 // Stand-in for Lextm.SharpSnmpLib.Messaging (SharpSnmpLib 12, not served by any registry here), written from its
-// callers in 020_Welsadex (SnmpLib.cs, SnmpTimeoutException.cs): SNMP v1/v2c over UDP - a get request, a walk by
+// callers in Garbedor.Infra.Sensor.SNMP (SnmpLib.cs, SnmpTimeoutException.cs): SNMP v1/v2c over UDP - a get request, a walk by
 // get-next within a subtree and a walk by get-bulk; an error status in a response is raised as ErrorException,
 // no answer within the timeout as TimeoutException.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for Lextm.SharpSnmpLib.Security, written from its callers in 020_Welsadex (SnmpLib.cs): the privacy
+// Stand-in for Lextm.SharpSnmpLib.Security, written from its callers in Garbedor.Infra.Sensor.SNMP (SnmpLib.cs): the privacy
 // provider of an SNMP v3 message, which the v1/v2c calls pass as null.
 namespace Lextm.SharpSnmpLib.Security
 {
