@@ -1,5 +1,5 @@
 // Stand-in for System.Diagnostics.PerformanceCounter (PerformanceCounter, PerformanceCounterCategory) off Windows, where
-// the served package throws PlatformNotSupportedException. Written from its callers (005's performance-counter sensor and
+// the served package throws PlatformNotSupportedException. Written from its callers (Garbedor.Infra.Sensor.PerformanceCounter's performance-counter sensor and
 // its ad-hoc actions): the same namespace and types with only the members they call. Categories, counters, instances and
 // values come from the JSON file that the environment variable GARBEDOR_PERFCOUNTER_DATA names, read at every call, for
 // any machine:  { "Category": { "Counter": { "Instance": value, ... }, ... }, ... }  ("" is the instance of a

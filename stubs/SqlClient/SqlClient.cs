@@ -1,5 +1,5 @@
 // Stand-in for System.Data.SqlClient (SqlConnection, SqlCommand, SqlDataReader), as SQL Server cannot be had here.
-// Written from its caller (007's SQL sensor): the same namespace and types with only the members it calls. The work is
+// Written from its caller (Garbedor.Infra.Sensor.Sql's SQL sensor): the same namespace and types with only the members it calls. The work is
 // handed to PostgreSQL through Npgsql: the SQL Server connection string is carried over key by key (Data Source
 // "host[,port]" -> Host and Port, Initial Catalog -> Database, User ID -> Username, Password, Connect Timeout -> Timeout;
 // any other key goes to Npgsql as it is, which refuses one it does not know), and the statement is run as PostgreSQL SQL.

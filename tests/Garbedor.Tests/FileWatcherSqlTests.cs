@@ -8,10 +8,10 @@ using Sql = Garbedor.Infra.Sensor.Sql;
 namespace Garbedor.Tests
 {
     /// <summary>
-    /// The file watcher (008) and SQL (007) sensors driven through their agent-side classes as the agent's SensorWrapper
+    /// The file watcher and SQL sensors driven through their agent-side classes as the agent's SensorWrapper
     /// calls them (Load, SetSubPeriod, MakeSample, CloseSamplePeriod), on files in a temporary folder and on the local
     /// PostgreSQL that .ci/run starts (127.0.0.1:5432, role garbedor / garbedor-test, database garbedor, table device
-    /// with loads 0.5, 1.5 and 4.0) behind the SqlClient stand-in; the AgentWatcher server class (006) rendering a result.
+    /// with loads 0.5, 1.5 and 4.0) behind the SqlClient stand-in; the AgentWatcher server class rendering a result.
     /// Result codes are the file watcher's (internal) ResultCode enum.
     /// </summary>
     [Collection("AgentConsole")]

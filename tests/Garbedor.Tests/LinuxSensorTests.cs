@@ -11,7 +11,7 @@ using Mem = Garbedor.Infra.Sensor.Linux.Memory;
 namespace Garbedor.Tests
 {
     /// <summary>
-    /// The Linux memory (001) and disk-space (017) sensors driven through their plug-in contract (Load, SetSubPeriod,
+    /// The Linux memory and disk-space sensors driven through their plug-in contract (Load, SetSubPeriod,
     /// MakeSample, CloseSamplePeriod, Unload) as the agent's SensorWrapper does; LinuxCommand over SSH against the local
     /// sshd on 127.0.0.2 (.ci/run); the credential path from CredentialInfoDef to a sensor's credentials.
     /// Fixed command output comes from fake `free`/`df` scripts put first on PATH, which is process-wide: hence the collection.
@@ -22,7 +22,7 @@ namespace Garbedor.Tests
     {
         private const string SshHost = "127.0.0.2", SshUser = "garbedor", SshPassword = "garbedor-test";
 
-        // 001 Constants/ResultCode.cs and 017 ResultCode.cs (internal enums)
+        // Garbedor.Infra.Sensor.Linux.Memory/…/Constants/ResultCode.cs and Garbedor.Infra.Sensor.Linux.DiskSpace/…/ResultCode.cs (internal enums)
         private const short MemOK = 0, MemAuthenticationError = 11004, MemUnexpectedEmptyResult = 11006, MemFreeTooLowWarning = 11010,
             MemFreeTooLowError = 11011, MemUsedTooHighWarning = 11012, MemUsedTooHighError = 11013, MemParseError = 11014, MemInvalidTotal = 11015;
         private const short DiskOK = 0, DiskUnexpectedEmptyResult = 10806, DiskFreeTooLowWarning = 10810, DiskFreeTooLowError = 10811;

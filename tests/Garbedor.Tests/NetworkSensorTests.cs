@@ -13,9 +13,9 @@ using XPathS = Garbedor.Infra.Sensor.XPath;
 namespace Garbedor.Tests
 {
     /// <summary>
-    /// The network sensors (Ping 019, HTTP 015, Connect 011, XPath 010) driven through their agent-side classes as the
+    /// The network sensors (Ping, HTTP, Connect, XPath) driven through their agent-side classes as the
     /// agent's SensorWrapper calls them (Load, SetSubPeriod, MakeSample, CloseSamplePeriod) against listeners started
-    /// here on 127.0.0.1; the External HTTP server class (014) rendering a result the collector would hold.
+    /// here on 127.0.0.1; the External HTTP server class rendering a result the collector would hold.
     /// Result codes are the sensors' (internal) ResultCode enums.
     /// </summary>
     [Collection("AgentConsole")]

@@ -8,7 +8,7 @@ using Snmp = Garbedor.Infra.Sensor.SNMP;
 namespace Garbedor.Tests
 {
     /// <summary>
-    /// The SNMP sensor (020) and its SnmpGetTable action through the project's own SnmpLib, on the SharpSnmpLib
+    /// The SNMP sensor and its SnmpGetTable action through the project's own SnmpLib, on the SharpSnmpLib
     /// stand-in (stubs/SharpSnmpLib), against the snmpd that .ci/run starts on 127.0.0.1:161 with
     /// stubs/SharpSnmpLib/snmpd.conf (community "public", sysLocation "garbedor-test-rack"). The sensor is driven as the
     /// agent's SensorWrapper drives it (Load, SetSubPeriod, MakeSample, CloseSamplePeriod, Serialize/Deserialize).
@@ -20,7 +20,7 @@ namespace Garbedor.Tests
             SysLocation = "1.3.6.1.2.1.1.6.0", Missing = "1.3.6.1.2.1.1.99.0", HrSystemProcesses = "1.3.6.1.2.1.25.1.6.0",
             IfDescr = "1.3.6.1.2.1.2.2.1.2", IfMtu = "1.3.6.1.2.1.2.2.1.4", IfOperStatus = "1.3.6.1.2.1.2.2.1.8", IfInOctets = "1.3.6.1.2.1.2.2.1.10";
 
-        // 020 ResultCode.cs (internal enum)
+        // Garbedor.Infra.Sensor.SNMP/…/ResultCode.cs (internal enum)
         private const short OK = 0, ObjectNotFound = 10406, TimeoutError = 10410, SNMPError = 10411, ValueTooLowError = 10420,
             ValueTooHighWarning = 10423, EnumValueError = 10424, EnumValueWarning = 10425, NoIntEnum = 10426;
 
