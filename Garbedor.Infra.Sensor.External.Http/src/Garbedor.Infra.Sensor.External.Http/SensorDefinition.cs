@@ -20,7 +20,7 @@ namespace Garbedor.Infra.Sensor.External.Http
 
         [Location(Tab = "AdvancedTab", Section = "SettingsSection", Ordinal = 2)]
         [DataType("Username")]
-        public override string UserName { get => this.UserNameEncrypted; set => CalculateUserNameAndPassword(value, this.Password); }
+        public override string UserName { get => this.UserNameEncrypted; set => SetUserNameAndPassword(value, this.Password); }
 
         [Location(Tab = "AdvancedTab", Section = "SettingsSection", Ordinal = 3)]
         [DataType(System.ComponentModel.DataAnnotations.DataType.Password)]
@@ -33,10 +33,10 @@ namespace Garbedor.Infra.Sensor.External.Http
                 else
                     return Encryption.DecryptString(this.PasswordEncrypted, $"{ENCRYPTION_PASSWORD}{this.UserNameEncrypted}");
             }
-            set => CalculateUserNameAndPassword(this.UserName, value);
+            set => SetUserNameAndPassword(this.UserName, value);
         }
 
-        private void CalculateUserNameAndPassword(string userName, string password)
+        private void SetUserNameAndPassword(string userName, string password)
         {
             this.UserNameEncrypted = userName;
 

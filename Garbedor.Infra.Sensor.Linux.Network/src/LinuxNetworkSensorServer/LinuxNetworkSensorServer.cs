@@ -157,7 +157,7 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
             return new List<string>();
         }
 
-        var ownLogValue = ComputeLogRecord(definition,
+        var logRecord = ComputeLogRecord(definition,
             deviceAddress,
             ComputeSensorValue(result.KBytesTotalPerSecond),
             ComputeSensorValue(result.KBytesReceivedPerSecond),
@@ -167,8 +167,8 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
             result.ErrorMessage,
             periodEndTimeUtc);
 
-        if (ownLogValue != null)
-            return new List<string>() { ownLogValue.ToJson() };
+        if (logRecord != null)
+            return new List<string>() { logRecord.ToJson() };
         else
             return new List<string>();
     }
@@ -178,7 +178,7 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
         if (snapshot == null)
             return new List<string>();
 
-        var ownLogValue = ComputeLogRecord(definition,
+        var logRecord = ComputeLogRecord(definition,
             deviceAddress,
             ComputeSensorValue(snapshot.KBytesTotalPerSecond),
             ComputeSensorValue(snapshot.KBytesReceivedPerSecond),
@@ -188,8 +188,8 @@ public class LinuxNetworkSensorServer : SensorServerBase<LinuxNetworkSensorDefin
             snapshot.ErrorMessage,
             timestampUtc);
 
-        if (ownLogValue != null)
-            return new List<string>() { ownLogValue.ToJson() };
+        if (logRecord != null)
+            return new List<string>() { logRecord.ToJson() };
         else
             return new List<string>();
     }

@@ -128,10 +128,10 @@ namespace Garbedor.Infra.SensorHelper
             else
             {
                 var dict = new Dictionary<int, string>();
-                var minuteCheck = GetDataFeedValueForDevicePeriod(definition, dataFeedId, result);
-                if (minuteCheck.HasValue)
+                var devicePeriodValue = GetDataFeedValueForDevicePeriod(definition, dataFeedId, result);
+                if (devicePeriodValue.HasValue)
                 {
-                    dict.Add(0, minuteCheck.ToString());
+                    dict.Add(0, devicePeriodValue.ToString());
                 }
                 return dict;
             }            

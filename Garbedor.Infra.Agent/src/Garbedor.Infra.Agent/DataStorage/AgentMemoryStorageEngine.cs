@@ -16,9 +16,9 @@ public class AgentMemoryStorageEngine
 {
     public static void StoreStateInFile(AgentMemoryData data)
     {
-        var myCurrentState = GetMemoryFilePath();
-        using StreamWriter myStreamWriter = File.CreateText(myCurrentState);
-        new JsonSerializer().Serialize(myStreamWriter, data);
+        var memoryFilePath = GetMemoryFilePath();
+        using StreamWriter writer = File.CreateText(memoryFilePath);
+        new JsonSerializer().Serialize(writer, data);
     }
 
     public static AgentMemoryData RestoreStateFromFile(ILogger logger)
@@ -26,11 +26,11 @@ public class AgentMemoryStorageEngine
         var memoryFileName = GetMemoryFilePath();
         if (File.Exists(memoryFileName))
         {
-            var myMemory = JsonConvert.DeserializeObject<AgentMemoryData>(File.ReadAllText(memoryFileName));
-            if (myMemory != null && myMemory.IsValid())
+            var memoryData = JsonConvert.DeserializeObject<AgentMemoryData>(File.ReadAllText(memoryFileName));
+            if (memoryData != null && memoryData.IsValid())
             {
                 logger.LogInformation("Valid memory data file read.");
-                return myMemory;
+                return memoryData;
             }
 
             logger.LogWarning("Invalid data memory file read. Returning empty memory");
@@ -50,7 +50,7 @@ public class AgentMemoryStorageEngine
 
     public static string GetAgentName()
     {
-        string mySettingsName = SettingsEngine.GetSettingsFileName();
-        return SettingsEngine.GetStringValue(mySettingsName, SettingsEngine.key.AgentName, SettingsEngine.Mode.PlainText);
+        string settingsFileName = SettingsEngine.GetSettingsFileName();
+        return SettingsEngine.GetStringValue(settingsFileName, SettingsEngine.key.AgentName, SettingsEngine.Mode.PlainText);
     }
 }

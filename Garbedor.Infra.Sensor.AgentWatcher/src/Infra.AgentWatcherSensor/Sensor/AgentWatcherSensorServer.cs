@@ -176,15 +176,15 @@ namespace Garbedor.Infra.Sensor.AgentWatcher
 				return new List<string>();
 			}
 
-			var lrs = new List<LogRecord>();
+			var logRecords = new List<LogRecord>();
 			string token = $"St{GetToken(result.Reason)}";
 			var resultCode = GetResultCode(result.Reason);
 			short deviceLogTypeId = GetDeviceLogType(result.Reason);
 			var message = $"({token})";
 
-			lrs.Add(new LogRecord { DeviceLogTypeId = deviceLogTypeId, Message = message, TimestampUtc = periodEndTimeUtc, ResultCode = (short)resultCode });
+			logRecords.Add(new LogRecord { DeviceLogTypeId = deviceLogTypeId, Message = message, TimestampUtc = periodEndTimeUtc, ResultCode = (short)resultCode });
 
-			return lrs.Select(lr => lr.ToJson());
+			return logRecords.Select(lr => lr.ToJson());
 		}
 
 		/// <summary>
@@ -206,27 +206,27 @@ namespace Garbedor.Infra.Sensor.AgentWatcher
 		/// </remarks>
 		public IEnumerable<string> GetLogRecordsForSnapshot(SensorDefinition definition, string deviceAddress, string status, SensorSnapshot snapshot, DateTime timestampUtc)
 		{
-			var lrs = new List<LogRecord>();
+			var logRecords = new List<LogRecord>();
 
-			var etv = SensorValueFactory.Integer.FromValue(snapshot.SecondsElapsed);
-			string lastText;
-			if (etv.HasValue)
+			var elapsedSeconds = SensorValueFactory.Integer.FromValue(snapshot.SecondsElapsed);
+			string elapsedSecondsTag;
+			if (elapsedSeconds.HasValue)
 			{
-				lastText = LanguageTagHelper.CreateSensorValueTag(etv, "N0", "s", RateUnitEnum.none, 0, true);
+				elapsedSecondsTag = LanguageTagHelper.CreateSensorValueTag(elapsedSeconds, "N0", "s", RateUnitEnum.none, 0, true);
 			}
 			else
 			{
-				lastText = "?";
+				elapsedSecondsTag = "?";
 			}
 
 			string token = $"Log{GetToken(snapshot.Reason)}";
 			short deviceLogTypeId = GetDeviceLogType(snapshot.Reason);
 			var resultCode = GetResultCode(snapshot.Reason);
-			var message = $"({token},{lastText})";
+			var message = $"({token},{elapsedSecondsTag})";
 
-			lrs.Add(new LogRecord { DeviceLogTypeId = deviceLogTypeId, Message = message, TimestampUtc = timestampUtc, ResultCode = (short)resultCode });
+			logRecords.Add(new LogRecord { DeviceLogTypeId = deviceLogTypeId, Message = message, TimestampUtc = timestampUtc, ResultCode = (short)resultCode });
 
-			return lrs.Select(lr => lr.ToJson());
+			return logRecords.Select(lr => lr.ToJson());
 		}
 
 		private static AgentWatcherResultCodeEnum GetResultCode(ReasonEnum reason)

@@ -133,8 +133,8 @@ namespace Garbedor.Infra.Sensor.Connect
 
             short logCode = 3;
             string logMessage = null;
-            string testValue = string.Empty;
-            string testValue2 = string.Empty;
+            string connectTimeTag = string.Empty;
+            string levelTag = string.Empty;
             string ipAdr = LanguageTagHelper.CreateLiteralTag(GetFriendlyIPDetails(deviceAddress, result.IPAddressResolved));
             string port = LanguageTagHelper.CreateLiteralTag(definition.Port);
             var iResultCode = (ResultCode)result.ResultCode;
@@ -144,46 +144,46 @@ namespace Garbedor.Infra.Sensor.Connect
                     if (result.LastValue.HasValue)
                     {
                         logCode = 0;
-                        testValue = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.Avg), "#,##0", "ms", RateUnitEnum.none, 0, false);
-                        logMessage = string.Format("(LogOK,{0},{1},{2})", ipAdr, port, testValue);
+                        connectTimeTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.Avg), "#,##0", "ms", RateUnitEnum.none, 0, false);
+                        logMessage = string.Format("(LogOK,{0},{1},{2})", ipAdr, port, connectTimeTag);
                     }
                     break;
                 case ResultCode.ConnectionTimeWarning:
                     if (result.LastValue.HasValue)
                     {
                         logCode = 1;
-                        testValue = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.Avg), "#,##0", "ms", RateUnitEnum.none, 0, false);
-                        testValue2 = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(definition.ConnectionTimeWarningLevel), "#,##0", "ms", RateUnitEnum.none, 0, false);
-                        logMessage = string.Format("(LOGWT,{0},{1},{2},{3})", ipAdr, port, testValue, testValue2);
+                        connectTimeTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.Avg), "#,##0", "ms", RateUnitEnum.none, 0, false);
+                        levelTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(definition.ConnectionTimeWarningLevel), "#,##0", "ms", RateUnitEnum.none, 0, false);
+                        logMessage = string.Format("(LOGWT,{0},{1},{2},{3})", ipAdr, port, connectTimeTag, levelTag);
                     }
                     break;
                 case ResultCode.RetryWarning:
                     if (result.LastValue.HasValue)
                     {
                         logCode = 1;
-                        testValue = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.Avg), "#,##0", "ms", RateUnitEnum.none, 0, false);
-                        string testValue3 = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.RetryCount), "0", "", RateUnitEnum.none, 0, false);
-                        testValue2 = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(definition.RetryWarningLevel), "0", "", RateUnitEnum.none, 0, false);
-                        logMessage = string.Format("(LOGWR,{0},{1},{2},{3},{4})", ipAdr, port, testValue, testValue3, testValue2);
+                        connectTimeTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.Avg), "#,##0", "ms", RateUnitEnum.none, 0, false);
+                        string retryCountTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.RetryCount), "0", "", RateUnitEnum.none, 0, false);
+                        levelTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(definition.RetryWarningLevel), "0", "", RateUnitEnum.none, 0, false);
+                        logMessage = string.Format("(LOGWR,{0},{1},{2},{3},{4})", ipAdr, port, connectTimeTag, retryCountTag, levelTag);
                     }
                     break;
                 case ResultCode.ConnectionTimeError:
                     if (result.LastValue.HasValue)
                     {
                         logCode = 2;
-                        testValue = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.Avg), "#,##0", "ms", RateUnitEnum.none, 0, false);
-                        testValue2 = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(definition.ConnectionTimeErrorLevel), "#,##0", "ms", RateUnitEnum.none, 0, false);
-                        logMessage = string.Format("(LOGEH,{0},{1},{2},{3})", ipAdr, port, testValue, testValue2);
+                        connectTimeTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.Avg), "#,##0", "ms", RateUnitEnum.none, 0, false);
+                        levelTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(definition.ConnectionTimeErrorLevel), "#,##0", "ms", RateUnitEnum.none, 0, false);
+                        logMessage = string.Format("(LOGEH,{0},{1},{2},{3})", ipAdr, port, connectTimeTag, levelTag);
                     }
                     break;
                 case ResultCode.RetryError:
                     if (result.LastValue.HasValue)
                     {
                         logCode = 2;
-                        testValue = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.Avg), "#,##0", "ms", RateUnitEnum.none, 0, false);
-                        string testValue3 = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.RetryCount), "0", "", RateUnitEnum.none, 0, false);
-                        testValue2 = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(definition.RetryErrorLevel), "0", "", RateUnitEnum.none, 0, false);
-                        logMessage = string.Format("(LOGEW,{0},{1},{2},{3},{4})", ipAdr, port, testValue, testValue3, testValue2);
+                        connectTimeTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.Avg), "#,##0", "ms", RateUnitEnum.none, 0, false);
+                        string retryCountTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.RetryCount), "0", "", RateUnitEnum.none, 0, false);
+                        levelTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(definition.RetryErrorLevel), "0", "", RateUnitEnum.none, 0, false);
+                        logMessage = string.Format("(LOGEW,{0},{1},{2},{3},{4})", ipAdr, port, connectTimeTag, retryCountTag, levelTag);
                     }
                     break;
                 case ResultCode.HostnameLookupError:
@@ -204,8 +204,8 @@ namespace Garbedor.Infra.Sensor.Connect
                     break;
                 default:
                     logCode = 2;
-                    testValue = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.LastValue), "#,##0", "ms", RateUnitEnum.none, 0, false);
-                    logMessage = string.Format("(LOGR,{0},{1},{2},{3},{4},{5})", ipAdr, port, testValue, LanguageTagHelper.CreateLiteralTag(result.ResultCode), LanguageTagHelper.CreateLiteralTag(result.ErrorMessage), LanguageTagHelper.CreateLiteralTag(result.ErrorCode));
+                    connectTimeTag = LanguageTagHelper.CreateSensorValueTag(ComputeSensorValue(result.LastValue), "#,##0", "ms", RateUnitEnum.none, 0, false);
+                    logMessage = string.Format("(LOGR,{0},{1},{2},{3},{4},{5})", ipAdr, port, connectTimeTag, LanguageTagHelper.CreateLiteralTag(result.ResultCode), LanguageTagHelper.CreateLiteralTag(result.ErrorMessage), LanguageTagHelper.CreateLiteralTag(result.ErrorCode));
                     break;
             }
             if (logMessage != null)

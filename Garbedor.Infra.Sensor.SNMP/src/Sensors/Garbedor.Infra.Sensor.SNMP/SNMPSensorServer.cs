@@ -329,7 +329,7 @@ namespace Garbedor.Infra.Sensor.SNMP
         {
             var rCode = (ResultCode)resultCode;
 
-            var unaffectedType = DataFeedDef.GetApplicableType(definition.ResultValueType);
+            var valueType = DataFeedDef.GetApplicableType(definition.ResultValueType);
 
             short resultType = (short)DeviceLogTypeEnum.Unknown;
             var tag = string.Empty;
@@ -352,7 +352,7 @@ namespace Garbedor.Infra.Sensor.SNMP
                     if (lastValue.HasValue)
                     {
                         resultType = (short)DeviceLogTypeEnum.LogW;
-                        threshold = Convert.ChangeType(definition.ValueTooHighWarningLevel.Value, unaffectedType);
+                        threshold = Convert.ChangeType(definition.ValueTooHighWarningLevel.Value, valueType);
                         tag = this.CreateSensorValueTag(definition, lastValue);
                         thresholdTag = this.CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, threshold));
                         logMessage = string.Format("(LogWH,{0},{1})", tag, thresholdTag);
@@ -363,7 +363,7 @@ namespace Garbedor.Infra.Sensor.SNMP
                     if (lastValue.HasValue)
                     {
                         resultType = (short)DeviceLogTypeEnum.LogE;
-                        threshold = Convert.ChangeType(definition.ValueTooHighErrorLevel.Value, unaffectedType);
+                        threshold = Convert.ChangeType(definition.ValueTooHighErrorLevel.Value, valueType);
                         tag = this.CreateSensorValueTag(definition, lastValue);
                         thresholdTag = this.CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, threshold));
                         logMessage = string.Format("(LogEH,{0},{1})", tag, thresholdTag);
@@ -374,7 +374,7 @@ namespace Garbedor.Infra.Sensor.SNMP
                     if (lastValue.HasValue)
                     {
                         resultType = (short)DeviceLogTypeEnum.LogW;
-                        threshold = Convert.ChangeType(definition.ValueTooLowWarningLevel.Value, unaffectedType);
+                        threshold = Convert.ChangeType(definition.ValueTooLowWarningLevel.Value, valueType);
                         tag = this.CreateSensorValueTag(definition, lastValue);
                         thresholdTag = this.CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, threshold));
                         logMessage = string.Format("(LogWL,{0},{1})", tag, thresholdTag);
@@ -385,7 +385,7 @@ namespace Garbedor.Infra.Sensor.SNMP
                     if (lastValue.HasValue)
                     {
                         resultType = (short)DeviceLogTypeEnum.LogE;
-                        threshold = Convert.ChangeType(definition.ValueTooLowErrorLevel.Value, unaffectedType);
+                        threshold = Convert.ChangeType(definition.ValueTooLowErrorLevel.Value, valueType);
                         tag = this.CreateSensorValueTag(definition, lastValue);
                         thresholdTag = this.CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, threshold));
                         logMessage = string.Format("(LogEL,{0},{1})", tag, thresholdTag);

@@ -45,13 +45,13 @@ namespace Garbedor.Infra.Agent.Control.ConsoleCommands
 
             string username = args[1];
             string password = args[2];
-            string agentname = args.Count() == 4 ? args[3] : string.Empty;
+            string accountName = args.Count() == 4 ? args[3] : string.Empty;
 
             string newName = RegisterAgent.RegisterAgentAndSaveCredentials(
                 _client,
                 username,
                 password,
-                agentname,
+                accountName,
                 _version,
                 _collector.GetSettings(),
                 _credentialStore);

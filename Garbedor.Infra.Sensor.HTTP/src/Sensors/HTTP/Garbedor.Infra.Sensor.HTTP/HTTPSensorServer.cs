@@ -173,7 +173,7 @@ namespace Garbedor.Infra.Sensor.HTTP
         SensorValueFactory.Long.FromValue(sensorResult.TotalBytesAvg),
         format: "#,##0",
         unitOfMeasurement: "Byte");
-      string dspUrl = LanguageTagHelper.CreateLiteralTag(definition.Method);
+      string dspMethod = LanguageTagHelper.CreateLiteralTag(definition.Method);
       string dspHttpStatusCode = LanguageTagHelper.CreateLiteralTag(((int)sensorResult.HttpStatusCode).ToString("D"));
 
       //generate cachedMessage
@@ -183,7 +183,7 @@ namespace Garbedor.Infra.Sensor.HTTP
         case ResultCode.OK:
           severity = DeviceLogType.Detail;
           cachedMessage = string.Format("(LogOK,{0},{1},{2},{3})",
-            dspUrl,
+            dspMethod,
             dspHttpStatusCode,
             dspTotalTimes,
             dspTotalBytes);
@@ -191,7 +191,7 @@ namespace Garbedor.Infra.Sensor.HTTP
         case ResultCode.UnexpectedHttpResultCode:
           severity = DeviceLogType.Error;
           cachedMessage = string.Format("(LogEU,{0},{1},{2},{3})",
-            dspUrl,
+            dspMethod,
             LanguageTagHelper.CreateLiteralTag(((int)definition.ExpectedHttpStatusCode).ToString("D")),
             dspHttpStatusCode,
             LanguageTagHelper.CreateLiteralTag(sensorResult.ResultMessage));
@@ -199,26 +199,26 @@ namespace Garbedor.Infra.Sensor.HTTP
         case ResultCode.TimeoutError:
           severity = DeviceLogType.Error;
           cachedMessage = string.Format("(LogET,{0},{1})",
-              dspUrl,
+              dspMethod,
               LanguageTagHelper.CreateLiteralTag(definition.URL));
           break;
         case ResultCode.HttpConnectionError:
           severity = DeviceLogType.Error;
           cachedMessage = string.Format("(LogEC,{0},{1})",
-              dspUrl,
+              dspMethod,
               LanguageTagHelper.CreateLiteralTag(definition.URL));
           break;
         case ResultCode.HttpProtocolError:
           severity = DeviceLogType.Error;
           cachedMessage = string.Format("(LogEP,{0},{1},{2})",
-              dspUrl,
+              dspMethod,
               dspHttpStatusCode,
               LanguageTagHelper.CreateLiteralTag(sensorResult.ResultMessage));
           break;
         case ResultCode.HttpException:
           severity = DeviceLogType.Error;
           cachedMessage = string.Format("(LogEE,{0},{1})",
-              dspUrl,
+              dspMethod,
               LanguageTagHelper.CreateLiteralTag(sensorResult.ResultMessage));
           break;
         case ResultCode.InvalidURI:
@@ -235,25 +235,25 @@ namespace Garbedor.Infra.Sensor.HTTP
         case ResultCode.ReadCanceled:
           severity = DeviceLogType.Error;
           cachedMessage = string.Format("(LogERC,{0},{1})",
-              dspUrl,
+              dspMethod,
               LanguageTagHelper.CreateLiteralTag(sensorResult.ResultMessage));
           break;
         case ResultCode.ReadException:
           severity = DeviceLogType.Error;
           cachedMessage = string.Format("(LogERC,{0},{1})",
-              dspUrl,
+              dspMethod,
               LanguageTagHelper.CreateLiteralTag(sensorResult.ResultMessage));
           break;
         case ResultCode.MatchPatternNoMatch:
           severity = DeviceLogType.Error;
           cachedMessage = string.Format("(LogEMP,{0},{1})",
-              dspUrl,
+              dspMethod,
               LanguageTagHelper.CreateLiteralTag(definition.MatchPattern));
           break;
         case ResultCode.MatchPatternUnexpectedMatch:
           severity = DeviceLogType.Error;
           cachedMessage = string.Format("(LogEMU,{0},{1})",
-              dspUrl,
+              dspMethod,
               LanguageTagHelper.CreateLiteralTag(definition.MatchPattern));
           break;
         case ResultCode.TotalTimeTooHighWarning:
@@ -263,7 +263,7 @@ namespace Garbedor.Infra.Sensor.HTTP
             format: "#,##0",
             unitOfMeasurement: "ms");
           cachedMessage = string.Format("(LogWHT,{0},{1},{2})",
-              dspUrl,
+              dspMethod,
               dspTotalTimes,
               dspThresholdValue);
           break;
@@ -274,7 +274,7 @@ namespace Garbedor.Infra.Sensor.HTTP
             format: "#,##0",
             unitOfMeasurement: "ms");
           cachedMessage = string.Format("(LogEHT,{0},{1},{2})",
-              dspUrl,
+              dspMethod,
               dspTotalTimes,
               dspThresholdValue);
           break;
@@ -285,7 +285,7 @@ namespace Garbedor.Infra.Sensor.HTTP
             format: "#,##0",
             unitOfMeasurement: "Byte");
           cachedMessage = string.Format("(LogWLB,{0},{1},{2})",
-              dspUrl,
+              dspMethod,
               dspTotalBytes,
               dspThresholdValue);
           break;
@@ -296,7 +296,7 @@ namespace Garbedor.Infra.Sensor.HTTP
             format: "#,##0",
             unitOfMeasurement: "Byte");
           cachedMessage = string.Format("(LogWHB,{0},{1},{2})",
-              dspUrl,
+              dspMethod,
               dspTotalBytes,
               dspThresholdValue);
           break;
@@ -307,7 +307,7 @@ namespace Garbedor.Infra.Sensor.HTTP
             format: "#,##0",
             unitOfMeasurement: "Byte");
           cachedMessage = string.Format("(LogELB,{0},{1},{2})",
-              dspUrl,
+              dspMethod,
               dspTotalBytes,
               dspThresholdValue);
           break;
@@ -318,7 +318,7 @@ namespace Garbedor.Infra.Sensor.HTTP
             format: "#,##0",
             unitOfMeasurement: "Byte");
           cachedMessage = string.Format("(LogEHB,{0},{1},{2})",
-              dspUrl,
+              dspMethod,
               dspTotalBytes,
               dspThresholdValue);
           break;

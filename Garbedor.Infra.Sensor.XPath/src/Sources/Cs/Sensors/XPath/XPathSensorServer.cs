@@ -115,7 +115,7 @@ namespace Garbedor.Infra.Sensor.XPath
 
             short type = 3;
             string tag = string.Empty;
-            string tag2 = string.Empty;
+            string thresholdTag = string.Empty;
 
             string messageTag = null;
 
@@ -137,8 +137,8 @@ namespace Garbedor.Infra.Sensor.XPath
                         type = LogTypeIdWarning;
                         levelValue = Convert.ChangeType(definition.ValueTooHighWarningLevel.Value, valueType);
                         tag = CreateSensorValueTag(definition, lastValue);
-                        tag2 = CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, levelValue));
-                        messageTag = string.Format("(LogWH,{0},{1})", tag, tag2);
+                        thresholdTag = CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, levelValue));
+                        messageTag = string.Format("(LogWH,{0},{1})", tag, thresholdTag);
                     }
                     break;
                 case ResultCode.ValueTooHighError:
@@ -147,8 +147,8 @@ namespace Garbedor.Infra.Sensor.XPath
                         type = LogTypeIdProblem;
                         levelValue = Convert.ChangeType(definition.ValueTooHighErrorLevel.Value, valueType);
                         tag = CreateSensorValueTag(definition, lastValue);
-                        tag2 = CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, levelValue));
-                        messageTag = string.Format("(LogEH,{0},{1})", tag, tag2);
+                        thresholdTag = CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, levelValue));
+                        messageTag = string.Format("(LogEH,{0},{1})", tag, thresholdTag);
                     }
                     break;
                 case ResultCode.ValueTooLowWarning:
@@ -157,8 +157,8 @@ namespace Garbedor.Infra.Sensor.XPath
                         type = LogTypeIdWarning;
                         levelValue = Convert.ChangeType(definition.ValueTooLowWarningLevel.Value, valueType);
                         tag = CreateSensorValueTag(definition, lastValue);
-                        tag2 = CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, levelValue));
-                        messageTag = string.Format("(LogWL,{0},{1})", tag, tag2);
+                        thresholdTag = CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, levelValue));
+                        messageTag = string.Format("(LogWL,{0},{1})", tag, thresholdTag);
                     }
                     break;
                 case ResultCode.ValueTooLowError:
@@ -167,8 +167,8 @@ namespace Garbedor.Infra.Sensor.XPath
                         type = LogTypeIdProblem;
                         levelValue = Convert.ChangeType(definition.ValueTooLowErrorLevel.Value, valueType);
                         tag = CreateSensorValueTag(definition, lastValue);
-                        tag2 = CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, levelValue));
-                        messageTag = string.Format("(LogEL,{0},{1})", tag, tag2);
+                        thresholdTag = CreateSensorValueTag(definition, SensorValueFactory.Create(definition.ResultValueType, levelValue));
+                        messageTag = string.Format("(LogEL,{0},{1})", tag, thresholdTag);
                     }
                     break;
                 case ResultCode.HttpRequestError:
