@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Renci.SshNet.Common;
 
@@ -214,7 +213,8 @@ namespace Garbedor.Infra.SensorHelper.Linux
                 using (var p = new Process())
                 {
                     p.StartInfo.FileName = "/bin/sh";
-                    p.StartInfo.Arguments = "-c \"" + EscapeQuotedArgument(cmd) + "\"";
+                    p.StartInfo.ArgumentList.Add("-c");
+                    p.StartInfo.ArgumentList.Add(cmd);
                     p.StartInfo.UseShellExecute = false;
                     p.StartInfo.RedirectStandardOutput = true;
                     p.StartInfo.RedirectStandardError = true;
@@ -296,25 +296,6 @@ namespace Garbedor.Infra.SensorHelper.Linux
             }
 
             return result;
-        }
-
-        private static string EscapeQuotedArgument(string value)
-        {
-            var sb = new StringBuilder();
-            var backslashes = 0;
-            foreach (var c in value)
-            {
-                if (c == '\\')
-                {
-                    backslashes++;
-                    continue;
-                }
-                sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
-                backslashes = 0;
-                sb.Append(c);
-            }
-            sb.Append('\\', backslashes * 2);
-            return sb.ToString();
         }
 
         private string GetLocalIpAddress()
