@@ -199,6 +199,7 @@ namespace Garbedor.Tests
             Assert.Equal(new[] { "3", "2" }, Assert.Single(run.Result.Samples).Values);
             var server = new Sql.SensorServer();
             Assert.Equal(("3", "2"), (server.GetDataFeedValue(definition, 0, run.Result), server.GetDataFeedValue(definition, 1, run.Result)));
+            Assert.Equal(("3", "2"), (server.GetSubPeriodValues(definition, 0, run.Result)[1], server.GetSubPeriodValues(definition, 1, run.Result)[1])); // SetSubPeriod(1)
         }
 
         [Theory]

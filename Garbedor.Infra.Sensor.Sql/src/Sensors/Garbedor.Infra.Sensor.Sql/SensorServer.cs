@@ -21,7 +21,7 @@ namespace Garbedor.Infra.Sensor.Sql
 
         protected override SensorValue GetDataFeedValueForStoragePeriod(SensorDefinition definition, short dataFeedId, StoragePeriodResult result)
         {
-            return SensorValueFactory.FromType(definition.Fields[dataFeedId].Type).GetAverage(result.Values);
+            return SensorValueFactory.Parse(definition.Fields[dataFeedId].Type, result.Values[dataFeedId]);
         }
 
         protected override SensorValueWithTimestamp GetLastDataFeedValueForDevicePeriod(SensorDefinition definition, short dataFeedId, SensorResult result, DateTime periodEndTimeUtc)
