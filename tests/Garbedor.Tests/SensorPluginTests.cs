@@ -114,6 +114,12 @@ namespace Garbedor.Tests
             AssertStatus(unknown, "ERROR", 11112);
             Assert.Contains("nosuch0", unknown.Item2.GetProperty("EM").GetString());
 
+            // A failed run between two good ones: the rate spans the time since the counters were last read.
+            AssertStatus(Resume("{\"NI\":\"lo\"}", state, later.Replace("lo:", "lo9:"), out var afterGap), "ERROR", 11112);
+            Thread.Sleep(1100);
+            cat.NetDev = later;
+            Assert.InRange(Number(Sample(afterGap).Snapshot, "KBRS")!.Value, 8.0, 10.0); // 100 KB over 11 s, not over the 1 s since the failed run
+
             // The 32-bit received-bytes counter wraps: 999 bytes up to the wrap, 101401 after it.
             cat.NetDev = FakeCommands.NetDevLo(uint.MaxValue - 999, 10, 3000, 30);
             var beforeWrap = Wrapper("Garbedor.Infra.Sensor.Linux.Network", NetClass, "{\"NI\":\"lo\"}");

@@ -124,6 +124,7 @@ namespace Garbedor.Infra.Sensor.Linux.Network
                             _state.LastTotalBytesSent = nrOfBytesTransmitted;
                             _state.LastTotalPacketsReceived = nrOfPacketsReceived;
                             _state.LastTotalPacketsSent = nrOfPacketsTransmitted;
+                            _state.LastTimestampUtc = currentTime.Value;
 
                             break;
                         }
@@ -161,9 +162,6 @@ namespace Garbedor.Infra.Sensor.Linux.Network
                         break;
                 }
             }
-
-            //update current time within state
-            _state.LastTimestampUtc = currentTime.Value;
 
             //set last ip address resolved
             _state.LastIPAddressResolved = commandResult.IPAddressResolved;
